@@ -1,0 +1,33 @@
+namespace TelmeDor.ServerConnect
+{
+  public enum TokenType
+  {
+    String,
+    Number,
+    Regexp,
+    Identifier,
+    Method,
+    LeftCurly,
+    RightCurly,
+    LeftParen,
+    RightParen,
+    LeftBracket,
+    RightBracket,
+    Period,
+    Comma,
+    Colon,
+    Question,
+    Addictive,
+    Multiplicative,
+    Equality,
+    Relational,
+    LogicalAnd,
+    LogicalOr,
+    LogicalNot,
+    BitwiseAnd,
+    BitwiseOr,
+    BitwiseXor,
+    BitwiseNot,
+    BitwiseShift
+  }
+}

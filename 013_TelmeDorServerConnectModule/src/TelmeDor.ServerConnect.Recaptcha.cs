@@ -1,0 +1,52 @@
+using System;
+using System.Text;
+using System.Web;
+using Newtonsoft.Json.Linq;
+using System.Net;
+using System.Collections.Specialized;
+using sc = TelmeDor.ServerConnect;
+using TelmeDor.ServerConnect;
+
+namespace TelmeDor.ServerConnect.Module
+{
+    public static class RecaptchaModule
+    {
+        [Option("secret", required = true)]
+        [Option("msg")]
+        public static JToken Validate(JObject options)
+        {
+            NameValueCollection data = new NameValueCollection();
+            data.Add("secret", (String)options["secret"]);
+            data.Add("response", App.Request.Form["g-recaptcha-response"]);
+            data.Add("remoteip", App.Request.ServerVariables["REMOTE_ADDR"]);
+
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    var result = client.UploadValues("https://www.google.com/recaptcha/api/siteverify", "POST", data);
+
+                    if (!(bool)(JObject.Parse(Encoding.UTF8.GetString(result))).SelectToken("success"))
+                    {
+                        JObject jo = new JObject();
+                        jo["form"] = new JObject();
+                        jo["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
+                        App.Response.StatusCode = 400;
+                        App.Response.Write(jo);
+                        App.Response.End();
+                    }
+                }
+            }
+            catch (WebException)
+            {
+                JObject jo = new JObject();
+                jo["form"] = new JObject();
+                jo["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
+                App.Response.StatusCode = 400;
+                App.Response.Write(jo);
+                App.Response.End();
+            }
+            return new JValue(true);
+        }
+    }
+}
