@@ -235,8 +235,7 @@ namespace TelmeDor.ImageProcessor
             colorMap = new Hashtable();
             palette  = new ArrayList(256);
 
-            // Inside this method the name pal refers to the field until the local ColorPalette
-            // below is declared.
+            // Switches on the field pal, the palette kind chosen in the constructor.
             switch (pal)
             {
                 case Palette.BlackWhite : // black and white only
@@ -344,16 +343,16 @@ namespace TelmeDor.ImageProcessor
             }
 
             // set the new palette
-            ColorPalette pal = image.Palette;
+            ColorPalette imagePalette = image.Palette;
             // Copies no more than the image's palette has entries, whatever the length of the
             // list.
-            for (int i = 0; i < pal.Entries.Length && i < palette.Count; i++)
+            for (int i = 0; i < imagePalette.Entries.Length && i < palette.Count; i++)
             {
                 System.Drawing.Color trans = (System.Drawing.Color)palette[i];
                 // Each entry keeps the RGB of the list color but is written with alpha 0.
-                pal.Entries[i] = System.Drawing.Color.FromArgb(0, trans);
+                imagePalette.Entries[i] = System.Drawing.Color.FromArgb(0, trans);
             }
-            image.Palette = pal;
+            image.Palette = imagePalette;
         }
         #endregion
 

@@ -4,12 +4,8 @@ using System.Drawing.Imaging;
 
 namespace TelmeDor.ImageProcessor
 {
-    public class ImageTransform
+    public partial class ImageTransform
     {
-        private ImageTransform()
-        {
-        }
-
         public static Bitmap Resize(Bitmap org, int width, int height)
         {
             Bitmap newImage = new Bitmap(width, height, PixelFormat.Format32bppArgb);
@@ -40,46 +36,7 @@ namespace TelmeDor.ImageProcessor
             return newImage;
         }
 
-		public static Bitmap Crop(Bitmap org, int x, int y, int width, int height)
-		{
-			Bitmap newImage = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-			using(Graphics g = Graphics.FromImage(newImage))
-			{
-				Rectangle srcRect = new Rectangle(x, y, width, height);
-				Rectangle destRect = new Rectangle(0, 0, width, height);
-
-				g.DrawImage(org, destRect, srcRect, GraphicsUnit.Pixel);
-			}
-			org.Dispose();
-			return newImage;
-		}
-
-        public static void Rotate90(Bitmap bmp)
-        {
-            bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
-        }
-
         public static void Rotate180(Bitmap bmp)
-        {
-            bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
-        }
-
-        public static void Rotate270(Bitmap bmp)
-        {
-            bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
-        }
-
-        public static void FlipX(Bitmap bmp)
-        {
-            bmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
-        }
-
-        public static void FlipY(Bitmap bmp)
-        {
-            bmp.RotateFlip(RotateFlipType.Rotate180FlipX);
-        }
-
-        public static void FlipXY(Bitmap bmp)
         {
             bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
         }

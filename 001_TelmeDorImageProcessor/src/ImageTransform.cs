@@ -7,7 +7,7 @@ namespace TelmeDor.ImageProcessor
 	/// <summary>
 	/// ImageTransform class
 	/// </summary>
-	public sealed class ImageTransform {
+	public sealed partial class ImageTransform {
 		/// <summary>
 		/// Create new instance of ImageTransform class.
 		/// </summary>

@@ -1,4 +1,3 @@
-using TelmeDor.ServerConnect.Module.Attribute;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

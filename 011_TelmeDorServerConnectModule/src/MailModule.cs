@@ -10,7 +10,6 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using TelmeDor.ServerConnect;
 using TelmeDor.ServerConnect.Module;
-using TelmeDor.ServerConnect.Configuration;
 
 namespace TelmeDor.ServerConnect.Module
 {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using DMX;
-using DMX.Web;
-using DMX.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

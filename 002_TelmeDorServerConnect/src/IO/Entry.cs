@@ -1,5 +1,4 @@
 using TelmeDor.ServerConnect.IO;
-using TelmeDor.ServerConnect.Threading;
 using System;
 using System.IO;
 using System.Web;

@@ -1,6 +1,5 @@
 using TelmeDor.ServerConnect.IO;
 using TelmeDor.ServerConnect.Module;
-using TelmeDor.ServerConnect.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -132,10 +131,10 @@ namespace TelmeDor.ServerConnect.Module
       return array;
     }
 
-    [Option("while", required = true, parse = true)]
+    [Option("while", required = true)]
     public static JToken While(JObject options)
     {
-      while (options["while"].ToBool())
+      while (Parser.Parse(options["while"]).ToBool())
       {
         options["exec"].Exec();
       }
@@ -339,7 +338,7 @@ namespace TelmeDor.ServerConnect.Module
       if (!string.IsNullOrEmpty(name))
       {
         JObject value = current.Data;
-        current.Data = value;
+        current.Data = new JObject();
         options["exec"].Exec();
         jObject = current.Data;
         current.Data = value;

@@ -6,6 +6,7 @@ using System.IO;
 
 namespace TelmeDor.ServerConnect.Module
 {
+    using ImageProcessor = TelmeDor.ServerConnect.Imaging.ImageProcessor;
     public static class ImageModule
     {
 

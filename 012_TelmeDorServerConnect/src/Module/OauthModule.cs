@@ -1,5 +1,4 @@
 using TelmeDor.ServerConnect.Oauth;
-using TelmeDor.ServerConnect.Log;
 using Newtonsoft.Json.Linq;
 
 namespace TelmeDor.ServerConnect.Module

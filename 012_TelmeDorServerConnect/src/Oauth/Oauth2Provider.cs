@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.SessionState;
-using TelmeDor.ServerConnect.Log;
 using Newtonsoft.Json;
 using System.Net;
 using System.Web;
