@@ -454,7 +454,16 @@ namespace TelmeDor.ServerConnect
 
             // Invokes the given action in the received module.    
 
-            return (JToken)act.Invoke(null, arguments.ToArray());
+            try
+            {
+                return (JToken)act.Invoke(null, arguments.ToArray());
+            }
+            catch (TargetInvocationException e)
+            {
+                // Reports the action's own exception rather than the reflection wrapper.
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         public static void Info(string message) {

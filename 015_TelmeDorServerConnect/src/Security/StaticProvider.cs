@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace TelmeDor.ServerConnect.Security
@@ -24,7 +25,7 @@ namespace TelmeDor.ServerConnect.Security
         {
             if(perms != null)
                 for (int i = 0; i < permissions.Count; i++)
-                    if (!((JArray)perms[permissions[i]]).Contains(identity))
+                    if (!((JArray)perms[(string)permissions[i]]).Any(user => JToken.DeepEquals(user, identity)))
                         return false;
             return true;
         }
