@@ -13,7 +13,7 @@ namespace TelmeDor.ServerConnect
         {
             // A leading "/" means app-relative: "/up/a%20b.png" maps to the physical file with the
             // escape decoded to a space; any other path is returned unchanged as a physical path.
-            if (path.StartsWith("/"))
+            if (IsAppRelative(path))
             {
                 return App.Server.UrlDecode(App.Server.MapPath("~" + path));
             }
@@ -23,9 +23,19 @@ namespace TelmeDor.ServerConnect
             }
         }
 
+        /// <summary>
+        /// Physical paths start with "/" on Unix too: those inside the application's folder are
+        /// physical, not app-relative.
+        /// </summary>
+        private static bool IsAppRelative(string path)
+        {
+            string root = App.Server.MapPath("~/").TrimEnd('/', '\\');
+            return path.StartsWith("/") && path != root && !path.StartsWith(root + "/");
+        }
+
         public static string ToAppPath(string path)
         {
-            if (!path.StartsWith("/"))
+            if (!IsAppRelative(path))
             {
                 Uri appUri = new Uri(App.Server.MapPath("~/"));
                 Uri fileUri = new Uri(path);

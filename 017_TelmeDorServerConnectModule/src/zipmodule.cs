@@ -175,10 +175,10 @@ namespace TelmeDor.ServerConnect.Module {
                 return arr.ToArray();
             }
             if (obj.Type == JTokenType.String) {
-                arr.Add(PathHelper.ToFullPath((string) obj));
+                arr.AddRange(ExpandMask((string) obj));
             } else if (obj.Type == JTokenType.Object) {
                 if (obj["path"] != null && obj["path"].Type == JTokenType.String) {
-                    arr.Add(PathHelper.ToFullPath((string) obj["path"]));
+                    arr.AddRange(ExpandMask((string) obj["path"]));
                 } else {
                     App.Warn("Unknown object in zip files collection. ({0})", obj);
                 }
@@ -190,6 +190,18 @@ namespace TelmeDor.ServerConnect.Module {
                 App.Warn("Unknown object in zip files collection. ({0})", obj);
             }
             return arr.ToArray();
+        }
+
+        /**
+         * The full paths of the files that a wildcard in the file name matches, or of the path itself
+         * when it has none.
+         */
+        private static string[] ExpandMask(string path) {
+            string mask = Path.GetFileName(path);
+            if (mask.IndexOfAny(new char[] { '*', '?' }) < 0) {
+                return new string[] { PathHelper.ToFullPath(path) };
+            }
+            return Directory.GetFiles(PathHelper.ToFullPath(Path.GetDirectoryName(path)), mask);
         }
     }
 }
