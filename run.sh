@@ -23,6 +23,7 @@ http {
   scgi_temp_path $TMP/scgi;
   server {
     listen 127.0.0.1:$PORT;
+    underscores_in_headers on;
     root $WEBROOT;
     location / {
       fastcgi_split_path_info ^(.+?\.(?:ashx|asmx|aspx))(/.*)\$;

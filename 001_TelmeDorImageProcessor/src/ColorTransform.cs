@@ -382,7 +382,7 @@ namespace TelmeDor.ImageProcessor
 					new float[]{0,  -1, 0,  0,  0},
 					new float[]{0,  0,  -1, 0,  0},
 					new float[]{0,  0,  0,  1,  0},
-					new float[]{0,  0,  0,  0,  1}
+					new float[]{1,  1,  1,  0,  1}
 				});
 
             Apply(bm, cm);

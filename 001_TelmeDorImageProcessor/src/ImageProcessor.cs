@@ -1005,7 +1005,8 @@ namespace TelmeDor.ImageProcessor
 
 		private string GetFullPath(string path) {
 			string s = path.Length == 0 ? "." : path;
-			if (s.IndexOf("\\") == -1) {
+			// A physical path under the application, as Unix writes it, is already full.
+			if (s.IndexOf("\\") == -1 && !s.StartsWith(HttpContext.Current.Server.MapPath("~").TrimEnd('/') + "/")) {
 				if (s.IndexOf("../") == -1) {
 					s = HttpContext.Current.Server.MapPath(s);
 				} else {

@@ -119,10 +119,16 @@ namespace TelmeDor.ImageProcessor
 		private static Bitmap Flip(Bitmap bmp, bool flipX, bool flipY) {
 			if (flipX && flipY)
 				bmp.RotateFlip(RotateFlipType.RotateNoneFlipXY);
-			else if (flipX)
-				bmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
-			else if (flipY)
-				bmp.RotateFlip(RotateFlipType.RotateNoneFlipY);
+			// libgdiplus leaves the pixels as they are for a flip without a rotation, so each single
+			// flip is done as a rotation with a flip and the rotation back.
+			else if (flipX) {
+				bmp.RotateFlip(RotateFlipType.Rotate90FlipY);
+				bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
+			}
+			else if (flipY) {
+				bmp.RotateFlip(RotateFlipType.Rotate90FlipX);
+				bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
+			}
 			return bmp;
 		}
 		#endregion

@@ -44,6 +44,8 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         static Dictionary<string, MethodInfo> formatters;
 
+        static Dictionary<string, PrivateFontCollection> fontCollections = new Dictionary<string, PrivateFontCollection>();
+
         /// <summary>
         /// Runs once per AppDomain; a duplicate module name (compared ignoring case) makes Add
         /// throw, and the whole type then fails to initialize.
@@ -290,8 +292,17 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         public static Font LoadFont(string font, float size)
         {
-            PrivateFontCollection fonts = new PrivateFontCollection();
-            fonts.AddFontFile(Path.Combine(App.FontsFolder, font));
+            PrivateFontCollection fonts;
+            // A font needs its collection alive, so each file's collection is kept.
+            lock (fontCollections)
+            {
+                if (!fontCollections.TryGetValue(font, out fonts))
+                {
+                    fonts = new PrivateFontCollection();
+                    fonts.AddFontFile(Path.Combine(App.FontsFolder, font));
+                    fontCollections[font] = fonts;
+                }
+            }
 
             return new Font(fonts.Families[0], size, App.GetFontStyle(fonts.Families[0]));
         }
