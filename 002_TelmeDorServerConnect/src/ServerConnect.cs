@@ -240,6 +240,12 @@ namespace TelmeDor.ServerConnect {
                     {
                         res = App.Execute(action);
                     }
+                    catch (System.Threading.ThreadAbortException)
+                    {
+                        // Response.End in a step ends the request; Mono does not always raise the
+                        // abort again by itself once it has been caught.
+                        throw;
+                    }
                     catch (Exception e)
                     {
                         Error = e;

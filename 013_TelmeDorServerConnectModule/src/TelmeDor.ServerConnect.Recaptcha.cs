@@ -24,7 +24,9 @@ namespace TelmeDor.ServerConnect.Module
             {
                 using (WebClient client = new WebClient())
                 {
-                    var result = client.UploadValues("https://www.google.com/recaptcha/api/siteverify", "POST", data);
+                    // RECAPTCHA_VERIFY_URL in config.json points the check at another verifier.
+                    var url = (string)App.Config["RECAPTCHA_VERIFY_URL"] ?? "https://www.google.com/recaptcha/api/siteverify";
+                    var result = client.UploadValues(url, "POST", data);
 
                     if (!(bool)(JObject.Parse(Encoding.UTF8.GetString(result))).SelectToken("success"))
                     {

@@ -277,6 +277,7 @@ namespace TelmeDor.ServerConnect.Module
             request.BucketName = (string)options["bucket"];
             request.Key = (string)options["key"];
             request.Expires = DateTime.UtcNow.AddSeconds((double)options["expires"]);
+            request.Protocol = GetProtocol(client);
             
             return new JValue(client.GetPreSignedURL(request));
         }
@@ -298,6 +299,7 @@ namespace TelmeDor.ServerConnect.Module
             request.Key = (string)options["key"];
             request.ContentType = (string)options["contentType"];
             request.Expires = DateTime.UtcNow.AddSeconds((double)options["expires"]);
+            request.Protocol = GetProtocol(client);
 
             if (options["acl"] != null)
             {
@@ -305,6 +307,14 @@ namespace TelmeDor.ServerConnect.Module
             }
 
             return new JValue(client.GetPreSignedURL(request));
+        }
+
+        /// <summary>
+        /// Signed URLs use the scheme of the provider's endpoint, which may be plain http.
+        /// </summary>
+        private static Protocol GetProtocol(AmazonS3Client client)
+        {
+            return client.Config.ServiceURL != null && client.Config.ServiceURL.StartsWith("http://") ? Protocol.HTTP : Protocol.HTTPS;
         }
 
         private static AmazonS3Client GetClient(string name)

@@ -21,7 +21,7 @@ namespace TelmeDor.ServerConnect.Module
             var payload = new Dictionary<string, object>
             {
                 { "name", name },
-                { "exp", 1234567890 }
+                { "exp", System.DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() }
             };
 
             var token = encoder.Encode( payload, (string)options["key"] );
@@ -32,14 +32,34 @@ namespace TelmeDor.ServerConnect.Module
             return new JValue( token );
         }
 
+        /// <summary>
+        /// The payload of the token option (a token, or the name of a token signed earlier in this
+        /// request), without checking its signature.
+        /// </summary>
         public static JToken Decode( JObject options )
         {
-            return null;
+            options = Parser.Parse(options);
+
+            return JToken.Parse(CreateDecoder().Decode(GetToken((string)options["token"]) ?? (string)options["token"]));
         }
 
+        /// <summary>
+        /// The payload of the token option once its signature matches the key option and it has not
+        /// expired; else the step fails.
+        /// </summary>
         public static JToken Verify( JObject options )
         {
-            return null;
+            options = Parser.Parse(options);
+
+            return JToken.Parse(CreateDecoder().Decode(GetToken((string)options["token"]) ?? (string)options["token"], (string)options["key"], true));
+        }
+
+        private static IJwtDecoder CreateDecoder()
+        {
+            IJsonSerializer serializer = new TelmeDor.ServerConnect.JWT.JsonNetSerializer();
+            IJwtValidator validator = new JwtValidator(serializer, new UtcDateTimeProvider());
+
+            return new JwtDecoder(serializer, validator, new JwtBase64UrlEncoder(), new HMACSHA256Algorithm());
         }
 
         private static string GetToken( string name )
