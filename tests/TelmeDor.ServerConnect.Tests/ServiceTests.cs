@@ -231,7 +231,7 @@ namespace TelmeDor.ServerConnect.Tests
                 type = "{{ $_SERVER.CONTENT_TYPE }}", length = "{{ $_SERVER.CONTENT_LENGTH }}", method = "{{ $_SERVER.REQUEST_METHOD }}" } }) + "]");
             string peer = site.Url("/dmxConnect/api.ashx/services/peer");
             var r = site.GetJson(Action("api",
-                Step("get", "api", "send", new { url = peer, @params = new { q = "a b", n = "{{ 1 + 1 }}" }, headers = new { X_Test = "h" }.ToString() == "" ? null : new JObject { ["X-Test"] = "h" } }),
+                Step("get", "api", "send", new { url = peer, @params = new { q = "a b", n = "{{ 1 + 1 }}" }, headers = new JObject { ["X-Test"] = "h" } }),
                 Step("form", "api", "send", new { url = peer, method = "POST", data = new { name = "ann", city = "x y" } }),
                 Step("json", "api", "send", new { url = peer, method = "POST", dataType = "json", data = new { a = 1 } }),
                 Step("basic", "api", "send", new { url = peer, username = "u", password = "p" }),
