@@ -1011,8 +1011,8 @@ namespace TelmeDor.ImageProcessor
 					s = HttpContext.Current.Server.MapPath(s);
 				} else {
 					string u = HttpContext.Current.Server.MapPath(".");
-					string ff = u + @"\" + s.Replace("/", @"\");
-					string[] f = ff.Split(new char[]{'\\'});
+					string ff = u + Path.DirectorySeparatorChar + s.Replace('/', Path.DirectorySeparatorChar);
+					string[] f = ff.Split(new char[]{Path.DirectorySeparatorChar});
 					int j = 0;
 					s = "";
 					for (int i = f.Length - 1; i >= 0; i--) {
@@ -1020,7 +1020,7 @@ namespace TelmeDor.ImageProcessor
 							j++;
 						} else {
 							if (j == 0) {
-								s = f[i] + @"\" + s;
+								s = f[i] + Path.DirectorySeparatorChar + s;
 							} else {
 								j--;
 							}
@@ -1028,7 +1028,7 @@ namespace TelmeDor.ImageProcessor
 					}
 				}
 			}
-			return (s.EndsWith("\\")) ? s.Substring(0, s.Length-1) : s;
+			return (s.EndsWith(Path.DirectorySeparatorChar.ToString())) ? s.Substring(0, s.Length-1) : s;
 		}
 
 		private void CreateFilePath(string filename) {

@@ -176,6 +176,8 @@ namespace TelmeDor.ServerConnect.Tests
             withHeaders = true;
 
             Assert.Equal("4020", Call("GetImageSize", "filename", site.PhysicalPath("img/a.png")));
+            Assert.Equal("ok", Call("Load", "filename", "../img/rotated.jpg", "autoOrient", "true"));
+            Assert.Equal("2040", Call("GetSize"));
             Assert.Equal("ok", Call("Load", "filename", site.PhysicalPath("img/a.png"), "autoOrient", "false"));
             Assert.Equal("4020", Call("GetSize"));
             Assert.Equal("ok", Call("SetMatte", "red", "0", "green", "0", "blue", "0"));
