@@ -896,9 +896,11 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="font">Font</param>
 		/// <param name="color">Color</param>
 		public void AddText(string text, int x, int y, Font font, Color color) {
-			Graphics g = Graphics.FromImage(image);
-			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-			g.DrawString(text, font, new SolidBrush(color), x, y);
+			// Disposing the Graphics flushes the text into the image; libgdiplus draws it lazily.
+			using (Graphics g = Graphics.FromImage(image)) {
+				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+				g.DrawString(text, font, new SolidBrush(color), x, y);
+			}
 		}
 
 		/// <summary>
@@ -911,9 +913,10 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="color">Color</param>
 		/// <param name="format">Format</param>
 		public void AddText(string text, int x, int y, Font font, Color color, StringFormat format) {
-			Graphics g = Graphics.FromImage(image);
-			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-			g.DrawString(text, font, new SolidBrush(color), x, y, format);
+			using (Graphics g = Graphics.FromImage(image)) {
+				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+				g.DrawString(text, font, new SolidBrush(color), x, y, format);
+			}
 		}
 
 		/// <summary>

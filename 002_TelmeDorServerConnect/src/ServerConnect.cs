@@ -191,14 +191,10 @@ namespace TelmeDor.ServerConnect {
                         ExecuteAction(data["catch"]);
                         Error = null;
                     }
-                    else if (App.Config["DEBUG"] != null)
-                    {
-                        App.Error(Error);
-                    }
                     else
                     {
-                        App.Response.Write("A server error occured, to see the error enable the DEBUG flag.");
-                        App.Response.End();
+                        // App.Error leaves the detail out unless DEBUG is on.
+                        App.Error(Error);
                     }
                 }
             }

@@ -35,12 +35,16 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void ErrorsHideTheirDetailWithoutDebug()
         {
+            string failing = site.Action("runtime/failing", @"[{""name"": ""v"", ""module"": ""core"", ""action"": ""setvalue"", ""options"": {""value"": ""{{ 1.nosuch() }}""}}]");
             site.WriteFile("App_Data/ServerConnect/config.json", "{}");
             try
             {
-                var reply = site.Get("/dmxConnect/api.ashx/runtime/nothing");
-                Assert.Equal(HttpStatusCode.InternalServerError, reply.StatusCode);
-                Assert.Equal("A server error occured, to see the error enable the DEBUG flag.", (string)Site.Json(reply)["message"]);
+                foreach (string url in new[] { "/dmxConnect/api.ashx/runtime/nothing", failing })
+                {
+                    var reply = site.Get(url);
+                    Assert.Equal(HttpStatusCode.InternalServerError, reply.StatusCode);
+                    Assert.Equal(JObject.Parse(@"{""message"": ""A server error occured, to see the error enable the DEBUG flag.""}"), Site.Json(reply));
+                }
             }
             finally
             {
