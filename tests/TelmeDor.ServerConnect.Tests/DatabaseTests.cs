@@ -144,6 +144,19 @@ namespace TelmeDor.ServerConnect.Tests
         }
 
         [Fact]
+        public void RuleGroupsWithAFalseConditionalAreDropped()
+        {
+            var sql = new { table = "people", wheres = new { condition = "AND", rules = new object[] {
+                new { data = new { column = "age" }, @operator = "greater", operation = ">", value = 1 },
+                new { condition = "OR", conditional = "{{ $_GET.q }}", rules = new object[] {
+                    new { data = new { column = "name" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" },
+                    new { data = new { column = "city" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" } } } } } };
+            string step = Step("t", "dbconnector", "select", new { connection = "db", sql, test = true });
+            Assert.Equal("SELECT * FROM `people` WHERE `age` >? AND (`name` =? OR `city` =?)", (string)Run(step, "?q=x")["t"]["query"]);
+            Assert.Equal("SELECT * FROM `people` WHERE `age` >?", (string)Run(step)["t"]["query"]);
+        }
+
+        [Fact]
         public void SchemaEntryAsksForConnectionStringAndSchema()
         {
             var reply = site.Get("/dmxConnect/schema.ashx");
