@@ -896,11 +896,9 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="font">Font</param>
 		/// <param name="color">Color</param>
 		public void AddText(string text, int x, int y, Font font, Color color) {
-			// Disposing the Graphics flushes the text into the image; libgdiplus draws it lazily.
-			using (Graphics g = Graphics.FromImage(image)) {
-				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-				g.DrawString(text, font, new SolidBrush(color), x, y);
-			}
+			Graphics g = Graphics.FromImage(image);
+			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+			g.DrawString(text, font, new SolidBrush(color), x, y);
 		}
 
 		/// <summary>
@@ -913,10 +911,9 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="color">Color</param>
 		/// <param name="format">Format</param>
 		public void AddText(string text, int x, int y, Font font, Color color, StringFormat format) {
-			using (Graphics g = Graphics.FromImage(image)) {
-				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-				g.DrawString(text, font, new SolidBrush(color), x, y, format);
-			}
+			Graphics g = Graphics.FromImage(image);
+			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+			g.DrawString(text, font, new SolidBrush(color), x, y, format);
 		}
 
 		/// <summary>

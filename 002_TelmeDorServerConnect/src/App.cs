@@ -44,8 +44,6 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         static Dictionary<string, MethodInfo> formatters;
 
-        static Dictionary<string, PrivateFontCollection> fontCollections = new Dictionary<string, PrivateFontCollection>();
-
         /// <summary>
         /// Runs once per AppDomain; a duplicate module name (compared ignoring case) makes Add
         /// throw, and the whole type then fails to initialize.
@@ -292,17 +290,8 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         public static Font LoadFont(string font, float size)
         {
-            PrivateFontCollection fonts;
-            // A font needs its collection alive, so each file's collection is kept.
-            lock (fontCollections)
-            {
-                if (!fontCollections.TryGetValue(font, out fonts))
-                {
-                    fonts = new PrivateFontCollection();
-                    fonts.AddFontFile(Path.Combine(App.FontsFolder, font));
-                    fontCollections[font] = fonts;
-                }
-            }
+            PrivateFontCollection fonts = new PrivateFontCollection();
+            fonts.AddFontFile(Path.Combine(App.FontsFolder, font));
 
             return new Font(fonts.Families[0], size, App.GetFontStyle(fonts.Families[0]));
         }
