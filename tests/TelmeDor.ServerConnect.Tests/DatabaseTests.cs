@@ -38,9 +38,6 @@ namespace TelmeDor.ServerConnect.Tests
             site.WriteFile($"App_Data/ServerConnect/modules/Connections/{name}.json",
                 new JObject { ["options"] = new JObject { ["server"] = server, ["connectionString"] = "odbc:" + Odbc } }.ToString());
 
-        static string Step(string name, string module, string action, object options) =>
-            new JObject { ["name"] = name, ["module"] = module, ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = true }.ToString();
-
         JToken Run(string step, string query = "") => site.GetJson(site.Action("db/" + System.Guid.NewGuid().ToString("N"), "[" + step + "]") + query);
 
         static readonly object Columns = new[] { new { column = "name" }, new { column = "age" } };
@@ -50,7 +47,7 @@ namespace TelmeDor.ServerConnect.Tests
         {
             var connect = new JObject { ["name"] = "inline", ["module"] = "dbconnector", ["action"] = "connect",
                 ["options"] = new JObject { ["server"] = "mysql", ["connectionString"] = "odbc:" + Odbc } }.ToString();
-            string url = site.Action("db/connect", "[" + connect + "," + Step("rows", "dbconnector", "select", new { connection = "inline", sql = new { table = "people", columns = Columns } }) + "]");
+            string url = site.Action("db/connect", "[" + connect + "," + Site.Step("rows", "dbconnector", "select", new { connection = "inline", sql = new { table = "people", columns = Columns } }) + "]");
             Assert.Equal(JArray.Parse(@"[{""name"": ""cid"", ""age"": 40}, {""name"": ""ann"", ""age"": 30}, {""name"": ""bob"", ""age"": 20}]"),
                 site.GetJson(url + "?sort=age&dir=desc")["rows"]);
         }
@@ -62,7 +59,7 @@ namespace TelmeDor.ServerConnect.Tests
                 new { column = "city", @operator = "=", value = "{{ $_GET.city }}", condition = "{{ $_GET.city }}" },
                 new { column = "age", @operator = ">=", value = "{{ $_GET.min }}", condition = "{{ $_GET.min }}" } },
                 orders = new[] { new { column = "name", direction = "ASC" } } };
-            string step = Step("rows", "dbconnector", "select", new { connection = "db", sql });
+            string step = Site.Step("rows", "dbconnector", "select", new { connection = "db", sql });
             Assert.Equal(new[] { "ann", "cid" }, ((JArray)Run(step, "?city=x")["rows"]).Select(r => (string)r["name"]));
             Assert.Equal(new[] { "ann", "bob", "cid" }, ((JArray)Run(step)["rows"]).Select(r => (string)r["name"]));
             Assert.Equal(new[] { "cid" }, ((JArray)Run(step, "?city=x&min=35")["rows"]).Select(r => (string)r["name"]));
@@ -71,7 +68,7 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void SingleGivesTheRowOrNull()
         {
-            string step = Step("row", "dbconnector", "single", new { connection = "db", sql = new { table = "people", columns = Columns,
+            string step = Site.Step("row", "dbconnector", "single", new { connection = "db", sql = new { table = "people", columns = Columns,
                 wheres = new[] { new { column = "city", @operator = "=", value = "{{ $_GET.city }}" } } } });
             Assert.Equal(JObject.Parse(@"{""name"": ""bob"", ""age"": 20}"), Run(step, "?city=y")["row"]);
             Assert.Equal(JValue.CreateNull(), Run(step, "?city=x")["row"]);
@@ -80,8 +77,8 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void CountAndPaged()
         {
-            Assert.Equal(3, (int)Run(Step("n", "dbconnector", "count", new { connection = "db", sql = new { table = "people" } }))["n"]);
-            var page = Run(Step("p", "dbconnector", "paged", new { connection = "db", sql = new { table = "people", columns = Columns,
+            Assert.Equal(3, (int)Run(Site.Step("n", "dbconnector", "count", new { connection = "db", sql = new { table = "people" } }))["n"]);
+            var page = Run(Site.Step("p", "dbconnector", "paged", new { connection = "db", sql = new { table = "people", columns = Columns,
                 orders = new[] { new { column = "age", direction = "ASC" } } } }), "?offset=1&limit=1")["p"];
             Assert.Equal(JObject.Parse(@"{""offset"": 1, ""limit"": 1, ""total"": 3, ""page"": {""offset"": {""first"": 0, ""prev"": 0, ""next"": 2, ""last"": 2},
                 ""current"": 2, ""total"": 3}, ""data"": [{""name"": ""ann"", ""age"": 30}]}"), page);
@@ -90,27 +87,27 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void InsertUpdateDelete()
         {
-            var inserted = Run(Step("r", "dbupdater", "insert", new { connection = "db", sql = new { table = "people", values = new object[] {
+            var inserted = Run(Site.Step("r", "dbupdater", "insert", new { connection = "db", sql = new { table = "people", values = new object[] {
                 new { column = "name", value = "{{ $_GET.name }}" }, new { column = "age", value = 55 },
                 new { column = "city", value = "z", condition = "{{ false }}" } } } }), "?name=dan")["r"];
             Assert.Equal(1, (int)inserted["affected"]);
             Assert.Equal(4, (int)inserted["identity"]);
 
-            var updated = Run(Step("r", "dbupdater", "update", new { connection = "db", sql = new { table = "people",
+            var updated = Run(Site.Step("r", "dbupdater", "update", new { connection = "db", sql = new { table = "people",
                 values = new[] { new { column = "city", value = "w" } }, wheres = new[] { new { column = "name", @operator = "=", value = "cid" } } } }))["r"];
             Assert.Equal(1, (int)updated["affected"]);
 
-            var deleted = Run(Step("r", "dbupdater", "delete", new { connection = "db", sql = new { table = "people",
+            var deleted = Run(Site.Step("r", "dbupdater", "delete", new { connection = "db", sql = new { table = "people",
                 wheres = new[] { new { column = "city", @operator = "=", value = "w" } } } }))["r"];
             Assert.Equal(1, (int)deleted["affected"]);
             Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""city"": ""x""}, {""name"": ""bob"", ""city"": ""y""}, {""name"": ""dan"", ""city"": null}]"),
-                Run(Step("rows", "dbconnector", "select", new { connection = "db", sql = new { table = "people", columns = new[] { new { column = "name" }, new { column = "city" } } } }))["rows"]);
+                Run(Site.Step("rows", "dbconnector", "select", new { connection = "db", sql = new { table = "people", columns = new[] { new { column = "name" }, new { column = "city" } } } }))["rows"]);
         }
 
         [Fact]
         public void CustomWithNamedAndPositionalParameters()
         {
-            var rows = Run(Step("rows", "dbupdater", "custom", new { connection = "db", sql = new {
+            var rows = Run(Site.Step("rows", "dbupdater", "custom", new { connection = "db", sql = new {
                 query = "SELECT name FROM people WHERE city = :city AND age > ? ORDER BY name",
                 @params = new object[] { new { name = ":city", value = "{{ $_GET.city }}" }, new { name = "min", value = 25 } } } }), "?city=x")["rows"];
             Assert.Equal(JArray.Parse(@"[{""name"": ""ann""}, {""name"": ""cid""}]"), rows);
@@ -119,7 +116,7 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void ExecuteRunsAQueryWithParameters()
         {
-            var rows = Run(Step("rows", "dbupdater", "execute", new { connection = "db", query = "SELECT COUNT(*) AS n FROM people WHERE age < ?", @params = new[] { "{{ $_GET.max }}" } }), "?max=35")["rows"];
+            var rows = Run(Site.Step("rows", "dbupdater", "execute", new { connection = "db", query = "SELECT COUNT(*) AS n FROM people WHERE age < ?", @params = new[] { "{{ $_GET.max }}" } }), "?max=35")["rows"];
             Assert.Equal(2, (int)rows[0]["n"]);
         }
 
@@ -131,7 +128,7 @@ namespace TelmeDor.ServerConnect.Tests
             var sql = new { table = "people", columns = Columns, wheres = new object[] {
                 new { column = "name", @operator = "contains", value = "{{ $_GET.q }}" }, new { column = "age", @operator = "between", value = new[] { 1, 50 } } },
                 orders = new[] { new { column = "age", direction = "desc" } }, limit = 10 };
-            JToken Test(string connection) => Run(Step("t", "dbconnector", "select", new { connection, sql, test = true }), "?q=a")["t"];
+            JToken Test(string connection) => Run(Site.Step("t", "dbconnector", "select", new { connection, sql, test = true }), "?q=a")["t"];
 
             var mysql = Test("db");
             Assert.Equal("SELECT `name`, `age` FROM `people` WHERE `name` LIKE CONCAT('%', ?, '%') ESCAPE '!' AND `age` BETWEEN ? AND ? ORDER BY `age` DESC LIMIT 10", (string)mysql["query"]);
@@ -139,7 +136,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("SELECT TOP 10 [name], [age] FROM [people] WHERE [name] LIKE ('%' + ? + '%') AND [age] BETWEEN ? AND ? ORDER BY [age] DESC", (string)Test("access")["query"]);
             Assert.Contains("[people]", (string)Test("mssql")["query"]);
 
-            var insert = Run(Step("t", "dbupdater", "insert", new { connection = "mssql", test = true, sql = new { table = "people", values = new[] { new { column = "name", value = "x" } } } }))["t"];
+            var insert = Run(Site.Step("t", "dbupdater", "insert", new { connection = "mssql", test = true, sql = new { table = "people", values = new[] { new { column = "name", value = "x" } } } }))["t"];
             Assert.Equal(JObject.Parse(@"{""query"": ""INSERT INTO [people] ([name]) VALUES (@1)"", ""params"": [""x""]}"), insert);
         }
 
@@ -151,7 +148,7 @@ namespace TelmeDor.ServerConnect.Tests
                 new { condition = "OR", conditional = "{{ $_GET.q }}", rules = new object[] {
                     new { data = new { column = "name" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" },
                     new { data = new { column = "city" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" } } } } } };
-            string step = Step("t", "dbconnector", "select", new { connection = "db", sql, test = true });
+            string step = Site.Step("t", "dbconnector", "select", new { connection = "db", sql, test = true });
             Assert.Equal("SELECT * FROM `people` WHERE `age` >? AND (`name` =? OR `city` =?)", (string)Run(step, "?q=x")["t"]["query"]);
             Assert.Equal("SELECT * FROM `people` WHERE `age` >?", (string)Run(step)["t"]["query"]);
         }

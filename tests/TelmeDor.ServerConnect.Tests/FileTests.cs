@@ -18,9 +18,6 @@ namespace TelmeDor.ServerConnect.Tests
         readonly Site site;
         public FileTests(Site site) { this.site = site; }
 
-        static string Step(string name, string module, string action, object options) =>
-            new JObject { ["name"] = name, ["module"] = module, ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = true }.ToString();
-
         JObject Run(string name, params string[] steps) => site.GetJson(site.Action("files/" + name, "[" + string.Join(",", steps) + "]"));
 
         string Folder(string name)
@@ -36,8 +33,8 @@ namespace TelmeDor.ServerConnect.Tests
         {
             string folder = Folder("uploads");
             File.WriteAllText(Path.Combine(folder, "taken.txt"), "old");
-            string single = site.Action("files/upload", "[" + Step("up", "upload", "upload", new { path = "/uploads", fields = "{{ $_POST.doc }}" }) + "]");
-            string many = site.Action("files/uploads", "[" + Step("up", "upload", "upload", new { path = "/uploads/many", createPath = true, fields = "{{ $_POST.docs }}",
+            string single = site.Action("files/upload", "[" + Site.Step("up", "upload", "upload", new { path = "/uploads", fields = "{{ $_POST.doc }}" }) + "]");
+            string many = site.Action("files/uploads", "[" + Site.Step("up", "upload", "upload", new { path = "/uploads/many", createPath = true, fields = "{{ $_POST.docs }}",
                 template = "{name}-x{ext}", replaceSpace = true, asciiOnly = true, replaceDiacritics = true }) + "]");
             HttpContent File_(string text) => new ByteArrayContent(Encoding.UTF8.GetBytes(text));
 
@@ -65,27 +62,27 @@ namespace TelmeDor.ServerConnect.Tests
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "sub", "c.txt"), "12345678");
 
-            var download = site.Get(site.Action("files/download", "[" + Step("d", "fs", "download", new { path = "/fs/a.txt", filename = "{{ 'x' + '.txt' }}" }) + "]"));
+            var download = site.Get(site.Action("files/download", "[" + Site.Step("d", "fs", "download", new { path = "/fs/a.txt", filename = "{{ 'x' + '.txt' }}" }) + "]"));
             Assert.Equal("attachment; filename=\"x.txt\"", download.Content.Headers.GetValues("Content-Disposition").Single());
             Assert.Equal("hello", download.Content.ReadAsStringAsync().Result);
 
-            string then = "{\"steps\": [" + Step("found", "core", "setvalue", new { value = true }) + "]}", otherwise = "{\"steps\": [" + Step("found", "core", "setvalue", new { value = false }) + "]}";
-            var r = Run("exists", Step("e", "fs", "exists", new { path = "/fs/a.txt", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
+            string then = "{\"steps\": [" + Site.Step("found", "core", "setvalue", new { value = true }) + "]}", otherwise = "{\"steps\": [" + Site.Step("found", "core", "setvalue", new { value = false }) + "]}";
+            var r = Run("exists", Site.Step("e", "fs", "exists", new { path = "/fs/a.txt", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
             Assert.Equal(JObject.Parse(@"{""found"": true, ""e"": true}"), r);
-            r = Run("direxists", Step("e", "fs", "dirExists", new { path = "/fs/none", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
+            r = Run("direxists", Site.Step("e", "fs", "dirExists", new { path = "/fs/none", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
             Assert.Equal(JObject.Parse(@"{""found"": false, ""e"": false}"), r);
 
             r = Run("ops",
-                Step("created", "fs", "createDir", new { path = "/fs/new/deep" }),
-                Step("copied", "fs", "copy", new { from = "/fs/a.txt", to = "/fs/new" }),
-                Step("copied2", "fs", "copy", new { from = "/fs/a.txt", to = "/fs/new" }),
-                Step("moved", "fs", "move", new { from = "/fs/b.csv", to = "/fs/moved" }),
-                Step("renamed", "fs", "rename", new { path = "/fs/new/a.txt", template = "{name}-renamed{ext}" }),
-                Step("listed", "fs", "dir", new { path = "/fs", allowedExtensions = ".txt", includeFolders = true, folderSize = "recursive" }),
-                Step("stat", "fs", "stat", new { path = "/fs/a.txt" }),
-                Step("removed", "fs", "remove", new { path = "/fs/a.txt" }),
-                Step("emptied", "fs", "emptyDir", new { path = "/fs/new" }),
-                Step("removedDir", "fs", "removeDir", new { path = "/fs/moved" }));
+                Site.Step("created", "fs", "createDir", new { path = "/fs/new/deep" }),
+                Site.Step("copied", "fs", "copy", new { from = "/fs/a.txt", to = "/fs/new" }),
+                Site.Step("copied2", "fs", "copy", new { from = "/fs/a.txt", to = "/fs/new" }),
+                Site.Step("moved", "fs", "move", new { from = "/fs/b.csv", to = "/fs/moved" }),
+                Site.Step("renamed", "fs", "rename", new { path = "/fs/new/a.txt", template = "{name}-renamed{ext}" }),
+                Site.Step("listed", "fs", "dir", new { path = "/fs", allowedExtensions = ".txt", includeFolders = true, folderSize = "recursive" }),
+                Site.Step("stat", "fs", "stat", new { path = "/fs/a.txt" }),
+                Site.Step("removed", "fs", "remove", new { path = "/fs/a.txt" }),
+                Site.Step("emptied", "fs", "emptyDir", new { path = "/fs/new" }),
+                Site.Step("removedDir", "fs", "removeDir", new { path = "/fs/moved" }));
             Assert.Equal("/fs/new/deep", (string)r["created"]);
             Assert.Equal("/fs/new/a.txt", (string)r["copied"]);
             Assert.Equal("/fs/new/a_1.txt", (string)r["copied2"]);
@@ -99,7 +96,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(folder, "new")));
             Assert.False(Directory.Exists(Path.Combine(folder, "moved")));
 
-            var missing = site.Get(site.Action("files/missing", "[" + Step("x", "fs", "remove", new { path = "/fs/nothing.txt" }) + "]"));
+            var missing = site.Get(site.Action("files/missing", "[" + Site.Step("x", "fs", "remove", new { path = "/fs/nothing.txt" }) + "]"));
             Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
             Assert.Contains("File doesn't exist.", (string)Site.Json(missing)["message"]);
         }
@@ -114,12 +111,12 @@ namespace TelmeDor.ServerConnect.Tests
             File.WriteAllText(Path.Combine(folder, "in", "sub", "c.txt"), "ccc");
 
             var r = Run("zip",
-                Step("zipped", "zip", "zip", new { zipfile = "/zip/files.zip", files = new object[] { "/zip/in/*.txt", new { path = "/zip/in/b.log" } }, comment = "made by {{ 'test' }}" }),
-                Step("list", "zip", "dir", new { zipfile = "/zip/files.zip" }),
-                Step("comment", "zip", "comment", new { zipfile = "/zip/files.zip" }),
-                Step("dirzip", "zip", "zipDir", new { zipfile = "/zip/files.zip", path = "/zip/in", recursive = true }),
-                Step("dirlist", "zip", "dir", new { zipfile = "{{ dirzip }}" }),
-                Step("unzipped", "zip", "unzip", new { zipfile = "/zip/files_1.zip", destination = "/zip/out" }));
+                Site.Step("zipped", "zip", "zip", new { zipfile = "/zip/files.zip", files = new object[] { "/zip/in/*.txt", new { path = "/zip/in/b.log" } }, comment = "made by {{ 'test' }}" }),
+                Site.Step("list", "zip", "dir", new { zipfile = "/zip/files.zip" }),
+                Site.Step("comment", "zip", "comment", new { zipfile = "/zip/files.zip" }),
+                Site.Step("dirzip", "zip", "zipDir", new { zipfile = "/zip/files.zip", path = "/zip/in", recursive = true }),
+                Site.Step("dirlist", "zip", "dir", new { zipfile = "{{ dirzip }}" }),
+                Site.Step("unzipped", "zip", "unzip", new { zipfile = "/zip/files_1.zip", destination = "/zip/out" }));
             Assert.Equal("/zip/files.zip", (string)r["zipped"]);
             Assert.Equal(new[] { "a.txt", "b.log" }, r["list"].Select(e => Path.GetFileName((string)e["path"])).OrderBy(s => s));
             Assert.Equal("made by test", (string)r["comment"]);
@@ -133,7 +130,7 @@ namespace TelmeDor.ServerConnect.Tests
             using (var zip = ZipFile.Open(Path.Combine(folder, "evil.zip"), ZipArchiveMode.Create))
             using (var writer = new StreamWriter(zip.CreateEntry("../evil.txt").Open()))
                 writer.Write("x");
-            var evil = site.Get(site.Action("files/evil", "[" + Step("u", "zip", "unzip", new { zipfile = "/zip/evil.zip", destination = "/zip/out" }) + "]"));
+            var evil = site.Get(site.Action("files/evil", "[" + Site.Step("u", "zip", "unzip", new { zipfile = "/zip/evil.zip", destination = "/zip/out" }) + "]"));
             Assert.Equal(HttpStatusCode.InternalServerError, evil.StatusCode);
             Assert.Contains("outside of the destination", (string)Site.Json(evil)["message"]);
             Assert.False(File.Exists(Path.Combine(folder, "evil.txt")));
@@ -147,10 +144,10 @@ namespace TelmeDor.ServerConnect.Tests
             File.WriteAllText(Path.Combine(folder, "plain.csv"), "x;y\n\"multi\nline\";z\n");
             File.WriteAllText(Path.Combine(folder, "d.xml"), "<rows><row><name>ann</name><n>1</n></row><row><name>bob</name><n>2</n></row></rows>");
             var r = Run("import",
-                Step("header", "import", "csv", new { path = "/import/h.csv", header = true }),
-                Step("fields", "import", "csv", new { path = "/import/h.csv", header = true, fields = new[] { "n", "name" } }),
-                Step("plain", "import", "csv", new { path = "/import/plain.csv", fields = new[] { "a", "b" }, delimiter = ";" }),
-                Step("xml", "import", "xml", new { path = "/import/d.xml" }));
+                Site.Step("header", "import", "csv", new { path = "/import/h.csv", header = true }),
+                Site.Step("fields", "import", "csv", new { path = "/import/h.csv", header = true, fields = new[] { "n", "name" } }),
+                Site.Step("plain", "import", "csv", new { path = "/import/plain.csv", fields = new[] { "a", "b" }, delimiter = ";" }),
+                Site.Step("xml", "import", "xml", new { path = "/import/d.xml" }));
             Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""note"": ""a, \""quoted\"" note"", ""n"": ""1""}, {""name"": ""bob"", ""note"": ""plain"", ""n"": ""2""}]"), r["header"]);
             Assert.Equal(JArray.Parse(@"[{""n"": ""1"", ""name"": ""ann""}, {""n"": ""2"", ""name"": ""bob""}]"), r["fields"]);
             Assert.Equal(JArray.Parse(@"[{""a"": ""x"", ""b"": ""y""}, {""a"": ""multi\nline"", ""b"": ""z""}]"), r["plain"]);
@@ -163,10 +160,10 @@ namespace TelmeDor.ServerConnect.Tests
             string folder = Folder("export");
             var data = "{{ [{name: 'ann', note: 'say \"hi\", ok'}, {name: 'bob', note: 'a<b'}] }}";
             var r = Run("export",
-                Step("csv", "export", "csv", new { path = "/export/out.csv", data, header = true }),
-                Step("csv2", "export", "csv", new { path = "/export/out.csv", data }),
-                Step("xml", "export", "xml", new { path = "/export/out.xml", data }),
-                Step("pretty", "export", "xml", new { path = "/export/pretty.xml", data, format = true, root = "people", item = "person" }));
+                Site.Step("csv", "export", "csv", new { path = "/export/out.csv", data, header = true }),
+                Site.Step("csv2", "export", "csv", new { path = "/export/out.csv", data }),
+                Site.Step("xml", "export", "xml", new { path = "/export/out.xml", data }),
+                Site.Step("pretty", "export", "xml", new { path = "/export/pretty.xml", data, format = true, root = "people", item = "person" }));
             Assert.Equal("/export/out.csv", (string)r["csv"]);
             Assert.Equal("/export/out_1.csv", (string)r["csv2"]);
             string utf8(string name) => File.ReadAllText(Path.Combine(folder, name)).TrimStart('\uFEFF');

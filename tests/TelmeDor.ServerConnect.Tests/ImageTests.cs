@@ -49,8 +49,7 @@ namespace TelmeDor.ServerConnect.Tests
             File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", site.PhysicalPath("dmxConnect/Fonts/DejaVuSans.ttf"), true);
         }
 
-        static string Step(string name, string action, object options) =>
-            new JObject { ["name"] = name, ["module"] = "image", ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = true }.ToString();
+        static string Step(string name, string action, object options) => Site.Step(name, "image", action, options);
 
         /// <summary>Loads img/a.png, runs the image steps on it, saves it and returns the saved file as a bitmap.</summary>
         Bitmap Process(string name, string format, params string[] steps)

@@ -49,22 +49,19 @@ namespace TelmeDor.ServerConnect.Tests
         readonly Site site;
         public ServiceTests(Site site) { this.site = site; }
 
-        static string Step(string name, string module, string action, object options, bool output = true) =>
-            new JObject { ["name"] = name, ["module"] = module, ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = output }.ToString();
-
         string Action(string name, params string[] steps) => site.Action("services/" + name, "[" + string.Join(",", steps) + "]");
 
         [Fact]
         public void JwtSignDecodeAndVerify()
         {
-            string sign = Step("token", "jwt", "sign", new { key = "k1" });
-            var reply = site.GetJson(Action("jwt", sign, Step("decoded", "jwt", "decode", new { token = "token" }),
-                Step("verified", "jwt", "verify", new { token = "{{ token }}", key = "k1" })));
+            string sign = Site.Step("token", "jwt", "sign", new { key = "k1" });
+            var reply = site.GetJson(Action("jwt", sign, Site.Step("decoded", "jwt", "decode", new { token = "token" }),
+                Site.Step("verified", "jwt", "verify", new { token = "{{ token }}", key = "k1" })));
             Assert.Equal(3, ((string)reply["token"]).Split('.').Length);
             Assert.Equal("token", (string)reply["decoded"]["name"]);
             Assert.True((long)reply["verified"]["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
-            var wrong = site.Get(Action("jwt-wrong", sign, Step("verified", "jwt", "verify", new { token = "token", key = "other" })));
+            var wrong = site.Get(Action("jwt-wrong", sign, Site.Step("verified", "jwt", "verify", new { token = "token", key = "other" })));
             Assert.Equal(HttpStatusCode.InternalServerError, wrong.StatusCode);
             Assert.Contains("signature", ((string)Site.Json(wrong)["message"]).ToLower());
         }
@@ -87,9 +84,9 @@ namespace TelmeDor.ServerConnect.Tests
                 site.WriteFile("App_Data/ServerConnect/modules/Mailer/smtp.json",
                     new JObject { ["name"] = "smtp", ["module"] = "mail", ["action"] = "setup", ["options"] = new JObject { ["host"] = "127.0.0.1", ["port"] = smtp.Port } }.ToString());
                 var common = new { instance = "smtp", fromEmail = "site@example.test", fromName = "Site", toEmail = "{{ $_GET.to }}", toName = "Ann", cc = "cc@example.test" };
-                site.GetJson(Action("mail-text", Step("m", "mail", "send", new { common.instance, common.fromEmail, common.toEmail, subject = "Plain {{ $_GET.name }}", body = "Hello {{ $_GET.name }}" }))
+                site.GetJson(Action("mail-text", Site.Step("m", "mail", "send", new { common.instance, common.fromEmail, common.toEmail, subject = "Plain {{ $_GET.name }}", body = "Hello {{ $_GET.name }}" }))
                     + "?to=ann@example.test&name=Ann");
-                site.GetJson(Action("mail-html", Step("m", "mail", "send", new { common.instance, common.fromEmail, common.fromName, common.toEmail, common.toName, common.cc,
+                site.GetJson(Action("mail-html", Site.Step("m", "mail", "send", new { common.instance, common.fromEmail, common.fromName, common.toEmail, common.toName, common.cc,
                     subject = "Html", contentType = "html", source = "file", bodyFile = "/mail/body.html", embedImages = true, attachments = new[] { "/mail/note.txt" } }))
                     + "?to=ann@example.test&name=Ann");
                 string[] messages = Enumerable.Range(0, 40).Select(i => { Thread.Sleep(i == 0 ? 0 : 100); return Directory.Exists(Path.Combine(maildir, "new")) ? Directory.GetFiles(Path.Combine(maildir, "new")) : new string[0]; })
@@ -108,12 +105,12 @@ namespace TelmeDor.ServerConnect.Tests
                 Assert.Contains("attached text", html);
             }
 
-            site.GetJson(Action("mail-pickup", Step("box", "mail", "setup", new { server = "pickup", pickupDirectory = pickup }, false),
-                Step("m", "mail", "send", new { instance = "box", fromEmail = "a@example.test", toEmail = "b@example.test", subject = "Picked up" })));
+            site.GetJson(Action("mail-pickup", Site.Step("box", "mail", "setup", new { server = "pickup", pickupDirectory = pickup }, false),
+                Site.Step("m", "mail", "send", new { instance = "box", fromEmail = "a@example.test", toEmail = "b@example.test", subject = "Picked up" })));
             Assert.Contains("Subject: Picked up", File.ReadAllText(Directory.GetFiles(pickup).Single()));
 
-            var missing = site.Get(Action("mail-missing", Step("box", "mail", "setup", new { server = "pickup", pickupDirectory = pickup }, false),
-                Step("m", "mail", "send", new { instance = "box", fromEmail = "a@example.test", toEmail = "b@example.test", subject = "x", source = "file", bodyFile = "/mail/none.html" })));
+            var missing = site.Get(Action("mail-missing", Site.Step("box", "mail", "setup", new { server = "pickup", pickupDirectory = pickup }, false),
+                Site.Step("m", "mail", "send", new { instance = "box", fromEmail = "a@example.test", toEmail = "b@example.test", subject = "x", source = "file", bodyFile = "/mail/none.html" })));
             Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
             Assert.Contains("Mail template doesn't exist.", (string)Site.Json(missing)["message"]);
         }
@@ -126,16 +123,16 @@ namespace TelmeDor.ServerConnect.Tests
                 string endpoints = $"\"token_endpoint\": \"http://127.0.0.1:{oauth.Port}/token\", \"auth_endpoint\": \"http://127.0.0.1:{oauth.Port}/authorize\"";
                 site.WriteFile("App_Data/ServerConnect/modules/oauth/login.json", $"{{\"options\": {{\"client_id\": \"app\", \"client_secret\": \"s3cret\", \"client_credentials\": false, \"scope_separator\": \" \", {endpoints}}}}}");
                 string provider = $@"{{""name"": ""svc"", ""module"": ""oauth"", ""action"": ""provider"", ""output"": true, ""options"": {{""client_id"": ""app"", ""client_secret"": ""{{{{ $_GET.secret }}}}"", ""client_credentials"": true, {endpoints}}}}}";
-                site.Action("services/echo", "[" + Step("auth", "core", "setvalue", new { value = "{{ $_HEADER.Authorization }}" }) + "]");
+                site.Action("services/echo", "[" + Site.Step("auth", "core", "setvalue", new { value = "{{ $_HEADER.Authorization }}" }) + "]");
 
-                var reply = site.GetJson(Action("oauth-cc", provider, Step("api", "api", "send", new { url = site.Url("/dmxConnect/api.ashx/services/echo"), oauth = "svc" })) + "?secret=s3cret");
+                var reply = site.GetJson(Action("oauth-cc", provider, Site.Step("api", "api", "send", new { url = site.Url("/dmxConnect/api.ashx/services/echo"), oauth = "svc" })) + "?secret=s3cret");
                 string token = (string)reply["svc"]["access_token"];
                 Assert.StartsWith("at-", token);
                 Assert.Equal("Bearer " + token, (string)reply["api"]["data"]["auth"]);
                 Assert.Equal(HttpStatusCode.InternalServerError, site.Get(Action("oauth-cc", provider) + "?secret=wrong").StatusCode);
 
                 var client = Site.Client();
-                string authorize = Action("oauth-authorize", Step("tokens", "oauth", "authorize", new { provider = "login", scopes = new[] { "read", "write" }, @params = new { } }));
+                string authorize = Action("oauth-authorize", Site.Step("tokens", "oauth", "authorize", new { provider = "login", scopes = new[] { "read", "write" }, @params = new { } }));
                 var redirect = site.Get(authorize, client);
                 Assert.Equal(HttpStatusCode.Found, redirect.StatusCode);
                 var location = redirect.Headers.Location;
@@ -147,7 +144,7 @@ namespace TelmeDor.ServerConnect.Tests
                 var tokens = site.GetJson(back.PathAndQuery, client)["tokens"];
                 Assert.StartsWith("at-", (string)tokens["access_token"]);
 
-                var refreshed = site.GetJson(Action("oauth-refresh", Step("t", "oauth", "refreshToken", new { provider = "login", refresh_token = (string)tokens["refresh_token"] })))["t"];
+                var refreshed = site.GetJson(Action("oauth-refresh", Site.Step("t", "oauth", "refreshToken", new { provider = "login", refresh_token = (string)tokens["refresh_token"] })))["t"];
                 Assert.StartsWith("at-", (string)refreshed["access_token"]);
                 Assert.NotEqual((string)tokens["access_token"], (string)refreshed["access_token"]);
             }
@@ -162,9 +159,9 @@ namespace TelmeDor.ServerConnect.Tests
                 try
                 {
                     var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["g-recaptcha-response"] = "answer" });
-                    var ok = site.Post(Action("recaptcha-ok", Step("r", "recaptcha", "validate", new { secret = "right" })), form);
+                    var ok = site.Post(Action("recaptcha-ok", Site.Step("r", "recaptcha", "validate", new { secret = "right" })), form);
                     Assert.Equal(JObject.Parse(@"{""r"": true}"), Site.Json(ok));
-                    var bad = site.Post(Action("recaptcha-bad", Step("r", "recaptcha", "validate", new { secret = "wrong", msg = "Are you human?" })), form);
+                    var bad = site.Post(Action("recaptcha-bad", Site.Step("r", "recaptcha", "validate", new { secret = "wrong", msg = "Are you human?" })), form);
                     Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
                     Assert.Equal(JObject.Parse(@"{""form"": {""g-recaptcha-response"": ""Are you human?""}}"), Site.Json(bad));
                 }
@@ -191,15 +188,15 @@ namespace TelmeDor.ServerConnect.Tests
                     return o;
                 }
                 var r = site.GetJson(Action("s3",
-                    Step("made", "s3", "createBucket", Opt()),
-                    Step("buckets", "s3", "listBuckets", new { provider = "store" }),
-                    Step("put", "s3", "putFile", Opt(new { path = "/s3/a.txt", key = "docs/a.txt", contentType = "text/plain" })),
-                    Step("put2", "s3", "putFile", Opt(new { path = "/s3/a.txt", key = "other/b.txt" })),
-                    Step("list", "s3", "listFiles", Opt(new { prefix = "docs/" })),
-                    Step("limited", "s3", "listFiles", Opt(new { maxKeys = 1 })),
-                    Step("got", "s3", "getFile", Opt(new { key = "docs/a.txt", path = "/s3/back.txt" })),
-                    Step("download", "s3", "signDownloadUrl", Opt(new { key = "docs/a.txt" })),
-                    Step("upload", "s3", "signUploadUrl", Opt(new { key = "up/c.txt", contentType = "text/plain" }))));
+                    Site.Step("made", "s3", "createBucket", Opt()),
+                    Site.Step("buckets", "s3", "listBuckets", new { provider = "store" }),
+                    Site.Step("put", "s3", "putFile", Opt(new { path = "/s3/a.txt", key = "docs/a.txt", contentType = "text/plain" })),
+                    Site.Step("put2", "s3", "putFile", Opt(new { path = "/s3/a.txt", key = "other/b.txt" })),
+                    Site.Step("list", "s3", "listFiles", Opt(new { prefix = "docs/" })),
+                    Site.Step("limited", "s3", "listFiles", Opt(new { maxKeys = 1 })),
+                    Site.Step("got", "s3", "getFile", Opt(new { key = "docs/a.txt", path = "/s3/back.txt" })),
+                    Site.Step("download", "s3", "signDownloadUrl", Opt(new { key = "docs/a.txt" })),
+                    Site.Step("upload", "s3", "signUploadUrl", Opt(new { key = "up/c.txt", contentType = "text/plain" }))));
                 Assert.Contains("files", r["buckets"]["Buckets"].Select(b => (string)b["Name"]));
                 Assert.Equal(new[] { "docs/a.txt" }, r["list"]["Contents"].Select(c => (string)c["Key"]));
                 Assert.Equal(10, (int)r["list"]["Contents"][0]["Size"]);
@@ -213,12 +210,12 @@ namespace TelmeDor.ServerConnect.Tests
                 put.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
                 Assert.Equal(HttpStatusCode.OK, http.PutAsync((string)r["upload"], put).Result.StatusCode);
 
-                var download = site.Get(Action("s3-download", Step("d", "s3", "downloadFile", Opt(new { key = "up/c.txt" }))));
+                var download = site.Get(Action("s3-download", Site.Step("d", "s3", "downloadFile", Opt(new { key = "up/c.txt" }))));
                 Assert.Equal("uploaded", download.Content.ReadAsStringAsync().Result);
                 Assert.Equal("attachment; filename=\"c.txt\"", download.Content.Headers.GetValues("Content-Disposition").Single());
 
-                r = site.GetJson(Action("s3-delete", Step("a", "s3", "deleteFile", Opt(new { key = "docs/a.txt" })), Step("b", "s3", "deleteFile", Opt(new { key = "other/b.txt" })),
-                    Step("c", "s3", "deleteFile", Opt(new { key = "up/c.txt" })), Step("gone", "s3", "deleteBucket", Opt()), Step("buckets", "s3", "listBuckets", new { provider = "store" })));
+                r = site.GetJson(Action("s3-delete", Site.Step("a", "s3", "deleteFile", Opt(new { key = "docs/a.txt" })), Site.Step("b", "s3", "deleteFile", Opt(new { key = "other/b.txt" })),
+                    Site.Step("c", "s3", "deleteFile", Opt(new { key = "up/c.txt" })), Site.Step("gone", "s3", "deleteBucket", Opt()), Site.Step("buckets", "s3", "listBuckets", new { provider = "store" })));
                 Assert.Empty(r["buckets"]["Buckets"]);
             }
         }
@@ -226,16 +223,16 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void ApiSendsToAnotherActionOfTheSite()
         {
-            site.Action("services/peer", "[" + Step("v", "core", "setvalue", new { value = new {
+            site.Action("services/peer", "[" + Site.Step("v", "core", "setvalue", new { value = new {
                 get = "{{ $_GET }}", post = "{{ $_POST }}", header = "{{ $_HEADER['X-Test'] }}", auth = "{{ $_HEADER.Authorization }}",
                 type = "{{ $_SERVER.CONTENT_TYPE }}", length = "{{ $_SERVER.CONTENT_LENGTH }}", method = "{{ $_SERVER.REQUEST_METHOD }}" } }) + "]");
             string peer = site.Url("/dmxConnect/api.ashx/services/peer");
             var r = site.GetJson(Action("api",
-                Step("get", "api", "send", new { url = peer, @params = new { q = "a b", n = "{{ 1 + 1 }}" }, headers = new JObject { ["X-Test"] = "h" } }),
-                Step("form", "api", "send", new { url = peer, method = "POST", data = new { name = "ann", city = "x y" } }),
-                Step("json", "api", "send", new { url = peer, method = "POST", dataType = "json", data = new { a = 1 } }),
-                Step("basic", "api", "send", new { url = peer, username = "u", password = "p" }),
-                Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt"), passErrors = false })));
+                Site.Step("get", "api", "send", new { url = peer, @params = new { q = "a b", n = "{{ 1 + 1 }}" }, headers = new JObject { ["X-Test"] = "h" } }),
+                Site.Step("form", "api", "send", new { url = peer, method = "POST", data = new { name = "ann", city = "x y" } }),
+                Site.Step("json", "api", "send", new { url = peer, method = "POST", dataType = "json", data = new { a = 1 } }),
+                Site.Step("basic", "api", "send", new { url = peer, username = "u", password = "p" }),
+                Site.Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt"), passErrors = false })));
             Assert.Equal(200, (int)r["get"]["status"]);
             Assert.Equal(JObject.Parse(@"{""q"": ""a b"", ""n"": ""2""}"), r["get"]["data"]["v"]["get"]);
             Assert.Equal("h", (string)r["get"]["data"]["v"]["header"]);
@@ -245,7 +242,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("u:p")), (string)r["basic"]["data"]["v"]["auth"]);
             Assert.Equal(404, (int)r["missing"]["status"]);
 
-            var passed = site.Get(Action("api-pass", Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt") })));
+            var passed = site.Get(Action("api-pass", Site.Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt") })));
             Assert.Equal(HttpStatusCode.NotFound, passed.StatusCode);
         }
     }

@@ -59,6 +59,10 @@ namespace TelmeDor.ServerConnect.Tests
             return "/dmxConnect/api.ashx/" + name;
         }
 
+        /// <summary>One step of an action file as JSON, shown in the reply when output is true.</summary>
+        public static string Step(string name, string module, string action, object options, bool output = true) =>
+            new JObject { ["name"] = name, ["module"] = module, ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = output }.ToString();
+
         public static HttpClient Client(CookieContainer cookies = null) =>
             new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies ?? new CookieContainer() });
 
