@@ -25,6 +25,9 @@ namespace TelmeDor.ServerConnect
         }
 
         static readonly Regex Expressions = new Regex(@"\{\{(.*?)\}\}", RegexOptions.Singleline);
+        static readonly Regex NumberPattern = new Regex(@"\G(\d*\.)?\d+([eE][+-]?\d+)?");
+        static readonly Regex NamePattern = new Regex(@"\G[\w$]+");
+        static readonly Regex RegexpPattern = new Regex(@"\G/((?:\\.|[^\\/])*)/[gimsuy]*");
 
         static readonly string[] Operators = { "===", "!==", ">>>", "==", "!=", "<=", ">=", "<<", ">>", "&&", "||",
             "<", ">", "+", "-", "*", "/", "%", "!", "~", "&", "|", "^", "?", ":", ",", ".", "(", ")", "[", "]", "{", "}" };
@@ -148,13 +151,13 @@ namespace TelmeDor.ServerConnect
                 }
                 else if (char.IsDigit(c) || (c == '.' && i + 1 < expr.Length && char.IsDigit(expr[i + 1])))
                 {
-                    Match m = new Regex(@"\G(\d*\.)?\d+([eE][+-]?\d+)?").Match(expr, i);
+                    Match m = NumberPattern.Match(expr, i);
                     list.Add(new Token { Type = TokenType.Number, Value = m.Value });
                     i += m.Length;
                 }
                 else if (char.IsLetter(c) || c == '_' || c == '$')
                 {
-                    Match m = new Regex(@"\G[\w$]+").Match(expr, i);
+                    Match m = NamePattern.Match(expr, i);
                     i += m.Length;
                     int next = i;
                     while (next < expr.Length && char.IsWhiteSpace(expr[next])) next++;
@@ -163,7 +166,7 @@ namespace TelmeDor.ServerConnect
                 }
                 else if (c == '/' && !(list.Count > 0 && IsOperand(list[list.Count - 1])))
                 {
-                    Match m = new Regex(@"\G/((?:\\.|[^\\/])*)/[gimsuy]*").Match(expr, i);
+                    Match m = RegexpPattern.Match(expr, i);
                     if (!m.Success)
                     {
                         throw new Exception("Unterminated regexp in expression " + expr);
