@@ -26,7 +26,7 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         public static string ToText(JToken value)
         {
-            if (value == null || value.Type == JTokenType.Null || value.Type == JTokenType.Undefined)
+            if (IsNull(value))
             {
                 return "";
             }
@@ -53,7 +53,10 @@ namespace TelmeDor.ServerConnect
             return () => compute();
         }
 
-        static bool IsNull(JToken value)
+        /// <summary>
+        /// C# null, a JSON null and undefined all stand for null.
+        /// </summary>
+        public static bool IsNull(JToken value)
         {
             return value == null || value.Type == JTokenType.Null || value.Type == JTokenType.Undefined;
         }

@@ -495,7 +495,7 @@ namespace TelmeDor.ServerConnect
                 object[] values = new[] { target }.Concat(args).Select(o =>
                 {
                     JToken v = Operations.Value(o);
-                    return v == null || v.Type == JTokenType.Null ? null : (object)v;
+                    return Operations.IsNull(v) ? null : (object)v;
                 }).ToArray();
                 try
                 {

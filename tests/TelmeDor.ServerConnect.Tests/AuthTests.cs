@@ -30,9 +30,6 @@ namespace TelmeDor.ServerConnect.Tests
         string Action(string name, string provider, string action, string options = "") => site.Action("auth/" + name,
             $@"[{{""name"": ""r"", ""module"": ""auth"", ""action"": ""{action}"", ""options"": {{""provider"": ""{provider}""{options}}}, ""output"": true}}]");
 
-        static FormUrlEncodedContent Form(params string[] pairs) =>
-            new FormUrlEncodedContent(Enumerable.Range(0, pairs.Length / 2).Select(i => new KeyValuePair<string, string>(pairs[2 * i], pairs[2 * i + 1])));
-
         [Fact]
         public void StaticLoginIdentifyRestrictAndLogout()
         {
@@ -41,8 +38,8 @@ namespace TelmeDor.ServerConnect.Tests
             string restrict = Action("restrict", "static", "restrict", @", ""permissions"": ""admin""");
 
             Assert.Equal(HttpStatusCode.Unauthorized, site.Get(restrict, client).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(login, Form("username", "ann", "password", "bad"), client).StatusCode);
-            Assert.Equal("ann", (string)Site.Json(site.Post(login, Form("username", "ann", "password", "pw1"), client))["r"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(login, Site.Form("username", "ann", "password", "bad"), client).StatusCode);
+            Assert.Equal("ann", (string)Site.Json(site.Post(login, Site.Form("username", "ann", "password", "pw1"), client))["r"]);
             Assert.Equal("ann", (string)site.GetJson(identify, client)["r"]);
             Assert.Equal(HttpStatusCode.OK, site.Get(restrict, client).StatusCode);
 
@@ -50,7 +47,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal(JValue.CreateNull(), site.GetJson(identify, client)["r"]);
 
             var bob = Site.Client();
-            site.Post(login, Form("username", "bob", "password", "pw2"), bob);
+            site.Post(login, Site.Form("username", "bob", "password", "pw2"), bob);
             Assert.Equal(HttpStatusCode.Forbidden, site.Get(restrict, bob).StatusCode);
         }
 
@@ -58,7 +55,7 @@ namespace TelmeDor.ServerConnect.Tests
         public void RememberCookieLogsInALaterSession()
         {
             var cookies = new CookieContainer();
-            var reply = site.Post(Action("remember", "static", "login"), Form("username", "ann", "password", "pw1", "remember", "1"), Site.Client(cookies));
+            var reply = site.Post(Action("remember", "static", "login"), Site.Form("username", "ann", "password", "pw1", "remember", "1"), Site.Client(cookies));
             Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
             var remembered = cookies.GetCookies(new System.Uri(site.Url("/")))["static"];
             Assert.NotNull(remembered);
@@ -74,10 +71,10 @@ namespace TelmeDor.ServerConnect.Tests
         {
             var client = Site.Client();
             string validate = Action("validate", "single", "validate");
-            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(validate, Form("action", "login", "username", "root", "password", "no"), client).StatusCode);
-            Assert.Equal("root", (string)Site.Json(site.Post(validate, Form("action", "login", "username", "root", "password", "pw"), client))["r"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(validate, Site.Form("action", "login", "username", "root", "password", "no"), client).StatusCode);
+            Assert.Equal("root", (string)Site.Json(site.Post(validate, Site.Form("action", "login", "username", "root", "password", "pw"), client))["r"]);
             Assert.Equal(HttpStatusCode.OK, site.Get(validate, client).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(validate, Form("action", "logout"), client).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(validate, Site.Form("action", "logout"), client).StatusCode);
         }
 
         [Fact]
@@ -85,9 +82,9 @@ namespace TelmeDor.ServerConnect.Tests
         {
             string step = @"[{""name"": ""inline"", ""module"": ""auth"", ""action"": ""provider"", ""options"": {""provider"": ""Single"", ""username"": ""u"", ""password"": ""p""}},
                 {""name"": ""r"", ""module"": ""auth"", ""action"": ""login"", ""options"": {""provider"": ""inline""}, ""output"": true}]";
-            Assert.Equal("u", (string)Site.Json(site.Post(site.Action("auth/inline", step), Form("username", "u", "password", "p")))["r"]);
+            Assert.Equal("u", (string)Site.Json(site.Post(site.Action("auth/inline", step), Site.Form("username", "u", "password", "p")))["r"]);
             site.WriteFile("App_Data/ServerConnect/config.json", "{\"DEBUG\": true}");
-            var reply = site.Post(site.Action("auth/inline", step), Form("username", "u", "password", "p"));
+            var reply = site.Post(site.Action("auth/inline", step), Site.Form("username", "u", "password", "p"));
             Assert.Equal(HttpStatusCode.InternalServerError, reply.StatusCode);
             Assert.Contains("no secret", (string)Site.Json(reply)["message"]);
         }
@@ -101,11 +98,11 @@ namespace TelmeDor.ServerConnect.Tests
                 "INSERT INTO users VALUES (1, 'ann', 'pw1'), (2, 'bob', 'pw2')", "INSERT INTO user_perms VALUES (1, 'admin'), (2, 'editor')");
             string login = Action("dblogin", "database", "login"), restrict = Action("dbrestrict", "database", "restrict", @", ""permissions"": [""admin""]");
             var ann = Site.Client();
-            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(login, Form("username", "ann", "password", "pw2"), ann).StatusCode);
-            Assert.Equal(1, (int)Site.Json(site.Post(login, Form("username", "ann", "password", "pw1"), ann))["r"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, site.Post(login, Site.Form("username", "ann", "password", "pw2"), ann).StatusCode);
+            Assert.Equal(1, (int)Site.Json(site.Post(login, Site.Form("username", "ann", "password", "pw1"), ann))["r"]);
             Assert.Equal(HttpStatusCode.OK, site.Get(restrict, ann).StatusCode);
             var bob = Site.Client();
-            site.Post(login, Form("username", "bob", "password", "pw2"), bob);
+            site.Post(login, Site.Form("username", "bob", "password", "pw2"), bob);
             Assert.Equal(HttpStatusCode.Forbidden, site.Get(restrict, bob).StatusCode);
         }
     }

@@ -3,6 +3,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -62,6 +64,10 @@ namespace TelmeDor.ServerConnect.Tests
         /// <summary>One step of an action file as JSON, shown in the reply when output is true.</summary>
         public static string Step(string name, string module, string action, object options, bool output = true) =>
             new JObject { ["name"] = name, ["module"] = module, ["action"] = action, ["options"] = JObject.FromObject(options), ["output"] = output }.ToString();
+
+        /// <summary>A url-encoded form from name, value, name, value, ...</summary>
+        public static FormUrlEncodedContent Form(params string[] pairs) =>
+            new FormUrlEncodedContent(Enumerable.Range(0, pairs.Length / 2).Select(i => new KeyValuePair<string, string>(pairs[2 * i], pairs[2 * i + 1])));
 
         public static HttpClient Client(CookieContainer cookies = null) =>
             new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies ?? new CookieContainer() });

@@ -13,13 +13,6 @@ namespace TelmeDor.ServerConnect.Tests
         readonly Site site;
         public ValidationTests(Site site) { this.site = site; }
 
-        static FormUrlEncodedContent Form(params string[] pairs)
-        {
-            var list = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < pairs.Length; i += 2) list.Add(new KeyValuePair<string, string>(pairs[i], pairs[i + 1]));
-            return new FormUrlEncodedContent(list);
-        }
-
         const string Meta = @"{""$_POST"": [
             {""name"": ""email"", ""fieldName"": ""email"", ""options"": {""rules"": {""required"": {}, ""email"": {}}}},
             {""name"": ""age"", ""fieldName"": ""age"", ""options"": {""rules"": {""number"": {}, ""min"": {""param"": 18}, ""max"": {""param"": 99}}}},
@@ -39,21 +32,21 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void MetaRulesAnswer400WithFormAndDataErrors()
         {
-            var reply = site.Post(Url(), Form("email", "not-mail", "age", "12", "code", "a1", "site", "ftp:/x", "name", "Zoë1",
+            var reply = site.Post(Url(), Site.Form("email", "not-mail", "age", "12", "code", "a1", "site", "ftp:/x", "name", "Zoë1",
                 "user[nick]", "", "tags[0][id]", "1", "tags[1][id]", "x"));
             Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
             Assert.Equal(JObject.Parse(@"{""form"": {""email"": ""Please enter a valid email address."", ""age"": ""Please enter a value greater than or equal to 18."",
                 ""code"": ""Invalid format."", ""site"": ""Bad site "", ""name"": ""Letters only please."", ""tags[1][id]"": ""Please enter a valid number.""},
                 ""data"": {""user[nick]"": ""This field is required.""}}"), Site.Json(reply));
 
-            reply = site.Post(Url(), Form("age", "x", "code", "abcde"));
+            reply = site.Post(Url(), Site.Form("age", "x", "code", "abcde"));
             Assert.Equal(JObject.Parse(@"{""form"": {""email"": ""This field is required."", ""age"": ""Please enter a valid number."", ""code"": ""Please enter no more than 4 characters.""}}"), Site.Json(reply));
         }
 
         [Fact]
         public void ActionRunsWhenAllRulesPass()
         {
-            var reply = site.Post(Url(), Form("email", "a@b.io", "age", "30", "code", "Ab", "site", "https://x.io/p", "name", "Zoë", "user[nick]", "z", "tags[0][id]", "4"));
+            var reply = site.Post(Url(), Site.Form("email", "a@b.io", "age", "30", "code", "Ab", "site", "https://x.io/p", "name", "Zoë", "user[nick]", "z", "tags[0][id]", "4"));
             Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
             Assert.Equal("a@b.io", (string)Site.Json(reply)["ok"]);
         }
