@@ -509,6 +509,7 @@ namespace TelmeDor.ImageProcessor
                 try
                 {
                     ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
+                    ip.Smooth(weight);
                 }
                 catch (Exception e) { return e.ToString(); }
                 return "ok";
@@ -525,6 +526,7 @@ namespace TelmeDor.ImageProcessor
                 try
                 {
                     ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
+                    ip.GaussianBlur(weight);
                 }
                 catch (Exception e) { return e.ToString(); }
                 return "ok";
@@ -541,6 +543,7 @@ namespace TelmeDor.ImageProcessor
                 try
                 {
                     ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
+                    ip.Sharpen(weight);
                 }
                 catch (Exception e) { return e.ToString(); }
                 return "ok";

@@ -113,7 +113,7 @@ namespace TelmeDor.ServerConnect.Formatters
                 return null;
             }
 
-            return new JValue(ParseDate(value).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")));
+            return new JValue(ParseDate(value).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")));
         }
 
         public static JToken toUTCTime(JToken value)

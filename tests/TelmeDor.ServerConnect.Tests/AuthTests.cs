@@ -44,7 +44,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal(HttpStatusCode.OK, site.Get(restrict, client).StatusCode);
 
             Assert.Equal(true, (bool)site.GetJson(Action("logout", "static", "logout"), client)["r"]);
-            Assert.Equal(JValue.CreateNull(), site.GetJson(identify, client)["r"]);
+            Assert.Equal(JValue.CreateNull(), site.GetJson(identify, client)["r"], JToken.EqualityComparer);
 
             var bob = Site.Client();
             site.Post(login, Site.Form("username", "bob", "password", "pw2"), bob);

@@ -49,7 +49,7 @@ namespace TelmeDor.ServerConnect.Tests
                 ["options"] = new JObject { ["server"] = "mysql", ["connectionString"] = "odbc:" + Odbc } }.ToString();
             string url = site.Action("db/connect", "[" + connect + "," + Site.Step("rows", "dbconnector", "select", new { connection = "inline", sql = new { table = "people", columns = Columns } }) + "]");
             Assert.Equal(JArray.Parse(@"[{""name"": ""cid"", ""age"": 40}, {""name"": ""ann"", ""age"": 30}, {""name"": ""bob"", ""age"": 20}]"),
-                site.GetJson(url + "?sort=age&dir=desc")["rows"]);
+                site.GetJson(url + "?sort=age&dir=desc")["rows"], JToken.EqualityComparer);
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace TelmeDor.ServerConnect.Tests
             var sql = new { table = "people", columns = Columns, wheres = new object[] {
                 new { column = "city", @operator = "=", value = "{{ $_GET.city }}", condition = "{{ $_GET.city }}" },
                 new { column = "age", @operator = ">=", value = "{{ $_GET.min }}", condition = "{{ $_GET.min }}" } },
-                orders = new[] { new { column = "name", direction = "ASC" } } };
+                orders = new[] { new { column = "name", direction = "ASC" } }, limit = "{{ $_GET.limit }}" };
             string step = Site.Step("rows", "dbconnector", "select", new { connection = "db", sql });
             Assert.Equal(new[] { "ann", "cid" }, ((JArray)Run(step, "?city=x")["rows"]).Select(r => (string)r["name"]));
             Assert.Equal(new[] { "ann", "bob", "cid" }, ((JArray)Run(step)["rows"]).Select(r => (string)r["name"]));
@@ -70,8 +70,8 @@ namespace TelmeDor.ServerConnect.Tests
         {
             string step = Site.Step("row", "dbconnector", "single", new { connection = "db", sql = new { table = "people", columns = Columns,
                 wheres = new[] { new { column = "city", @operator = "=", value = "{{ $_GET.city }}" } } } });
-            Assert.Equal(JObject.Parse(@"{""name"": ""bob"", ""age"": 20}"), Run(step, "?city=y")["row"]);
-            Assert.Equal(JValue.CreateNull(), Run(step, "?city=x")["row"]);
+            Assert.Equal(JObject.Parse(@"{""name"": ""bob"", ""age"": 20}"), Run(step, "?city=y")["row"], JToken.EqualityComparer);
+            Assert.Equal(JValue.CreateNull(), Run(step, "?city=x")["row"], JToken.EqualityComparer);
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace TelmeDor.ServerConnect.Tests
             var page = Run(Site.Step("p", "dbconnector", "paged", new { connection = "db", sql = new { table = "people", columns = Columns,
                 orders = new[] { new { column = "age", direction = "ASC" } } } }), "?offset=1&limit=1")["p"];
             Assert.Equal(JObject.Parse(@"{""offset"": 1, ""limit"": 1, ""total"": 3, ""page"": {""offset"": {""first"": 0, ""prev"": 0, ""next"": 2, ""last"": 2},
-                ""current"": 2, ""total"": 3}, ""data"": [{""name"": ""ann"", ""age"": 30}]}"), page);
+                ""current"": 2, ""total"": 3}, ""data"": [{""name"": ""ann"", ""age"": 30}]}"), page, JToken.EqualityComparer);
         }
 
         [Fact]
@@ -101,7 +101,7 @@ namespace TelmeDor.ServerConnect.Tests
                 wheres = new[] { new { column = "city", @operator = "=", value = "w" } } } }))["r"];
             Assert.Equal(1, (int)deleted["affected"]);
             Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""city"": ""x""}, {""name"": ""bob"", ""city"": ""y""}, {""name"": ""dan"", ""city"": null}]"),
-                Run(Site.Step("rows", "dbconnector", "select", new { connection = "db", sql = new { table = "people", columns = new[] { new { column = "name" }, new { column = "city" } } } }))["rows"]);
+                Run(Site.Step("rows", "dbconnector", "select", new { connection = "db", sql = new { table = "people", columns = new[] { new { column = "name" }, new { column = "city" } } } }))["rows"], JToken.EqualityComparer);
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace TelmeDor.ServerConnect.Tests
             var rows = Run(Site.Step("rows", "dbupdater", "custom", new { connection = "db", sql = new {
                 query = "SELECT name FROM people WHERE city = :city AND age > ? ORDER BY name",
                 @params = new object[] { new { name = ":city", value = "{{ $_GET.city }}" }, new { name = "min", value = 25 } } } }), "?city=x")["rows"];
-            Assert.Equal(JArray.Parse(@"[{""name"": ""ann""}, {""name"": ""cid""}]"), rows);
+            Assert.Equal(JArray.Parse(@"[{""name"": ""ann""}, {""name"": ""cid""}]"), rows, JToken.EqualityComparer);
         }
 
         [Fact]
@@ -128,16 +128,19 @@ namespace TelmeDor.ServerConnect.Tests
             var sql = new { table = "people", columns = Columns, wheres = new object[] {
                 new { column = "name", @operator = "contains", value = "{{ $_GET.q }}" }, new { column = "age", @operator = "between", value = new[] { 1, 50 } } },
                 orders = new[] { new { column = "age", direction = "desc" } }, limit = 10 };
-            JToken Test(string connection) => Run(Site.Step("t", "dbconnector", "select", new { connection, sql, test = true }), "?q=a")["t"];
+            JToken Test(string connection) => Run(Site.Step("t", "dbconnector", "select", new { connection, sql, test = true }), "?q=a_")["t"];
 
             var mysql = Test("db");
             Assert.Equal("SELECT `name`, `age` FROM `people` WHERE `name` LIKE CONCAT('%', ?, '%') ESCAPE '!' AND `age` BETWEEN ? AND ? ORDER BY `age` DESC LIMIT 10", (string)mysql["query"]);
-            Assert.Equal(JArray.Parse(@"[""a"", 1, 50]"), mysql["params"]);
+            Assert.Equal(JArray.Parse(@"[""a!_"", 1, 50]"), mysql["params"], JToken.EqualityComparer);
             Assert.Equal("SELECT TOP 10 [name], [age] FROM [people] WHERE [name] LIKE ('%' + ? + '%') AND [age] BETWEEN ? AND ? ORDER BY [age] DESC", (string)Test("access")["query"]);
             Assert.Contains("[people]", (string)Test("mssql")["query"]);
+            var rules = new { table = "people", wheres = new { condition = "AND", rules = new[] { new { data = new { column = "name" }, @operator = "contains", operation = "LIKE", value = "{{ $_GET.q }}" } } } };
+            var access = Run(Site.Step("t", "dbconnector", "select", new { connection = "access", sql = rules, test = true }), "?q=a_")["t"];
+            Assert.Equal("SELECT * FROM [people] WHERE [name] LIKE ('%' + ? + '%') a[_]", access["query"] + " " + access["params"][0]);
 
             var insert = Run(Site.Step("t", "dbupdater", "insert", new { connection = "mssql", test = true, sql = new { table = "people", values = new[] { new { column = "name", value = "x" } } } }))["t"];
-            Assert.Equal(JObject.Parse(@"{""query"": ""INSERT INTO [people] ([name]) VALUES (@1)"", ""params"": [""x""]}"), insert);
+            Assert.Equal(JObject.Parse(@"{""query"": ""INSERT INTO [people] ([name]) VALUES (?)"", ""params"": [""x""]}"), insert, JToken.EqualityComparer);
         }
 
         [Fact]
@@ -149,7 +152,7 @@ namespace TelmeDor.ServerConnect.Tests
                     new { data = new { column = "name" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" },
                     new { data = new { column = "city" }, @operator = "equal", operation = "=", value = "{{ $_GET.q }}" } } } } } };
             string step = Site.Step("t", "dbconnector", "select", new { connection = "db", sql, test = true });
-            Assert.Equal("SELECT * FROM `people` WHERE `age` >? AND (`name` =? OR `city` =?)", (string)Run(step, "?q=x")["t"]["query"]);
+            Assert.Equal("SELECT * FROM `people` WHERE `age` >? AND (`name` =? OR `city` =?)", (string)Run(step, "?q=x&sort=name")["t"]["query"]);
             Assert.Equal("SELECT * FROM `people` WHERE `age` >?", (string)Run(step)["t"]["query"]);
         }
 
@@ -180,13 +183,13 @@ namespace TelmeDor.ServerConnect.Tests
                     {""data"": {""table"": ""p"", ""column"": ""city""}, ""operator"": ""in"", ""operation"": ""IN"", ""value"": [""x"", ""y""]},
                     {""condition"": ""AND"", ""rules"": [
                         {""data"": {""table"": ""p"", ""column"": ""age""}, ""operator"": ""not_between"", ""operation"": ""NOT BETWEEN"", ""value"": [1, 9]},
-                        {""data"": {""table"": ""p"", ""column"": ""name""}, ""operator"": ""begins_with"", ""operation"": ""LIKE"", ""value"": ""a""},
+                        {""data"": {""table"": ""p"", ""column"": ""name""}, ""operator"": ""begins_with"", ""operation"": ""LIKE"", ""value"": ""a%""},
                         {""data"": {""table"": ""p"", ""column"": ""city""}, ""operator"": ""is_null"", ""operation"": ""IS NULL""}]}]},
                 ""groupBy"": [""p.name""]}");
             Assert.Equal("SELECT DISTINCT `p`.`name`, COUNT(`id`) AS `n` FROM `people` AS `p` LEFT JOIN `pets` ON `pets`.`owner` =`p`.`id`"
                 + " WHERE `p`.`city` IN (?, ?) OR (`p`.`age` NOT BETWEEN ? AND ? AND `p`.`name` LIKE CONCAT(?, '%') ESCAPE '!' AND `p`.`city` IS NULL)"
                 + " GROUP BY `p`.`name`", builder.Query);
-            Assert.Equal(JArray.Parse(@"[""x"", ""y"", 1, 9, ""a""]"), builder.Params);
+            Assert.Equal(JArray.Parse(@"[""x"", ""y"", 1, 9, ""a!%""]"), builder.Params, JToken.EqualityComparer);
         }
 
         [Fact]
@@ -201,7 +204,7 @@ namespace TelmeDor.ServerConnect.Tests
                 ""orders"": [{""column"": ""a"", ""direction"": ""sideways""}, {""column"": ""b"", ""condition"": true}]}");
             Assert.Equal("SELECT * FROM `people` WHERE `a` <> ? OR `b` NOT IN (?, ?) AND `c` IS NOT NULL AND `d` NOT LIKE CONCAT('%', ?) ESCAPE '!'"
                 + " ORDER BY `a`, `b` LIMIT 2 OFFSET 5", builder.Query);
-            Assert.Equal(JArray.Parse(@"[1, 2, 3, ""z""]"), builder.Params);
+            Assert.Equal(JArray.Parse(@"[1, 2, 3, ""z""]"), builder.Params, JToken.EqualityComparer);
             Assert.Throws<System.Exception>(() => Build(@"{""table"": ""t"", ""wheres"": [{""column"": ""a"", ""operator"": ""="", ""value"": 1, ""bool"": ""XOR""}]}").Query);
         }
     }

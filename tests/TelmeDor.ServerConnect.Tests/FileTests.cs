@@ -68,9 +68,9 @@ namespace TelmeDor.ServerConnect.Tests
 
             string then = "{\"steps\": [" + Site.Step("found", "core", "setvalue", new { value = true }) + "]}", otherwise = "{\"steps\": [" + Site.Step("found", "core", "setvalue", new { value = false }) + "]}";
             var r = Run("exists", Site.Step("e", "fs", "exists", new { path = "/fs/a.txt", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
-            Assert.Equal(JObject.Parse(@"{""found"": true, ""e"": true}"), r);
+            Assert.Equal(JObject.Parse(@"{""found"": true, ""e"": true}"), r, JToken.EqualityComparer);
             r = Run("direxists", Site.Step("e", "fs", "dirExists", new { path = "/fs/none", then = JToken.Parse(then), @else = JToken.Parse(otherwise) }));
-            Assert.Equal(JObject.Parse(@"{""found"": false, ""e"": false}"), r);
+            Assert.Equal(JObject.Parse(@"{""found"": false, ""e"": false}"), r, JToken.EqualityComparer);
 
             r = Run("ops",
                 Site.Step("created", "fs", "createDir", new { path = "/fs/new/deep" }),
@@ -91,7 +91,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal(new[] { "a.txt:5", "moved:3", "new:10", "sub:8" },
                 r["listed"].Select(e => (string)e["name"] + ":" + (long)e["size"]).OrderBy(s => s));
             Assert.Equal(JObject.Parse(@"{""type"": ""file"", ""name"": ""a.txt"", ""basename"": ""a"", ""extension"": "".txt"", ""path"": ""/fs/a.txt"", ""folder"": ""/fs/"", ""size"": 5}"),
-                new JObject(((JObject)r["stat"]).Properties().Where(p => new[] { "type", "name", "basename", "extension", "path", "folder", "size" }.Contains(p.Name))));
+                new JObject(((JObject)r["stat"]).Properties().Where(p => new[] { "type", "name", "basename", "extension", "path", "folder", "size" }.Contains(p.Name))), JToken.EqualityComparer);
             Assert.False(File.Exists(Path.Combine(folder, "a.txt")));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(folder, "new")));
             Assert.False(Directory.Exists(Path.Combine(folder, "moved")));
@@ -148,10 +148,10 @@ namespace TelmeDor.ServerConnect.Tests
                 Site.Step("fields", "import", "csv", new { path = "/import/h.csv", header = true, fields = new[] { "n", "name" } }),
                 Site.Step("plain", "import", "csv", new { path = "/import/plain.csv", fields = new[] { "a", "b" }, delimiter = ";" }),
                 Site.Step("xml", "import", "xml", new { path = "/import/d.xml" }));
-            Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""note"": ""a, \""quoted\"" note"", ""n"": ""1""}, {""name"": ""bob"", ""note"": ""plain"", ""n"": ""2""}]"), r["header"]);
-            Assert.Equal(JArray.Parse(@"[{""n"": ""1"", ""name"": ""ann""}, {""n"": ""2"", ""name"": ""bob""}]"), r["fields"]);
-            Assert.Equal(JArray.Parse(@"[{""a"": ""x"", ""b"": ""y""}, {""a"": ""multi\nline"", ""b"": ""z""}]"), r["plain"]);
-            Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""n"": ""1""}, {""name"": ""bob"", ""n"": ""2""}]"), r["xml"]);
+            Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""note"": ""a, \""quoted\"" note"", ""n"": ""1""}, {""name"": ""bob"", ""note"": ""plain"", ""n"": ""2""}]"), r["header"], JToken.EqualityComparer);
+            Assert.Equal(JArray.Parse(@"[{""n"": ""1"", ""name"": ""ann""}, {""n"": ""2"", ""name"": ""bob""}]"), r["fields"], JToken.EqualityComparer);
+            Assert.Equal(JArray.Parse(@"[{""a"": ""x"", ""b"": ""y""}, {""a"": ""multi\nline"", ""b"": ""z""}]"), r["plain"], JToken.EqualityComparer);
+            Assert.Equal(JArray.Parse(@"[{""name"": ""ann"", ""n"": ""1""}, {""name"": ""bob"", ""n"": ""2""}]"), r["xml"], JToken.EqualityComparer);
         }
 
         [Fact]

@@ -73,9 +73,9 @@ namespace TelmeDor.ServerConnect.Tests
                 + Step("plain", "load", new { path = "/img/rotated.jpg" }) + "," + Step("oriented", "load", new { path = "/img/rotated.jpg", autoOrient = true }) + ","
                 + Step("first", "save", new { instance = "oriented", path = "/img/new/deeper", format = "png" }) + ","
                 + Step("second", "save", new { instance = "oriented", path = "/img/new/deeper", format = "png" }) + "]"));
-            Assert.Equal(JObject.Parse(@"{""width"": 40, ""height"": 20}"), reply["size"]);
-            Assert.Equal(JObject.Parse(@"{""width"": 40, ""height"": 20}"), reply["plain"]);
-            Assert.Equal(JObject.Parse(@"{""width"": 20, ""height"": 40}"), reply["oriented"]);
+            Assert.Equal(JObject.Parse(@"{""width"": 40, ""height"": 20}"), reply["size"], JToken.EqualityComparer);
+            Assert.Equal(JObject.Parse(@"{""width"": 40, ""height"": 20}"), reply["plain"], JToken.EqualityComparer);
+            Assert.Equal(JObject.Parse(@"{""width"": 20, ""height"": 40}"), reply["oriented"], JToken.EqualityComparer);
             Assert.Equal("/img/new/deeper/rotated.jpg", (string)reply["first"]);
             Assert.Equal("/img/new/deeper/rotated_1.jpg", (string)reply["second"]);
 
@@ -113,11 +113,16 @@ namespace TelmeDor.ServerConnect.Tests
                 Near(Blue, mark.GetPixel(30, 10), 0);
             }
             using (var tiled = Process("tiled", "png", Step("t", "tiled", new { instance = "img", path = "/img/mark.png" }))) Near(Green, tiled.GetPixel(30, 15), 0);
-            // libgdiplus now and then drops the glyphs of its first text draws in a process, so a few tries are allowed.
+            // libgdiplus draws a font loaded from a file as boxes at the glyphs' place, and now and then
+            // draws nothing in a process's first text draws, so a few tries are allowed.
             bool drawn = false;
             for (int i = 0; i < 5 && !drawn; i++)
-                using (var text = Process("text", "png", Step("t", "text", new { instance = "img", text = "HHH", x = 0, y = 0, font = "DejaVuSans.ttf", size = 16, color = "#00ff00" })))
-                    drawn = Enumerable.Range(0, 40).SelectMany(x => Enumerable.Range(0, 20).Select(y => text.GetPixel(x, y))).Any(c => c.G > 200);
+                using (var text = Process("text", "png", Step("t", "text", new { instance = "img", text = "H", x = "right", y = "bottom", font = "DejaVuSans.ttf", size = 8, color = "#00ff00" })))
+                {
+                    var green = Enumerable.Range(0, 40).SelectMany(x => Enumerable.Range(0, 20).Where(y => text.GetPixel(x, y).G > 200).Select(y => new Point(x, y))).ToList();
+                    drawn = green.Count > 0;
+                    Assert.All(green, p => Assert.True(p.X >= 25 && p.Y >= 5, p.ToString()));
+                }
             Assert.True(drawn);
         }
 
@@ -191,6 +196,13 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("ok", Call("FlipHorizontal"));
             Assert.Equal("ok", Call("SavePNG", "filename", Png("flipped")));
             using (var b = new Bitmap(Png("flipped"))) Near(Blue, b.GetPixel(5, 10), 0);
+            Color Edge() { Call("SavePNG", "filename", Png("edge")); using (var b = new Bitmap(Png("edge"))) return b.GetPixel(20, 10); }
+            foreach (var filter in new[] { ("Smooth", "1"), ("GaussianBlur", "4"), ("Sharpen", "11") })
+            {
+                var before = Edge();
+                Assert.Equal("ok", Call(filter.Item1, "weight", filter.Item2));
+                Assert.NotEqual(before, Edge());
+            }
             foreach (var call in new[] { "FlipVertical", "RotateLeft", "RotateRight", "Invert", "Invert" })
                 Assert.Equal("ok", Call(call));
             Assert.Equal("ok", Call("Crop", "left", "0", "top", "0", "width", "20", "height", "20"));
@@ -207,7 +219,7 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("ok", Call("GrayScale"));
             Assert.Equal("ok", Call("SavePNG", "filename", Png("gray")));
             using (var b = new Bitmap(Png("gray"))) { var c = b.GetPixel(3, 10); Assert.True(c.R == c.G && c.G == c.B, c.ToString()); }
-            foreach (var call in new[] { ("ChangeBrightness", "brightness", "10"), ("Contrast", "contrast", "10"), ("Smooth", "weight", "1"), ("GaussianBlur", "weight", "4"), ("Sharpen", "weight", "11") })
+            foreach (var call in new[] { ("ChangeBrightness", "brightness", "10"), ("Contrast", "contrast", "10") })
                 Assert.Equal("ok", Call(call.Item1, call.Item2, call.Item3));
             Assert.Equal("ok", Call("Colorize", "red", "50", "green", "0", "blue", "0"));
             Assert.Equal("ok", Call("SavePNG", "filename", Png("colorized")));

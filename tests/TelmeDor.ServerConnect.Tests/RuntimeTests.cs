@@ -43,7 +43,7 @@ namespace TelmeDor.ServerConnect.Tests
                 {
                     var reply = site.Get(url);
                     Assert.Equal(HttpStatusCode.InternalServerError, reply.StatusCode);
-                    Assert.Equal(JObject.Parse(@"{""message"": ""A server error occured, to see the error enable the DEBUG flag.""}"), Site.Json(reply));
+                    Assert.Equal(JObject.Parse(@"{""message"": ""A server error occured, to see the error enable the DEBUG flag.""}"), Site.Json(reply), JToken.EqualityComparer);
                 }
             }
             finally
@@ -64,8 +64,8 @@ namespace TelmeDor.ServerConnect.Tests
                 new KeyValuePair<string, string>("user[tags][]", "b"),
                 new KeyValuePair<string, string>("items[0][id]", "7") });
             var reply = Site.Json(site.Post(url + "?q[x]=1&n=2&n=3", form));
-            Assert.Equal(JObject.Parse(@"{""q"": {""x"": ""1""}, ""n"": [""2"", ""3""]}"), reply["get"]);
-            Assert.Equal(JObject.Parse(@"{""user"": {""name"": ""ann"", ""tags"": [""a"", ""b""]}, ""items"": [{""id"": ""7""}]}"), reply["post"]);
+            Assert.Equal(JObject.Parse(@"{""q"": {""x"": ""1""}, ""n"": [""2"", ""3""]}"), reply["get"], JToken.EqualityComparer);
+            Assert.Equal(JObject.Parse(@"{""user"": {""name"": ""ann"", ""tags"": [""a"", ""b""]}, ""items"": [{""id"": ""7""}]}"), reply["post"], JToken.EqualityComparer);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace TelmeDor.ServerConnect.Tests
             client.DefaultRequestHeaders.Add("X-Test", "h1");
             client.DefaultRequestHeaders.Add("Cookie", "c=v1");
             var reply = site.GetJson(url, client);
-            Assert.Equal(JObject.Parse(@"{""header"": ""h1"", ""cookie"": ""v1"", ""method"": ""GET"", ""env"": true, ""config"": true}"), reply["v"]);
+            Assert.Equal(JObject.Parse(@"{""header"": ""h1"", ""cookie"": ""v1"", ""method"": ""GET"", ""env"": true, ""config"": true}"), reply["v"], JToken.EqualityComparer);
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace TelmeDor.ServerConnect.Tests
             {
                 site.WriteFile("App_Data/ServerConnect/Api/runtime/vars.json", @"{""vars"": {""greeting"": ""hi""}, ""exec"": {""steps"": [
                     {""name"": ""v"", ""module"": ""core"", ""action"": ""setvalue"", ""options"": {""value"": ""{{ greeting }} {{ site }}""}, ""output"": true}]}}");
-                Assert.Equal(JObject.Parse(@"{""site"": ""global"", ""v"": ""hi global""}"), site.GetJson("/dmxConnect/api.ashx/runtime/vars"));
+                Assert.Equal(JObject.Parse(@"{""site"": ""global"", ""v"": ""hi global""}"), site.GetJson("/dmxConnect/api.ashx/runtime/vars"), JToken.EqualityComparer);
             }
             finally
             {

@@ -54,14 +54,14 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void JwtSignDecodeAndVerify()
         {
-            string sign = Site.Step("token", "jwt", "sign", new { key = "k1" });
+            string sign = Site.Step("token", "jwt", "sign", new { key = "{{ $_GET.k }}" });
             var reply = site.GetJson(Action("jwt", sign, Site.Step("decoded", "jwt", "decode", new { token = "token" }),
-                Site.Step("verified", "jwt", "verify", new { token = "{{ token }}", key = "k1" })));
+                Site.Step("verified", "jwt", "verify", new { token = "{{ token }}", key = "k1" })) + "?k=k1");
             Assert.Equal(3, ((string)reply["token"]).Split('.').Length);
             Assert.Equal("token", (string)reply["decoded"]["name"]);
             Assert.True((long)reply["verified"]["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
-            var wrong = site.Get(Action("jwt-wrong", sign, Site.Step("verified", "jwt", "verify", new { token = "token", key = "other" })));
+            var wrong = site.Get(Action("jwt-wrong", sign, Site.Step("verified", "jwt", "verify", new { token = "token", key = "other" })) + "?k=k1");
             Assert.Equal(HttpStatusCode.InternalServerError, wrong.StatusCode);
             Assert.Contains("signature", ((string)Site.Json(wrong)["message"]).ToLower());
         }
@@ -121,7 +121,7 @@ namespace TelmeDor.ServerConnect.Tests
             using (var oauth = new Service("python3", port => $"\"{Site.RepoRoot}/stubs/oauth2_server.py\" {port} app s3cret"))
             {
                 string endpoints = $"\"token_endpoint\": \"http://127.0.0.1:{oauth.Port}/token\", \"auth_endpoint\": \"http://127.0.0.1:{oauth.Port}/authorize\"";
-                site.WriteFile("App_Data/ServerConnect/modules/oauth/login.json", $"{{\"options\": {{\"client_id\": \"app\", \"client_secret\": \"s3cret\", \"client_credentials\": false, \"scope_separator\": \" \", {endpoints}}}}}");
+                site.WriteFile("App_Data/ServerConnect/modules/oauth/login.json", $"{{\"name\": \"login\", \"module\": \"oauth\", \"action\": \"provider\", \"options\": {{\"client_id\": \"app\", \"client_secret\": \"s3cret\", {endpoints}}}}}");
                 string provider = $@"{{""name"": ""svc"", ""module"": ""oauth"", ""action"": ""provider"", ""output"": true, ""options"": {{""client_id"": ""app"", ""client_secret"": ""{{{{ $_GET.secret }}}}"", ""client_credentials"": true, {endpoints}}}}}";
                 site.Action("services/echo", "[" + Site.Step("auth", "core", "setvalue", new { value = "{{ $_HEADER.Authorization }}" }) + "]");
 
@@ -132,7 +132,7 @@ namespace TelmeDor.ServerConnect.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, site.Get(Action("oauth-cc", provider) + "?secret=wrong").StatusCode);
 
                 var client = Site.Client();
-                string authorize = Action("oauth-authorize", Site.Step("tokens", "oauth", "authorize", new { provider = "login", scopes = new[] { "read", "write" }, @params = new { } }));
+                string authorize = Action("oauth-authorize", Site.Step("tokens", "oauth", "authorize", new { provider = "login", scopes = new[] { "read", "write" } }));
                 var redirect = site.Get(authorize, client);
                 Assert.Equal(HttpStatusCode.Found, redirect.StatusCode);
                 var location = redirect.Headers.Location;
@@ -160,10 +160,10 @@ namespace TelmeDor.ServerConnect.Tests
                 {
                     var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["g-recaptcha-response"] = "answer" });
                     var ok = site.Post(Action("recaptcha-ok", Site.Step("r", "recaptcha", "validate", new { secret = "right" })), form);
-                    Assert.Equal(JObject.Parse(@"{""r"": true}"), Site.Json(ok));
+                    Assert.Equal(JObject.Parse(@"{""r"": true}"), Site.Json(ok), JToken.EqualityComparer);
                     var bad = site.Post(Action("recaptcha-bad", Site.Step("r", "recaptcha", "validate", new { secret = "wrong", msg = "Are you human?" })), form);
                     Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
-                    Assert.Equal(JObject.Parse(@"{""form"": {""g-recaptcha-response"": ""Are you human?""}}"), Site.Json(bad));
+                    Assert.Equal(JObject.Parse(@"{""form"": {""g-recaptcha-response"": ""Are you human?""}}"), Site.Json(bad), JToken.EqualityComparer);
                 }
                 finally
                 {
@@ -234,9 +234,9 @@ namespace TelmeDor.ServerConnect.Tests
                 Site.Step("basic", "api", "send", new { url = peer, username = "u", password = "p" }),
                 Site.Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt"), passErrors = false })));
             Assert.Equal(200, (int)r["get"]["status"]);
-            Assert.Equal(JObject.Parse(@"{""q"": ""a b"", ""n"": ""2""}"), r["get"]["data"]["v"]["get"]);
+            Assert.Equal(JObject.Parse(@"{""q"": ""a b"", ""n"": ""2""}"), r["get"]["data"]["v"]["get"], JToken.EqualityComparer);
             Assert.Equal("h", (string)r["get"]["data"]["v"]["header"]);
-            Assert.Equal(JObject.Parse(@"{""name"": ""ann"", ""city"": ""x y""}"), r["form"]["data"]["v"]["post"]);
+            Assert.Equal(JObject.Parse(@"{""name"": ""ann"", ""city"": ""x y""}"), r["form"]["data"]["v"]["post"], JToken.EqualityComparer);
             Assert.Equal("application/json", (string)r["json"]["data"]["v"]["type"]);
             Assert.Equal(new JObject { ["a"] = 1 }.ToString().Length, (int)r["json"]["data"]["v"]["length"]);
             Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("u:p")), (string)r["basic"]["data"]["v"]["auth"]);

@@ -29,7 +29,8 @@ namespace TelmeDor.ServerConnect.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            process = Process.Start(new ProcessStartInfo("bash", $"\"{RepoRoot}/run.sh\" {Port} \"{Root}\"") { UseShellExecute = false });
+            // The site runs in a time zone other than UTC, so local times differ from UTC ones.
+            process = Process.Start(new ProcessStartInfo("bash", $"\"{RepoRoot}/run.sh\" {Port} \"{Root}\"") { UseShellExecute = false, Environment = { ["TZ"] = "Europe/Oslo" } });
             for (int i = 0; i < 120; i++)
             {
                 try

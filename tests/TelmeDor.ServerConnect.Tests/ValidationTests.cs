@@ -37,10 +37,10 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
             Assert.Equal(JObject.Parse(@"{""form"": {""email"": ""Please enter a valid email address."", ""age"": ""Please enter a value greater than or equal to 18."",
                 ""code"": ""Invalid format."", ""site"": ""Bad site "", ""name"": ""Letters only please."", ""tags[1][id]"": ""Please enter a valid number.""},
-                ""data"": {""user[nick]"": ""This field is required.""}}"), Site.Json(reply));
+                ""data"": {""user[nick]"": ""This field is required.""}}"), Site.Json(reply), JToken.EqualityComparer);
 
             reply = site.Post(Url(), Site.Form("age", "x", "code", "abcde"));
-            Assert.Equal(JObject.Parse(@"{""form"": {""email"": ""This field is required."", ""age"": ""Please enter a valid number."", ""code"": ""Please enter no more than 4 characters.""}}"), Site.Json(reply));
+            Assert.Equal(JObject.Parse(@"{""form"": {""email"": ""This field is required."", ""age"": ""Please enter a valid number."", ""code"": ""Please enter no more than 4 characters.""}}"), Site.Json(reply), JToken.EqualityComparer);
         }
 
         [Fact]
@@ -56,12 +56,12 @@ namespace TelmeDor.ServerConnect.Tests
         {
             string validate = site.Action("validation/validate", @"[{""name"": ""v"", ""module"": ""validator"", ""action"": ""validate"", ""output"": true, ""options"": {""data"": [
                 {""name"": ""q"", ""value"": ""{{ $_GET.q }}"", ""rules"": {""required"": {}, ""minlength"": {""param"": 3}}}]}}]");
-            Assert.Equal(JObject.Parse(@"{""data"": {""q"": ""Please enter at least 3 characters.""}}"), Site.Json(site.Get(validate + "?q=ab")));
+            Assert.Equal(JObject.Parse(@"{""data"": {""q"": ""Please enter at least 3 characters.""}}"), Site.Json(site.Get(validate + "?q=ab")), JToken.EqualityComparer);
             Assert.Equal(true, (bool)site.GetJson(validate + "?q=abc")["v"]);
 
             var reply = site.Get(site.Action("validation/error", @"[{""name"": ""taken"", ""module"": ""validator"", ""action"": ""error"", ""options"": {""message"": ""{{ $_GET.u }} is taken"", ""fieldName"": ""user""}}]") + "?u=ann");
             Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
-            Assert.Equal(JObject.Parse(@"{""form"": {""user"": ""ann is taken""}}"), Site.Json(reply));
+            Assert.Equal(JObject.Parse(@"{""form"": {""user"": ""ann is taken""}}"), Site.Json(reply), JToken.EqualityComparer);
         }
 
         [Fact]
@@ -78,8 +78,8 @@ namespace TelmeDor.ServerConnect.Tests
             }
             Assert.Equal("a.txt", (string)Site.Json(Upload("a.txt", "text/plain", 5))["name"]);
             Assert.Equal(HttpStatusCode.OK, Upload("a.png", "image/png", 5).StatusCode);
-            Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""Please select a file of type .txt,image/*.""}}"), Site.Json(Upload("a.pdf", "application/pdf", 5)));
-            Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""No file may be larger than 10 bytes.""}}"), Site.Json(Upload("a.txt", "text/plain", 11)));
+            Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""Please select a file of type .txt,image/*.""}}"), Site.Json(Upload("a.pdf", "application/pdf", 5)), JToken.EqualityComparer);
+            Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""No file may be larger than 10 bytes.""}}"), Site.Json(Upload("a.txt", "text/plain", 11)), JToken.EqualityComparer);
         }
     }
 }

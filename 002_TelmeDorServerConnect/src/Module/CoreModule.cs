@@ -211,6 +211,7 @@ namespace TelmeDor.ServerConnect.Module
 
     public static void SetCookie(JObject options, string name)
     {
+      options = Parser.Parse(options);
       HttpCookie httpCookie = new HttpCookie(name);
       httpCookie.Value = (string)options["value"];
       if (options["domain"] != null)
@@ -235,6 +236,7 @@ namespace TelmeDor.ServerConnect.Module
 
     public static void RemoveCookie(JObject options, string name)
     {
+      options = Parser.Parse(options);
       HttpCookie httpCookie = new HttpCookie(name);
       if (options["domain"] != null)
       {

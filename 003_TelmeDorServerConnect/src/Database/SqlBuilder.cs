@@ -127,8 +127,8 @@ namespace TelmeDor.ServerConnect.Database
             this.parameters = sql["params"] != null ? (JArray)sql["params"] : new JArray();
             this.sortables = sql["sortables"] != null ? (JArray)sql["sortables"] : new JArray();
 
-            this.offset = sql["offset"] != null ? (int)sql["offset"] : 0;
-            this.limit = sql["limit"] != null ? (int)sql["limit"] : 0;
+            this.offset = (int?)sql["offset"] ?? 0;
+            this.limit = (int?)sql["limit"] ?? 0;
 
             // remove values, wheres and orders with condition = false
             this.values = this.values.Filter(o => o["condition"] == null || o["condition"].ToBool());
@@ -572,7 +572,7 @@ namespace TelmeDor.ServerConnect.Database
                 case "NOT CONTAINS":
                     str += helper.FormatLike(((string)where["operator"]));
                     str = str.Replace("{column}", (string)BuildColumn(where));
-                    str = str.Replace("{value}", (string)BuildParameter(where));
+                    str = str.Replace("{value}", (string)BuildLikeParameter(where));
                     break;
             }
 
@@ -609,23 +609,25 @@ namespace TelmeDor.ServerConnect.Database
                         break;
 
                     default:
-                        parameters = (string)BuildParameter(rule);
+                        parameters = (string)(Regex.IsMatch((string)rule["operator"], "begins_with|ends_with|contains") ? BuildLikeParameter(rule) : BuildParameter(rule));
+                        // the dialect's ESCAPE clause, as its FormatLike writes it
+                        string escape = Regex.Match(helper.FormatLike("CONTAINS"), " ESCAPE .*$").Value;
 
                         switch ((string)rule["operator"])
                         {
                             case "begins_with":
                             case "not_begins_with":
-                                parameters = " " + helper.ConcatExpression(new string[] { parameters, "'%'" }) + " ESCAPE '!'";
+                                parameters = " " + helper.ConcatExpression(new string[] { parameters, "'%'" }) + escape;
                                 break;
 
                             case "ends_with":
                             case "not_ends_with":
-                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters }) + " ESCAPE '!'";
+                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters }) + escape;
                                 break;
 
                             case "contains":
                             case "not_contains":
-                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters, "'%'" }) + " ESCAPE '!'";
+                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters, "'%'" }) + escape;
                                 break;
                         }
 
@@ -692,6 +694,18 @@ namespace TelmeDor.ServerConnect.Database
             }
 
             return ((JArray)parameters).Map(BuildParameter).Join(separator);
+        }
+
+        /// <summary>A LIKE value, escaped as the dialect's EscapeLike does, as a parameter.</summary>
+        private JToken BuildLikeParameter(JToken parameter)
+        {
+            parameter = parameter.DeepClone();
+            if (parameter["value"].Type == JTokenType.String)
+            {
+                parameter["value"] = helper.EscapeLike((string)parameter["value"]);
+            }
+
+            return BuildParameter(parameter);
         }
 
         private JToken BuildParameter(JToken parameter)

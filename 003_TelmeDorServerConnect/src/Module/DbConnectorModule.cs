@@ -34,7 +34,7 @@ namespace TelmeDor.ServerConnect.Module
                 options["sql"]["orders"] = new JArray();
             }
 
-            if (options["sql"]["sort"].Type == JTokenType.String && options["sql"]["columns"].Type == JTokenType.Array)
+            if (options["sql"]["sort"].Type == JTokenType.String && options["sql"]["columns"]?.Type == JTokenType.Array)
             {
                 foreach (JObject column in (JArray) options["sql"]["columns"])
                 {

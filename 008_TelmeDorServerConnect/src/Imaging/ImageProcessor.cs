@@ -18,7 +18,7 @@ namespace TelmeDor.ServerConnect.Imaging
 
     private ImageProcessor(string path)
     {
-      processor = new TelmeDor.ImageProcessor.ImageProcessor(path);
+      processor = new TelmeDor.ImageProcessor.ImageProcessor(path, false);
       this.path = path;
     }
 

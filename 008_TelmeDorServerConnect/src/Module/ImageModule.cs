@@ -186,9 +186,14 @@ namespace TelmeDor.ServerConnect.Module
         {
             var instance = ImageProcessor.Get((string)options["instance"]);
             var text = (string)options["text"];
-            var x = instance.CalculateX(options["x"], instance.Width);
-            var y = instance.CalculateY(options["y"], instance.Height);
             var font = App.LoadFont((string)options["font"], (float)options["size"]);
+            SizeF size;
+            using (var g = Graphics.FromImage(instance.Processor.Bitmap))
+            {
+                size = g.MeasureString(text, font);
+            }
+            var x = instance.CalculateX(options["x"], (int)size.Width);
+            var y = instance.CalculateY(options["y"], (int)size.Height);
             var color = ColorTranslator.FromHtml((string)options["color"]);
             instance.Processor.AddText(text, x, y, font, color);
             return null;

@@ -13,6 +13,8 @@ namespace TelmeDor.ServerConnect.Module
         {
             // Claims : https://jwt.io/introduction/
 
+            options = Parser.Parse(options);
+
             IJwtAlgorithm algorithm = new HMACSHA256Algorithm();
             IJsonSerializer serializer = new TelmeDor.ServerConnect.JWT.JsonNetSerializer();
             IBase64UrlEncoder base64EncoderDecoder = new JwtBase64UrlEncoder();

@@ -40,8 +40,8 @@ namespace TelmeDor.ServerConnect.Oauth
                 // check existence
                 var path = "oauth/" + name;
                 if(App.Current.ExistsAction(path) ) {
-                    var config = App.Current.LoadAction(path);
-                    provider = Create(name, (JObject)config["options"]);
+                    App.Execute(App.Current.LoadAction(path));
+                    provider = (Oauth2Provider)(HttpContext.Current.Items["__oauth__" + name]);
 
                 } else {
                     throw new Exception("Connection " + name + " is not found in the current context");
@@ -119,11 +119,12 @@ namespace TelmeDor.ServerConnect.Oauth
             state = this.GenerateState();
 
             // build url
+            parms = parms ?? new JObject();
             parms.Merge(this.options["params"]);
             parms.Merge(new JObject {
                 {"response_type", "code" },
                 {"client_id", client_id },
-                { "scope", String.Join((string)this.options["scope_separator"], scopes.ToObject<String[]>()) },
+                { "scope", String.Join((string)this.options["scope_separator"], (scopes ?? new JArray()).ToObject<String[]>()) },
                 { "redirect_uri", this.getRedirectUrl() },
                 { "state", state }
             });
