@@ -609,7 +609,6 @@ namespace TelmeDor.ServerConnect.Database
                         break;
 
                     default:
-                        parameters = (string)(Regex.IsMatch((string)rule["operator"], "begins_with|ends_with|contains") ? BuildLikeParameter(rule) : BuildParameter(rule));
                         // the dialect's ESCAPE clause, as its FormatLike writes it
                         string escape = Regex.Match(helper.FormatLike("CONTAINS"), " ESCAPE .*$").Value;
 
@@ -617,17 +616,21 @@ namespace TelmeDor.ServerConnect.Database
                         {
                             case "begins_with":
                             case "not_begins_with":
-                                parameters = " " + helper.ConcatExpression(new string[] { parameters, "'%'" }) + escape;
+                                parameters = " " + helper.ConcatExpression(new string[] { (string)BuildLikeParameter(rule), "'%'" }) + escape;
                                 break;
 
                             case "ends_with":
                             case "not_ends_with":
-                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters }) + escape;
+                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", (string)BuildLikeParameter(rule) }) + escape;
                                 break;
 
                             case "contains":
                             case "not_contains":
-                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", parameters, "'%'" }) + escape;
+                                parameters = " " + helper.ConcatExpression(new string[] { "'%'", (string)BuildLikeParameter(rule), "'%'" }) + escape;
+                                break;
+
+                            default:
+                                parameters = (string)BuildParameter(rule);
                                 break;
                         }
 
