@@ -253,7 +253,7 @@ namespace TelmeDor.ImageProcessor
 
             ColorMatrix cm = new ColorMatrix(new float[][]
 				{
-					new float[]{red+c*(1-red),  red+c*(-red)+s*(.143f),  red+c*(-red)+s*(-(1-red)),  0f, 0f},
+					new float[]{red+c*(1-red)+s*(-red),  red+c*(-red)+s*(.143f),  red+c*(-red)+s*(-(1-red)),  0f, 0f},
 					new float[]{grn+(c*-grn)+s*(-grn),    grn+c*(1-grn)+s*(.140f),      grn+c*(-grn)+s*(grn),      0f, 0f},
 					new float[]{blu+c*(-blu)+s*(1-blu),   blu+c*(-blu)+s*(-.283f),      blu+c*(1-blu)+s*(blu),     0f, 0f},
 					new float[]{0f, 0f, 0f, 1f, 0f},
@@ -336,11 +336,13 @@ namespace TelmeDor.ImageProcessor
 
             // Uses the GDI+ threshold setting instead of a colour matrix, and the bitmap is
             // redrawn onto itself through these attributes in the same way as Apply.
-            ImageAttributes imageAttributes = new ImageAttributes();
-            imageAttributes.SetThreshold(t);
-
-            Graphics g = Graphics.FromImage(bm);
-            g.DrawImage(bm, new System.Drawing.Rectangle(0, 0, bm.Width, bm.Height), 0, 0, bm.Width, bm.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
+            using (ImageAttributes imageAttributes = new ImageAttributes())
+            using (Graphics g = Graphics.FromImage(bm))
+            {
+                g.CompositingMode = CompositingMode.SourceCopy;
+                imageAttributes.SetThreshold(t);
+                g.DrawImage(bm, new System.Drawing.Rectangle(0, 0, bm.Width, bm.Height), 0, 0, bm.Width, bm.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
+            }
         }
 
 
@@ -361,11 +363,13 @@ namespace TelmeDor.ImageProcessor
 
             ColorMap[] remapTable = { cm };
 
-            ImageAttributes imageAttributes = new ImageAttributes();
-            imageAttributes.SetRemapTable(remapTable);
-
-            Graphics g = Graphics.FromImage(bm);
-            g.DrawImage(bm, new System.Drawing.Rectangle(0, 0, bm.Width, bm.Height), 0, 0, bm.Width, bm.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
+            using (ImageAttributes imageAttributes = new ImageAttributes())
+            using (Graphics g = Graphics.FromImage(bm))
+            {
+                g.CompositingMode = CompositingMode.SourceCopy;
+                imageAttributes.SetRemapTable(remapTable);
+                g.DrawImage(bm, new System.Drawing.Rectangle(0, 0, bm.Width, bm.Height), 0, 0, bm.Width, bm.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
+            }
         }
 
 
@@ -465,11 +469,13 @@ namespace TelmeDor.ImageProcessor
         public static void Apply(Bitmap bm, ColorMatrix cm)
         {
             // The bitmap is both source and target. The source and destination rectangles both
-            // cover its full size in pixels, so nothing is scaled or moved, and the using block
-            // disposes the Graphics after the draw.
+            // cover its full size in pixels, so nothing is scaled or moved; the result replaces the
+            // pixels, alpha included, rather than being blended over them, and the using blocks
+            // dispose the Graphics and attributes after the draw.
             using (Graphics g = Graphics.FromImage(bm))
+            using (ImageAttributes imageAttributes = new ImageAttributes())
             {
-                ImageAttributes imageAttributes = new ImageAttributes();
+                g.CompositingMode = CompositingMode.SourceCopy;
                 imageAttributes.SetColorMatrix(cm);
                 g.DrawImage(bm, new System.Drawing.Rectangle(0, 0, bm.Width, bm.Height), 0, 0, bm.Width, bm.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
             }

@@ -364,15 +364,16 @@ namespace TelmeDor.ImageProcessor
         private void ReducePalette()
         {
             // Counts how many source pixels map to each palette color, using GetNearestColor on
-            // the full 216-color list.
+            // the full 216-color list; colors that no pixel maps to keep a count of 0.
             Hashtable pixelCount = new Hashtable();
+            foreach (Color color in palette)
+                pixelCount[color] = 0;
 
             for (int i = 0; i < src.Length; i++)
             {
                 byte idx      = GetNearestColor(src[i]);
                 Color idxPixel= (Color)palette[idx];
 
-                // Colors that no pixel maps to never get a count.
                 if (pixelCount.ContainsKey(idxPixel))
                     pixelCount[idxPixel] = (int)pixelCount[idxPixel] + 1;
                 else
@@ -380,7 +381,7 @@ namespace TelmeDor.ImageProcessor
             }
 
             //now remove the least used color from the palette
-            while (palette.Count > this.colors)
+            while (palette.Count > this.colors && pixelCount.Count > 0)
             {
                 // Each pass removes the single color with the lowest count; among equal counts,
                 // the first met in the Hashtable's enumeration wins.
@@ -410,6 +411,9 @@ namespace TelmeDor.ImageProcessor
                     }
                 }
             }
+
+            // The cached indices point into the full list, so they are looked up again.
+            colorMap.Clear();
         }
         #endregion
 

@@ -117,7 +117,8 @@ namespace TelmeDor.ImageProcessor
         public byte[] ReadBits()
         {
 
-            byte[] bits = new byte[this.Stride  * this.image.Height];
+            // Four bytes a pixel, whatever the bitmap's own pixel format.
+            byte[] bits = new byte[4 * this.image.Width * this.image.Height];
                
             int count = 0;
 

@@ -167,8 +167,12 @@ namespace TelmeDor.ImageProcessor
 				}
 			}
 			
-			dstImg.Save(GetFullPath(filename), codec, parameters);
-			dstImg.Dispose();		
+			try {
+				dstImg.Save(GetFullPath(filename), codec, parameters);
+			} finally {
+				dstImg.Dispose();
+				parameters.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -656,10 +660,11 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="transparencyColor">Color To Set as Transparent</param>
 		/// <param name="opacity">Opacity</param>
 		public void AddWatermark(Bitmap watermark, int x, int y, Color transparencyColor, int opacity) {
-			Graphics g = Graphics.FromImage(image);
-			ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity);
-			Rectangle watermarkRect = new Rectangle(x, y, watermark.Width, watermark.Height);
-			g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
+			using (Graphics g = Graphics.FromImage(image))
+			using (ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity)) {
+				Rectangle watermarkRect = new Rectangle(x, y, watermark.Width, watermark.Height);
+				g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
+			}
 		}
 
 		/// <summary>
@@ -733,10 +738,11 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="transparencyColor">Color To Set as Transparent</param>
 		/// <param name="opacity">Opacity</param>
 		public void AddStretchedWatermark(Bitmap watermark, Color transparencyColor, int opacity) {
-			Graphics g = Graphics.FromImage(image);
-			ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity);
-			Rectangle watermarkRect = new Rectangle(0, 0, image.Width, image.Height);
-			g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
+			using (Graphics g = Graphics.FromImage(image))
+			using (ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity)) {
+				Rectangle watermarkRect = new Rectangle(0, 0, image.Width, image.Height);
+				g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
+			}
 		}
 
 		/// <summary>
@@ -822,14 +828,14 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="transparencyColor">Color To Set as Transparent</param>
 		/// <param name="opacity">Opacity</param>
 		public void AddTiledWatermark(Bitmap watermark, int hspace, int vspace, Color transparencyColor, int opacity) {
-			Graphics g = Graphics.FromImage(image);
-			ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity);
-
-			for (int y = vspace; y < image.Height; y += watermark.Height + vspace)
-				for (int x = hspace; x < image.Width; x += watermark.Width + hspace) {
-					Rectangle watermarkRect = new Rectangle(x, y, watermark.Width, watermark.Height);
-					g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
-				}
+			using (Graphics g = Graphics.FromImage(image))
+			using (ImageAttributes attributes = GetImageAttributes(transparencyColor, opacity)) {
+				for (int y = vspace; y < image.Height; y += watermark.Height + vspace)
+					for (int x = hspace; x < image.Width; x += watermark.Width + hspace) {
+						Rectangle watermarkRect = new Rectangle(x, y, watermark.Width, watermark.Height);
+						g.DrawImage(watermark, watermarkRect, 0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, attributes);
+					}
+			}
 		}
 
 		/// <summary>
@@ -885,7 +891,9 @@ namespace TelmeDor.ImageProcessor
 					}
 					break;
 			}
-			g.DrawString(text, font, new SolidBrush(color), x, y);
+			using (SolidBrush brush = new SolidBrush(color))
+				g.DrawString(text, font, brush, x, y);
+			g.Dispose();
 		}
 		/// <summary>
 		/// Add text to current image
@@ -896,9 +904,11 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="font">Font</param>
 		/// <param name="color">Color</param>
 		public void AddText(string text, int x, int y, Font font, Color color) {
-			Graphics g = Graphics.FromImage(image);
-			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-			g.DrawString(text, font, new SolidBrush(color), x, y);
+			using (Graphics g = Graphics.FromImage(image))
+			using (SolidBrush brush = new SolidBrush(color)) {
+				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+				g.DrawString(text, font, brush, x, y);
+			}
 		}
 
 		/// <summary>
@@ -911,9 +921,11 @@ namespace TelmeDor.ImageProcessor
 		/// <param name="color">Color</param>
 		/// <param name="format">Format</param>
 		public void AddText(string text, int x, int y, Font font, Color color, StringFormat format) {
-			Graphics g = Graphics.FromImage(image);
-			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-			g.DrawString(text, font, new SolidBrush(color), x, y, format);
+			using (Graphics g = Graphics.FromImage(image))
+			using (SolidBrush brush = new SolidBrush(color)) {
+				g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+				g.DrawString(text, font, brush, x, y, format);
+			}
 		}
 
 		/// <summary>
@@ -932,6 +944,9 @@ namespace TelmeDor.ImageProcessor
 			measFormat.SetMeasurableCharacterRanges(measureRange);
 			stringRegion = g.MeasureCharacterRanges(text, font, measRect, measFormat);
 			measRect = stringRegion[0].GetBounds(g);
+			stringRegion[0].Dispose();
+			measFormat.Dispose();
+			g.Dispose();
 
 			return (int)(measRect.Right + 1.0f);
 		}
@@ -1003,7 +1018,7 @@ namespace TelmeDor.ImageProcessor
 			return attributes;
 		}
 
-		private string GetFullPath(string path) {
+		internal string GetFullPath(string path) {
 			string s = path.Length == 0 ? "." : path;
 			// A physical path under the application, as Unix writes it, is already full.
 			if (s.IndexOf("\\") == -1 && !s.StartsWith(HttpContext.Current.Server.MapPath("~").TrimEnd('/') + "/")) {
@@ -1032,7 +1047,7 @@ namespace TelmeDor.ImageProcessor
 		}
 
 		private void CreateFilePath(string filename) {
-			DirectoryInfo info = new DirectoryInfo(new FileInfo(filename).DirectoryName);
+			DirectoryInfo info = new DirectoryInfo(new FileInfo(GetFullPath(filename)).DirectoryName);
 			
 			if (!info.Exists)
 				info.Create();

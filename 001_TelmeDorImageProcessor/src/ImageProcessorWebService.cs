@@ -28,7 +28,7 @@ namespace TelmeDor.ImageProcessor
                 string SIP_PATH = ((req.ServerVariables["HTTP_SIP_PATH"] != null) ? req.ServerVariables["HTTP_SIP_PATH"].ToString() : "" ),
                     SIP_KEY = ((req.ServerVariables["HTTP_SIP_KEY"] != null) ? req.ServerVariables["HTTP_SIP_KEY"].ToString() : "" );
 
-                if (SIP_PATH.Length > 0 && SIP_KEY.Length == 36 && File.Exists(SIP_PATH)) {
+                if (SIP_PATH.Length > 0 && SIP_KEY.Length == 36 && InApp(SIP_PATH) && File.Exists(SIP_PATH)) {
                     StreamReader ins = File.OpenText(SIP_PATH);
                     string s = ins.ReadToEnd();
                     ins.Close();
@@ -41,6 +41,27 @@ namespace TelmeDor.ImageProcessor
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Whether a file path lies inside the application's folder, the only place the service
+        /// reads its key from and writes images to.
+        /// </summary>
+        private static bool InApp(string path)
+        {
+            string root = Path.GetFullPath(HttpContext.Current.Server.MapPath("~")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Returns the file name of an image to save, or throws UnauthorizedAccessException for a
+        /// file outside the application's folder.
+        /// </summary>
+        private static string Writable(ImageProcessor ip, string filename)
+        {
+            if (filename != null && !InApp(ip.GetFullPath(filename)))
+                throw new UnauthorizedAccessException();
+            return filename;
         }
 
         [WebMethod(Description = "Returns the size of the given image")]
@@ -136,7 +157,7 @@ namespace TelmeDor.ImageProcessor
                 try
                 {
                     ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
-					ip.Save(filename);
+					ip.Save(Writable(ip, filename));
                 }
 				catch (ArgumentNullException)
 				{
@@ -166,7 +187,7 @@ namespace TelmeDor.ImageProcessor
                 try
 				{
 					ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
-					ip.SaveJPEG(filename, quality, saveMetaData);
+					ip.SaveJPEG(Writable(ip, filename), quality, saveMetaData);
 				}
 				catch (ArgumentNullException)
 				{
@@ -196,7 +217,7 @@ namespace TelmeDor.ImageProcessor
                 try
 				{
 					ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
-					ip.SavePNG(filename);
+					ip.SavePNG(Writable(ip, filename));
 				}
 				catch (ArgumentNullException)
 				{
@@ -273,7 +294,7 @@ namespace TelmeDor.ImageProcessor
 					}
 					
 					ip = (ImageProcessor)Session["DMX_IP"];
-					ip.SaveGIF(filename, pal, maxColors, dithm);
+					ip.SaveGIF(Writable(ip, filename), pal, maxColors, dithm);
 				}
 				catch (ArgumentNullException)
 				{
@@ -645,10 +666,10 @@ namespace TelmeDor.ImageProcessor
 					if (underline)
 						fs |= FontStyle.Underline;
 					
-					Font f = new Font(fontFamily, fontSize, fs, GraphicsUnit.Pixel);
 					Color c = Color.FromArgb(alpha, red, green, blue);
 					ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
-					ip.AddText(text, x, y, f, c);
+					using (Font f = new Font(fontFamily, fontSize, fs, GraphicsUnit.Pixel))
+						ip.AddText(text, x, y, f, c);
 				}
                 catch (Exception e) { return e.ToString(); }
                 return "ok";
@@ -664,9 +685,9 @@ namespace TelmeDor.ImageProcessor
 			{
 				try
 				{
-					Font f = new Font(fontFamily, fontSize, GraphicsUnit.Pixel);
 					ImageProcessor ip = (ImageProcessor)Session["DMX_IP"];
-					return ip.MeasureTextWidth(text, f);
+					using (Font f = new Font(fontFamily, fontSize, GraphicsUnit.Pixel))
+						return ip.MeasureTextWidth(text, f);
 				}
                 catch { return 0; }
             }

@@ -63,12 +63,19 @@ namespace TelmeDor.ServerConnect
 
                     foreach (JObject step in steps)
                     {
+                        // An index into a name already held as an object becomes one of its keys.
+                        if ((string)step["type"] == "array" && t.Type == JTokenType.Object)
+                        {
+                            step["type"] = "object";
+                            step["key"] = ((int)step["key"]).ToString();
+                        }
+
                         if ((string)step["type"] == "array")
                         {
                             // JArray's indexer throws on an index past the end, so only existing
-                            // slots are read; a missing slot passes null so SetValue pads the
-                            // array.
-                            if (((JArray)t).Count > (int)step["key"])
+                            // slots are read; a missing slot, or one that padding left null,
+                            // passes null so SetValue pads the array or fills the slot.
+                            if (((JArray)t).Count > (int)step["key"] && t[GetKey(step)].Type != JTokenType.Null)
                             {
                                 t = SetValue(t, step, t[GetKey(step)], o["value"], isFile);
                             }
@@ -130,8 +137,9 @@ namespace TelmeDor.ServerConnect
                         // final value is wrapped in, or added to, an array.
                         if (String.IsNullOrEmpty(v))
                         {
-                            // Must be appending to array
-                             steps[steps.Count - 1]["append"] = true;
+                            // Must be appending to array; a name that starts with "[]" has no step to flag.
+                            if (steps.Count > 0)
+                                steps[steps.Count - 1]["append"] = true;
 
                             return "";
                         }
@@ -194,6 +202,17 @@ namespace TelmeDor.ServerConnect
         /// </summary>
         private static JToken SetValue(JToken context, JObject step, JToken current, JToken value, bool isFile)
         {
+            // Pads the array with nulls so the index exists before it is assigned: key 2 on an
+            // empty array gives [null, null, null], and slot 2 is then replaced.
+            if (current == null && (string)step["type"] == "array")
+            {
+                // Ensure array
+                while (((JArray)context).Count <= (int)step["key"])
+                {
+                    ((JArray)context).Add(null);
+                }
+            }
+
             if (step["last"] != null)
             {
                 // First value for this key: "tags[]=x" stores ["x"], while "tags=x" stores "x".
@@ -237,17 +256,6 @@ namespace TelmeDor.ServerConnect
 
             if (current == null)
             {
-                // Pads the array with nulls so the index exists before it is assigned: key 2 on an
-                // empty array gives [null, null, null], and slot 2 is then replaced.
-                if ((string)step["type"] == "array")
-                {
-                    // Ensure array
-                    while (((JArray)context).Count <= (int)step["key"])
-                    {
-                        ((JArray)context).Add(null);
-                    }
-                }
-
                 // The container type comes from the next step, so "a[0]" makes a an array and
                 // "a[x]" makes a an object.
                 if ((string)step["nextType"] == "array")
@@ -284,7 +292,7 @@ namespace TelmeDor.ServerConnect
                     {
                         if (current[i] != null)
                         {
-                            ret[i] = current[i];
+                            ret[i.ToString()] = current[i];
                         }
                     }
 

@@ -29,7 +29,8 @@ namespace TelmeDor.ServerConnect
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (IsWholeValue(value))
+            // Whole values beyond the range of a long, and infinities, keep their own formatting.
+            if (IsWholeValue(value) && Math.Abs(Convert.ToDouble(value)) < long.MaxValue)
             {
                 //write as an integer value
                 writer.WriteRawValue(JsonConvert.ToString(Convert.ToInt64(value)));

@@ -12,10 +12,11 @@ namespace TelmeDor.ServerConnect
         public static string ToFullPath(string path)
         {
             // A leading "/" means app-relative: "/up/a%20b.png" maps to the physical file with the
-            // escape decoded to a space; any other path is returned unchanged as a physical path.
+            // escape decoded to a space (a "+" stays a plus); any other path is returned unchanged
+            // as a physical path.
             if (IsAppRelative(path))
             {
-                return App.Server.UrlDecode(App.Server.MapPath("~" + path));
+                return App.Server.MapPath("~" + Uri.UnescapeDataString(path));
             }
             else
             {

@@ -185,7 +185,7 @@ namespace TelmeDor.ServerConnect {
                 ExecuteAction(act);
                 if(Error != null)
                 {
-                    if (data["catch"] != null)
+                    if (data.Type == JTokenType.Object && data["catch"] != null)
                     {
                         Set("$_ERROR", JToken.FromObject(Error));
                         ExecuteAction(data["catch"]);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 
 namespace TelmeDor.ServerConnect.Module
 {
@@ -38,7 +39,8 @@ namespace TelmeDor.ServerConnect.Module
                 }
                 foreach (JObject record in options["data"] as JArray)
                 {
-                    var values = record.Values().Select(o => o.ToString()).ToArray();
+                    // Every record is written in the columns of the first one.
+                    var values = (options["data"][0] as JObject).Properties().Select(o => record[o.Name]?.ToString() ?? "").ToArray();
                     writer.WriteLine(PutCsv(values, delimiter, quote));
                 }
             }
@@ -59,7 +61,7 @@ namespace TelmeDor.ServerConnect.Module
                         {
                             escaped = true;
                         }
-                        else if (!escaped && ch == quote)
+                        else if (ch == quote)
                         {
                             text += quote.ToString();
                         }
@@ -106,13 +108,14 @@ namespace TelmeDor.ServerConnect.Module
                         writer.WriteLine($"  <{options["item"]}>");
                         foreach (JProperty field in record.Properties())
                         {
-                            if (Regex.IsMatch((string)field.Value, @"[<>&\s]"))
+                            var name = XmlConvert.EncodeLocalName(field.Name);
+                            if (Regex.IsMatch((string)field.Value ?? "", @"[<>&\s]"))
                             {
-                                writer.WriteLine($"    <{field.Name}><![CDATA[{((string)field.Value).Replace("]]>", "]]]]><![CDATA[>")}]]></{field.Name}>");
+                                writer.WriteLine($"    <{name}><![CDATA[{((string)field.Value).Replace("]]>", "]]]]><![CDATA[>")}]]></{name}>");
                             }
                             else
                             {
-                                writer.WriteLine($"    <{field.Name}>{field.Value}</{field.Name}>");
+                                writer.WriteLine($"    <{name}>{field.Value}</{name}>");
                             }                            
                         }
                         writer.WriteLine($"  </{options["item"]}>");
@@ -128,13 +131,14 @@ namespace TelmeDor.ServerConnect.Module
                         writer.Write($"<{options["item"]}>");
                         foreach (JProperty field in record.Properties())
                         {
-                            if (Regex.IsMatch((string)field.Value, @"[<>&\s]"))
+                            var name = XmlConvert.EncodeLocalName(field.Name);
+                            if (Regex.IsMatch((string)field.Value ?? "", @"[<>&\s]"))
                             {
-                                writer.Write($"<{field.Name}><![CDATA[{((string)field.Value).Replace("]]>", "]]]]><![CDATA[>")}]]></{field.Name}>");
+                                writer.Write($"<{name}><![CDATA[{((string)field.Value).Replace("]]>", "]]]]><![CDATA[>")}]]></{name}>");
                             }
                             else
                             {
-                                writer.Write($"<{field.Name}>{field.Value}</{field.Name}>");
+                                writer.Write($"<{name}>{field.Value}</{name}>");
                             }                            
                         }
                         writer.Write($"</{options["item"]}>");

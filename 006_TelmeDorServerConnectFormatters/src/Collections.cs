@@ -239,10 +239,10 @@ namespace TelmeDor.ServerConnect.Formatters
                 throw new Exception("Min formatter expects an array");
             }
 
-            JToken result = ((JArray)value).OrderBy(o => String.IsNullOrEmpty((String)prop) ? o.ToNumber() : o[(String)prop].ToNumber()).First();
+            JToken result = ((JArray)value).OrderBy(o => String.IsNullOrEmpty((String)prop) ? o.ToNumber() : o[(String)prop].ToNumber()).FirstOrDefault();
             if (!String.IsNullOrEmpty((String)prop))
             {
-                return result[(String)prop];
+                return result?[(String)prop];
             }
 
             return result;
@@ -260,10 +260,10 @@ namespace TelmeDor.ServerConnect.Formatters
                 throw new Exception("Min formatter expects an array");
             }
 
-            JToken result = ((JArray)value).OrderBy(o => String.IsNullOrEmpty((String)prop) ? o.ToNumber() : o[(String)prop].ToNumber()).Last();
+            JToken result = ((JArray)value).OrderBy(o => String.IsNullOrEmpty((String)prop) ? o.ToNumber() : o[(String)prop].ToNumber()).LastOrDefault();
             if (!String.IsNullOrEmpty((String)prop))
             {
-                return result[(String)prop];
+                return result?[(String)prop];
             }
 
             return result;

@@ -166,7 +166,8 @@ namespace TelmeDor.ServerConnect.Module
 					message.Priority = MailPriority.Normal;
 					break;
 			}
-			smtp.Send(message);
+			using (message)
+				smtp.Send(message);
 
 			return debug;
 		}

@@ -144,6 +144,11 @@ namespace TelmeDor.ServerConnect.Module
             {
                 if ((bool)options["overwrite"])
                 {
+                    // A file over itself stays as it is.
+                    if (String.Equals(Path.GetFullPath(path2), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
+                    {
+                        return PathHelper.ToAppPath(path2);
+                    }
                     File.Delete(path2);
                 }
                 else
@@ -172,7 +177,8 @@ namespace TelmeDor.ServerConnect.Module
             {
                 return options["path"];
             }
-            if (File.Exists(path2))
+            // A new name that differs only in case finds the file itself where case is ignored.
+            if (File.Exists(path2) && !String.Equals(path, path2, StringComparison.OrdinalIgnoreCase))
             {
                 if ((bool)options["overwrite"])
                 {
@@ -217,6 +223,11 @@ namespace TelmeDor.ServerConnect.Module
             {
                 if ((bool)options["overwrite"])
                 {
+                    // A file over itself stays as it is.
+                    if (String.Equals(Path.GetFullPath(path2), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
+                    {
+                        return PathHelper.ToAppPath(path2);
+                    }
                     File.Delete(path2);
                 }
                 else
@@ -270,7 +281,7 @@ namespace TelmeDor.ServerConnect.Module
                     {
                         if (!Array.Exists(allowedExtensions, delegate(string ext)
                         {
-                            return ext == entry.Extension;
+                            return ext.Equals(entry.Extension, StringComparison.OrdinalIgnoreCase);
                         }))
                             continue;
                     }

@@ -66,6 +66,21 @@ namespace TelmeDor.ServerConnect.Module {
                 }
             }
 
+            // Headers go before the body: the request stream, once opened, takes no more.
+            if (!string.IsNullOrEmpty(user)) {
+                string hash = System.Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(user + ":" + pass));
+                request.Headers.Add("Authorization", "Basic " + hash);
+            }
+
+            // When both username and oauth yield a value, a second Authorization header is added
+            // after the Basic one rather than replacing it.
+            if (options["oauth"] != null) {
+                Oauth2Provider provider = Oauth2Provider.Get((string)options["oauth"]);
+                if (provider != null && provider.AccessToken != null) {
+                    request.Headers.Add("Authorization", "Bearer " + provider.AccessToken);
+                }
+            }
+
             if (!method.Equals("GET") && options["data"] != null) {
 
                 string postData = "";
@@ -99,20 +114,6 @@ namespace TelmeDor.ServerConnect.Module {
                 Stream s = request.GetRequestStream();
                 s.Write(postDataBytes, 0, postDataBytes.Length);
                 s.Close();
-            }
-
-            if (!string.IsNullOrEmpty(user)) {
-                string hash = System.Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(user + ":" + pass));
-                request.Headers.Add("Authorization", "Basic " + hash);
-            }
-
-            // When both username and oauth yield a value, a second Authorization header is added
-            // after the Basic one rather than replacing it.
-            if (options["oauth"] != null) {
-                Oauth2Provider provider = Oauth2Provider.Get((string)options["oauth"]);
-                if (provider != null && provider.AccessToken != null) {
-                    request.Headers.Add("Authorization", "Bearer " + provider.AccessToken);
-                }
             }
 
             JObject headers = new JObject();

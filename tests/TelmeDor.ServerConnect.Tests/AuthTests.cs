@@ -21,7 +21,8 @@ namespace TelmeDor.ServerConnect.Tests
             site.WriteFile("App_Data/ServerConnect/modules/SecurityProviders/single.json", @"{""options"": {""provider"": ""Single"", ""username"": ""root"", ""password"": ""pw""}}");
             site.WriteFile("App_Data/ServerConnect/modules/SecurityProviders/database.json", @"{""options"": {""provider"": ""Database"", ""connection"": ""authdb"",
                 ""users"": {""table"": ""users"", ""identity"": ""id"", ""username"": ""login"", ""password"": ""pass""},
-                ""permissions"": {""admin"": {""table"": ""user_perms"", ""identity"": ""user_id"", ""conditions"": [{""column"": ""perm"", ""operator"": ""="", ""value"": ""admin""}]}}}}");
+                ""permissions"": {""admin"": {""table"": ""user_perms"", ""identity"": ""user_id"", ""conditions"": [{""column"": ""perm"", ""operator"": ""="", ""value"": ""admin""}]},
+                    ""member"": {""table"": ""user_perms"", ""identity"": ""user_id""}}}}");
             site.WriteFile("App_Data/ServerConnect/modules/Connections/authdb.json",
                 new JObject { ["options"] = new JObject { ["server"] = "mysql", ["connectionString"] = "odbc:" + DatabaseTests.Odbc } }.ToString());
             site.WriteFile("App_Data/ServerConnect/config.json", "{\"DEBUG\": true, \"SECRET_KEY\": \"from-config\"}");
@@ -104,6 +105,7 @@ namespace TelmeDor.ServerConnect.Tests
             var bob = Site.Client();
             site.Post(login, Site.Form("username", "bob", "password", "pw2"), bob);
             Assert.Equal(HttpStatusCode.Forbidden, site.Get(restrict, bob).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, site.Get(Action("dbmember", "database", "restrict", @", ""permissions"": [""member""]"), bob).StatusCode);
         }
     }
 }

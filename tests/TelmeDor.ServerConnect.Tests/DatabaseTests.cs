@@ -200,11 +200,16 @@ namespace TelmeDor.ServerConnect.Tests
                 {""column"": ""b"", ""operator"": ""not in"", ""value"": [2, 3], ""bool"": ""or""},
                 {""column"": ""c"", ""operator"": ""is not null""},
                 {""column"": ""d"", ""operator"": ""not ends with"", ""value"": ""z""},
+                {""column"": ""f"", ""operator"": ""!="", ""value"": 5}, {""column"": ""g"", ""operator"": ""like"", ""value"": ""x%""},
+                {""column"": ""h"", ""operator"": ""not between"", ""value"": [1, 2]},
                 {""column"": ""e"", ""operator"": ""="", ""value"": 4, ""condition"": false}],
                 ""orders"": [{""column"": ""a"", ""direction"": ""sideways""}, {""column"": ""b"", ""condition"": true}]}");
             Assert.Equal("SELECT * FROM `people` WHERE `a` <> ? OR `b` NOT IN (?, ?) AND `c` IS NOT NULL AND `d` NOT LIKE CONCAT('%', ?) ESCAPE '!'"
-                + " ORDER BY `a`, `b` LIMIT 2 OFFSET 5", builder.Query);
-            Assert.Equal(JArray.Parse(@"[1, 2, 3, ""z""]"), builder.Params, JToken.EqualityComparer);
+                + " AND `f` != ? AND `g` LIKE ? AND `h` NOT BETWEEN ? AND ? ORDER BY `a`, `b` LIMIT 2 OFFSET 5", builder.Query);
+            Assert.Equal(JArray.Parse(@"[1, 2, 3, ""z"", 5, ""x%"", 1, 2]"), builder.Params, JToken.EqualityComparer);
+            Assert.Contains("`x` = ? ORDER BY", builder.Where("x", "=", 9).Query);
+            Assert.EndsWith(" LIMIT 18446744073709551615 OFFSET 5", Build(@"{""table"": ""t"", ""offset"": 5}").Query);
+            Assert.Equal("SELECT * FROM `t` INNER JOIN `u` ON `u`.`id` = `t`.`uid`", new SqlBuilder(new MySql("odbc")).From("t").Join("u", "u.id", "=", "t.uid").Query);
             Assert.Throws<System.Exception>(() => Build(@"{""table"": ""t"", ""wheres"": [{""column"": ""a"", ""operator"": ""="", ""value"": 1, ""bool"": ""XOR""}]}").Query);
         }
     }

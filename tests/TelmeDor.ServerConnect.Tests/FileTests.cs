@@ -158,7 +158,7 @@ namespace TelmeDor.ServerConnect.Tests
         public void ExportCsvAndXml()
         {
             string folder = Folder("export");
-            var data = "{{ [{name: 'ann', note: 'say \"hi\", ok'}, {name: 'bob', note: 'a<b'}] }}";
+            var data = "{{ [{name: 'ann', note: 'say \"hi\", ok'}, {note: 'a<b', name: null}] }}";
             var r = Run("export",
                 Site.Step("csv", "export", "csv", new { path = "/export/out.csv", data, header = true }),
                 Site.Step("csv2", "export", "csv", new { path = "/export/out.csv", data }),
@@ -167,9 +167,9 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("/export/out.csv", (string)r["csv"]);
             Assert.Equal("/export/out_1.csv", (string)r["csv2"]);
             string utf8(string name) => File.ReadAllText(Path.Combine(folder, name)).TrimStart('\uFEFF');
-            Assert.Equal("name,note\r\nann,\"say \"\"hi\"\", ok\"\r\nbob,a<b\r\n".Replace("\r\n", Environment.NewLine), utf8("out.csv"));
+            Assert.Equal("name,note\r\nann,\"say \"\"hi\"\", ok\"\r\n,a<b\r\n".Replace("\r\n", Environment.NewLine), utf8("out.csv"));
             Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\" ?><export><item><name>ann</name><note><![CDATA[say \"hi\", ok]]></note></item>"
-                + "<item><name>bob</name><note><![CDATA[a<b]]></note></item></export>", utf8("out.xml"));
+                + "<item><note><![CDATA[a<b]]></note><name></name></item></export>", utf8("out.xml"));
             Assert.Equal(new[] { "<?xml version=\"1.0\" encoding=\"UTF-8\" ?>", "<people>", "  <person>", "    <name>ann</name>" }, utf8("pretty.xml").Split('\n').Take(4).Select(l => l.TrimEnd('\r')));
         }
     }

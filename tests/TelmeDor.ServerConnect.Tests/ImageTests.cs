@@ -114,9 +114,10 @@ namespace TelmeDor.ServerConnect.Tests
             }
             using (var tiled = Process("tiled", "png", Step("t", "tiled", new { instance = "img", path = "/img/mark.png" }))) Near(Green, tiled.GetPixel(30, 15), 0);
             // libgdiplus draws a font loaded from a file as boxes at the glyphs' place, and now and then
-            // draws nothing in a process's first text draws, so a few tries are allowed.
+            // (several times in a row, mostly in a process's first text draws) draws nothing, since it
+            // finds no line metrics for such a font; so a number of tries are allowed.
             bool drawn = false;
-            for (int i = 0; i < 5 && !drawn; i++)
+            for (int i = 0; i < 20 && !drawn; i++)
                 using (var text = Process("text", "png", Step("t", "text", new { instance = "img", text = "H", x = "right", y = "bottom", font = "DejaVuSans.ttf", size = 8, color = "#00ff00" })))
                 {
                     var green = Enumerable.Range(0, 40).SelectMany(x => Enumerable.Range(0, 20).Where(y => text.GetPixel(x, y).G > 200).Select(y => new Point(x, y))).ToList();
@@ -156,8 +157,8 @@ namespace TelmeDor.ServerConnect.Tests
         [Fact]
         public void WebServiceNeedsTheKeyThenEditsInOneSession()
         {
-            string key = Guid.NewGuid().ToString();
-            File.WriteAllText(site.PhysicalPath("img/sip.key"), "keys: " + key);
+            string key = Guid.NewGuid().ToString(), keyPath = site.PhysicalPath("img/sip.key");
+            File.WriteAllText(keyPath, "keys: " + key);
             bool withHeaders = false;
             var client = Site.Client();
             string Call(string method, params string[] args)
@@ -168,7 +169,7 @@ namespace TelmeDor.ServerConnect.Tests
                 };
                 if (withHeaders)
                 {
-                    request.Headers.Add("SIP_PATH", site.PhysicalPath("img/sip.key"));
+                    request.Headers.Add("SIP_PATH", keyPath);
                     request.Headers.Add("SIP_KEY", key);
                 }
                 var reply = client.SendAsync(request).Result;
@@ -188,6 +189,10 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("2040", Call("GetSize"));
             Assert.Equal("ok", Call("Load", "filename", site.PhysicalPath("img/a.png"), "autoOrient", "false"));
             Assert.Equal("4020", Call("GetSize"));
+            // A web-safe palette of two colours keeps the two the image has; a relative path gets its new folder.
+            Assert.Equal("ok", Call("SaveGIF", "filename", "../img/ws2/safe.gif", "palette", "websafe", "maxColors", "2", "dither", "none"));
+            using (var b = new Bitmap(site.PhysicalPath("img/ws2/safe.gif"))) { Near(Red, b.GetPixel(5, 10), 0); Near(Blue, b.GetPixel(30, 10), 0); }
+            Assert.StartsWith("Could not write", Call("SavePNG", "filename", "../../" + Path.GetFileName(site.Root) + "-outside.png"));
             Assert.Equal("ok", Call("SetMatte", "red", "0", "green", "0", "blue", "0"));
             Assert.Equal("ok", Call("Resize", "width", "80", "height", "40", "keepAspect", "false"));
             Assert.Equal("8040", Call("GetSize"));
@@ -235,6 +240,9 @@ namespace TelmeDor.ServerConnect.Tests
             Assert.Equal("00", Call("GetSize"));
             key = Guid.NewGuid().ToString();
             Assert.Equal("no access", Call("Invert"));
+            File.WriteAllText(keyPath = site.Root + "-outside.key", key);
+            Assert.Equal("no access", Call("Invert"));
+            File.Delete(keyPath);
         }
     }
 }

@@ -63,8 +63,9 @@ namespace TelmeDor.ServerConnect.Tests
                 new KeyValuePair<string, string>("user[tags][]", "a"),
                 new KeyValuePair<string, string>("user[tags][]", "b"),
                 new KeyValuePair<string, string>("items[0][id]", "7") });
-            var reply = Site.Json(site.Post(url + "?q[x]=1&n=2&n=3", form));
-            Assert.Equal(JObject.Parse(@"{""q"": {""x"": ""1""}, ""n"": [""2"", ""3""]}"), reply["get"], JToken.EqualityComparer);
+            var reply = Site.Json(site.Post(url + "?q[x]=1&n=2&n=3&i[1]=b&i[0]=a&o[k]=1&o[0]=2&l[0]=1&l[k]=2", form));
+            Assert.Equal(JObject.Parse(@"{""q"": {""x"": ""1""}, ""n"": [""2"", ""3""], ""i"": [""a"", ""b""], ""o"": {""k"": ""1"", ""0"": ""2""}, ""l"": {""0"": ""1"", ""k"": ""2""}}"),
+                reply["get"], JToken.EqualityComparer);
             Assert.Equal(JObject.Parse(@"{""user"": {""name"": ""ann"", ""tags"": [""a"", ""b""]}, ""items"": [{""id"": ""7""}]}"), reply["post"], JToken.EqualityComparer);
         }
 

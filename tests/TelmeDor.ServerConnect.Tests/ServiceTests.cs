@@ -231,7 +231,7 @@ namespace TelmeDor.ServerConnect.Tests
                 Site.Step("get", "api", "send", new { url = peer, @params = new { q = "a b", n = "{{ 1 + 1 }}" }, headers = new JObject { ["X-Test"] = "h" } }),
                 Site.Step("form", "api", "send", new { url = peer, method = "POST", data = new { name = "ann", city = "x y" } }),
                 Site.Step("json", "api", "send", new { url = peer, method = "POST", dataType = "json", data = new { a = 1 } }),
-                Site.Step("basic", "api", "send", new { url = peer, username = "u", password = "p" }),
+                Site.Step("basic", "api", "send", new { url = peer, method = "POST", data = new { a = 1 }, username = "u", password = "p" }),
                 Site.Step("missing", "api", "send", new { url = site.Url("/nothing/here.txt"), passErrors = false })));
             Assert.Equal(200, (int)r["get"]["status"]);
             Assert.Equal(JObject.Parse(@"{""q"": ""a b"", ""n"": ""2""}"), r["get"]["data"]["v"]["get"], JToken.EqualityComparer);

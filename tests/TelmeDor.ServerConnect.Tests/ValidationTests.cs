@@ -76,7 +76,7 @@ namespace TelmeDor.ServerConnect.Tests
                 file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(type);
                 return site.Post("/dmxConnect/api.ashx/validation/upload", new MultipartFormDataContent { { file, "doc", name } });
             }
-            Assert.Equal("a.txt", (string)Site.Json(Upload("a.txt", "text/plain", 5))["name"]);
+            Assert.Equal("a.TXT", (string)Site.Json(Upload("a.TXT", "text/plain", 5))["name"]);
             Assert.Equal(HttpStatusCode.OK, Upload("a.png", "image/png", 5).StatusCode);
             Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""Please select a file of type .txt,image/*.""}}"), Site.Json(Upload("a.pdf", "application/pdf", 5)), JToken.EqualityComparer);
             Assert.Equal(JObject.Parse(@"{""form"": {""doc"": ""No file may be larger than 10 bytes.""}}"), Site.Json(Upload("a.txt", "text/plain", 11)), JToken.EqualityComparer);

@@ -35,96 +35,107 @@ namespace TelmeDor.ServerConnect.Module
       JArray array = new JArray();
       ServerConnect current = App.Current;
       JObject data = current.Data;
-      if (repeat.Type == JTokenType.Object)
+      Scope outer = current.Scope;
+      try
       {
-        int num = 0;
-
-        foreach (JProperty property in repeat)
+        if (repeat.Type == JTokenType.Object)
         {
-          current.Data = new JObject();
-          using (Scope scope = current.Scope.Create())
+          int num = 0;
+
+          foreach (JProperty property in repeat)
           {
-            current.Scope = scope;
-            if (property.Value.Type == JTokenType.Object)
+            current.Data = new JObject();
+            using (Scope scope = current.Scope.Create())
             {
-              scope.Set((JObject)property.Value);
+              current.Scope = scope;
+              if (property.Value.Type == JTokenType.Object)
+              {
+                scope.Set((JObject)property.Value);
+              }
+
+              scope.Set("$key", property.Name);
+              scope.Set("$name", property.Name);
+              scope.Set("$value", property.Value);
+              scope.Set("$index", num);
+              scope.Set("$number", num + 1);
+              scope.Set("$oddeven", num % 2);
+              current.Execute(options["exec"], true);
+              current.Scope = scope.Parent;
             }
 
-            scope.Set("$key", property.Name);
-            scope.Set("$name", property.Name);
-            scope.Set("$value", property.Value);
-            scope.Set("$index", num);
-            scope.Set("$number", num + 1);
-            scope.Set("$oddeven", num % 2);
-            current.Execute(options["exec"], true);
-            current.Scope = scope.Parent;
+            array.Add(current.Data);
+            num++;
           }
-
-          array.Add(current.Data);
-          num++;
         }
-      }
-      else if (repeat.Type == JTokenType.Array)
-      {
-        JToken[] array2 = ((JArray)repeat).Children().ToArray();
-        for (int i = 0; i < array2.Length; i++)
+        else if (repeat.Type == JTokenType.Array)
         {
-          current.Data = new JObject();
-          JToken jToken = array2[i];
-          using (Scope scope2 = current.Scope.Create())
+          JToken[] array2 = ((JArray)repeat).Children().ToArray();
+          for (int i = 0; i < array2.Length; i++)
           {
-            current.Scope = scope2;
-            if (jToken.Type == JTokenType.Object)
+            current.Data = new JObject();
+            JToken jToken = array2[i];
+            using (Scope scope2 = current.Scope.Create())
             {
-              JObject jObject = (JObject)jToken;
-              scope2.Set(jObject);
-              foreach (var item in jObject)
+              current.Scope = scope2;
+              if (jToken.Type == JTokenType.Object)
               {
-                if ((string)options["outputFilter"] == "exclude")
+                JObject jObject = (JObject)jToken;
+                scope2.Set(jObject);
+                foreach (var item in jObject)
                 {
-                  bool flag = false;
-                  foreach (JToken item2 in outputFields)
+                  if ((string)options["outputFilter"] == "exclude")
                   {
-                    string text = (string)item2;
-                    if (item.Key == text)
+                    bool flag = false;
+                    foreach (JToken item2 in outputFields)
                     {
-                      flag = true;
-                      break;
+                      string text = (string)item2;
+                      if (item.Key == text)
+                      {
+                        flag = true;
+                        break;
+                      }
                     }
-                  }
 
-                  if (!flag)
-                  {
-                    current.Data.Add(item.Key, item.Value);
-                  }
-                }
-                else
-                {
-                  foreach (JToken item3 in outputFields)
-                  {
-                    string text2 = (string)item3;
-                    if (item.Key == text2)
+                    if (!flag)
                     {
                       current.Data.Add(item.Key, item.Value);
-                      break;
+                    }
+                  }
+                  else
+                  {
+                    foreach (JToken item3 in outputFields)
+                    {
+                      string text2 = (string)item3;
+                      if (item.Key == text2)
+                      {
+                        current.Data.Add(item.Key, item.Value);
+                        break;
+                      }
                     }
                   }
                 }
               }
+
+              scope2.Set("$key", i);
+              scope2.Set("$name", i);
+              scope2.Set("$value", jToken);
+              scope2.Set("$index", i);
+              scope2.Set("$number", i + 1);
+              scope2.Set("$oddeven", i % 2);
+              current.Execute(options["exec"], true);
+              current.Scope = scope2.Parent;
             }
 
-            scope2.Set("$key", i);
-            scope2.Set("$name", i);
-            scope2.Set("$value", jToken);
-            scope2.Set("$index", i);
-            scope2.Set("$number", i + 1);
-            scope2.Set("$oddeven", i % 2);
-            current.Execute(options["exec"], true);
-            current.Scope = scope2.Parent;
+            array.Add(current.Data);
           }
-
-          array.Add(current.Data);
         }
+      }
+      catch
+      {
+        // A failing step leaves the loop with the caller's scope and data back in place.
+        current.Scope = outer;
+        current.Data = data;
+        throw;
       }
 
       current.Data = data;
@@ -322,10 +333,16 @@ namespace TelmeDor.ServerConnect.Module
           current.Data = new JObject();
           current.Scope = scope;
           scope.Set("$_PARAM", Parser.Parse(options["params"]));
-          current.Execute(current.LoadAction(text), true);
-          jObject = current.Data;
-          current.Scope = scope.Parent;
-          current.Data = data;
+          try
+          {
+            current.Execute(current.LoadAction(text), true);
+            jObject = current.Data;
+          }
+          finally
+          {
+            current.Scope = scope.Parent;
+            current.Data = data;
+          }
         }
       }
 
@@ -341,9 +358,15 @@ namespace TelmeDor.ServerConnect.Module
       {
         JObject value = current.Data;
         current.Data = new JObject();
-        options["exec"].Exec();
-        jObject = current.Data;
-        current.Data = value;
+        try
+        {
+          options["exec"].Exec();
+          jObject = current.Data;
+        }
+        finally
+        {
+          current.Data = value;
+        }
       }
       else
       {

@@ -80,6 +80,11 @@ namespace TelmeDor.ServerConnect.Database
             {
                 query = query + " LIMIT " + limit.ToString();
             }
+            else if (offset > 0)
+            {
+                // MySQL takes an OFFSET only after a LIMIT: this one is the largest it allows.
+                query = query + " LIMIT 18446744073709551615";
+            }
             if (offset > 0)
             {
                 query = query + " OFFSET " + offset.ToString();

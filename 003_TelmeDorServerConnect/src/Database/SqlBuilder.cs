@@ -10,7 +10,7 @@ namespace TelmeDor.ServerConnect.Database
 
         // Output
         private string query;
-        public string Query { get { return this.query ?? BuildQuery(); } }
+        public string Query { get { return BuildQuery(); } }
         public JArray Params { get { return this.parameters; } }
         public string Type { get { return this.type; } }
 
@@ -246,6 +246,9 @@ namespace TelmeDor.ServerConnect.Database
             join.Add("column", column);
             join.Add("operator", op);
             join.Add("value", value);
+            // An inner join on the one clause that compares the column with the value's column.
+            join.Add("type", "INNER");
+            join.Add("clauses", new JArray(new JObject { { "column", column }, { "operator", op }, { "value", new JObject { { "column", value } } } }));
 
             return Join(join);
         }
@@ -536,6 +539,9 @@ namespace TelmeDor.ServerConnect.Database
             {
                 case "=":
                 case "<>":
+                case "!=":
+                case "LIKE":
+                case "NOT LIKE":
                 case "<":
                 case ">":
                 case "<=":
@@ -559,8 +565,9 @@ namespace TelmeDor.ServerConnect.Database
                     break;
 
                 case "BETWEEN":
+                case "NOT BETWEEN":
                     str += BuildColumn(where);
-                    str += " BETWEEN ";
+                    str += " " + where["operator"] + " ";
                     str += BuildParameters(where, " AND ");
                     break;
 

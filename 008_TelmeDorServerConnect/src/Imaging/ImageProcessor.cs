@@ -29,7 +29,8 @@ namespace TelmeDor.ServerConnect.Imaging
 
     /// <summary>
     /// Stores the wrapper in the request's Items under a prefixed name and hooks EndRequest so that
-    /// it is disposed once the request finishes.
+    /// it is disposed once the request finishes; the handler then unhooks itself, since the
+    /// application instance serves later requests too.
     /// </summary>
     public static ImageProcessor Create(string name, string path)
     {
@@ -37,7 +38,9 @@ namespace TelmeDor.ServerConnect.Imaging
       HttpContext.Current.Items["__image__" + name] = ip;
       try
       {
-        HttpContext.Current.ApplicationInstance.EndRequest += (o, i) => { ip.Dispose(); };
+        EventHandler release = null;
+        release = (o, i) => { ip.Dispose(); ((HttpApplication)o).EndRequest -= release; };
+        HttpContext.Current.ApplicationInstance.EndRequest += release;
       }
       catch (Exception) { }
       return ip;

@@ -168,10 +168,12 @@ namespace TelmeDor.ServerConnect.Module
         public static JToken Watermark(JObject options)
         {
             var instance = ImageProcessor.Get((string)options["instance"]);
-            var watermark = Image.FromFile(PathHelper.ToFullPath((string)options["path"]));
-            int x = instance.CalculateX(options["x"], watermark.Width);
-            int y = instance.CalculateY(options["y"], watermark.Height);
-            instance.Processor.AddWatermark((Bitmap)watermark, x, y);
+            using (var watermark = Image.FromFile(PathHelper.ToFullPath((string)options["path"])))
+            {
+                int x = instance.CalculateX(options["x"], watermark.Width);
+                int y = instance.CalculateY(options["y"], watermark.Height);
+                instance.Processor.AddWatermark((Bitmap)watermark, x, y);
+            }
             return null;
         }
 
@@ -205,9 +207,9 @@ namespace TelmeDor.ServerConnect.Module
         public static JToken Tiled(JObject options)
         {
             var instance = ImageProcessor.Get((string)options["instance"]);
-            var watermark = Image.FromFile(PathHelper.ToFullPath((string)options["path"]));
             var padding = (int)options["padding"];
-            instance.Processor.AddTiledWatermark((Bitmap)watermark, padding, padding);
+            using (var watermark = Image.FromFile(PathHelper.ToFullPath((string)options["path"])))
+                instance.Processor.AddTiledWatermark((Bitmap)watermark, padding, padding);
             return null;
         }
 

@@ -69,8 +69,8 @@ namespace TelmeDor.ServerConnect.Security
                         // by creating a StreamReader
                         using (StreamReader srDecrypt = new StreamReader(csDecrypt, Encoding.UTF8))
                         {
-                            // Read crypto stream
-                            str = srDecrypt.ReadToEnd();
+                            // Read crypto stream, without the zeros that pad its last block
+                            str = srDecrypt.ReadToEnd().TrimEnd('\0');
                         }
                     }
                 }

@@ -54,7 +54,7 @@ namespace TelmeDor.ServerConnect.Security
                 sql.Count();
                 sql.From(perm["table"] ?? users["table"]);
                 sql.Where(perm["identity"] ?? users["identity"], "=", identity);
-                foreach (JObject condition in perm["conditions"])
+                foreach (JObject condition in perm["conditions"] ?? new JArray())
                     sql.Where(condition);
                 if ((int)connector.Execute(sql) == 0)
                     return false;

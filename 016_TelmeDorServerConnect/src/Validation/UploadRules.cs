@@ -19,7 +19,7 @@ namespace TelmeDor.ServerConnect.Validation {
 				bool acceptFlag = false;
 				foreach (string type in Regex.Replace((string)param, @"\s", "").Split(',')) {
 					if (type[0] == '.') {
-						if (type == Path.GetExtension((string) value["name"])) {
+						if (type.Equals(Path.GetExtension((string) value["name"]), StringComparison.OrdinalIgnoreCase)) {
 							acceptFlag = true;
 							break;
 						}

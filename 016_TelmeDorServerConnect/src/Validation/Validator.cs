@@ -194,18 +194,21 @@ namespace TelmeDor.ServerConnect.Validation {
 					rule = rule.Substring(pos + 1);
 				}
 
-				if (messages[module] == null) {
-					var fileName = Path.Combine(App.DataFolder, @"Messages/en/validator_" + module + ".json");
-					if (!File.Exists(fileName)) {
-						App.Error("Validation messages are not found at {0}", fileName);
+				// The messages are shared by all requests, so one at a time reads or loads them.
+				lock (messages) {
+					if (messages[module] == null) {
+						var fileName = Path.Combine(App.DataFolder, @"Messages/en/validator_" + module + ".json");
+						if (!File.Exists(fileName)) {
+							App.Error("Validation messages are not found at {0}", fileName);
+						}
+						try {
+							messages[module] = JObject.Parse(File.ReadAllText(fileName));
+						} catch (Exception) {
+							App.Error("The json in file {0} contains errors.", fileName);
+						}
 					}
-					try {
-						messages[module] = JObject.Parse(File.ReadAllText(fileName));
-					} catch (Exception) {
-						App.Error("The json in file {0} contains errors.", fileName);
-					}
+					customMessage = (string) messages[module][rule] ?? "Value is not allowed.";
 				}
-				customMessage = (string) messages[module][rule] ?? "Value is not allowed.";
 			}
 
 			return Regex.Replace(customMessage, @"{([^}]+)}", match => {
