@@ -274,9 +274,9 @@ namespace TelmeDor.ImageProcessor
             // Scales the tint colour to 0..1. Each output channel is the pixel's luma-weighted
             // gray times that channel of the tint. So white becomes the tint, black stays black,
             // and with a tint of (255, 128, 0) a mid-gray of 0.5 becomes about (128, 64, 0).
-            float r = (float)c.R / 255.0f;
-            float g = (float)c.G / 255.0f;
-            float b = (float)c.B / 255.0f;
+            float r = c.R / 255.0f;
+            float g = c.G / 255.0f;
+            float b = c.B / 255.0f;
 
             ColorMatrix cm = new ColorMatrix(new float[][]
 				{

@@ -295,8 +295,7 @@ namespace TelmeDor.ImageProcessor
 				}
 
 				// Resize
-				Bitmap srcImg = ImageTransform.Resize(image, width, height);
-				image = srcImg;
+				image = ImageTransform.Resize(image, width, height);
 			}
 		}
 
@@ -316,8 +315,7 @@ namespace TelmeDor.ImageProcessor
 					height = newsize[1];
 
 					// Resize
-					Bitmap srcImg = ImageTransform.Resize(image, width, height);
-					image = srcImg;
+					image = ImageTransform.Resize(image, width, height);
 				}
 			}
 		}
@@ -348,7 +346,7 @@ namespace TelmeDor.ImageProcessor
 			if (exifData.ContainsKey(0x0112)) {
 				PropertyItem exifTag = (PropertyItem)exifData[0x0112];
 				
-				switch ((int)exifTag.Value[0]) {
+				switch (exifTag.Value[0]) {
 					case 2:
 						image.RotateFlip(RotateFlipType.RotateNoneFlipX);
 						break;
@@ -939,10 +937,8 @@ namespace TelmeDor.ImageProcessor
 			RectangleF measRect = new RectangleF(0, 0, image.Width, image.Height);
 							
 			CharacterRange[] measureRange = {new CharacterRange(0, text.Length)};
-			Region[] stringRegion = new Region[1];
-			
 			measFormat.SetMeasurableCharacterRanges(measureRange);
-			stringRegion = g.MeasureCharacterRanges(text, font, measRect, measFormat);
+			Region[] stringRegion = g.MeasureCharacterRanges(text, font, measRect, measFormat);
 			measRect = stringRegion[0].GetBounds(g);
 			stringRegion[0].Dispose();
 			measFormat.Dispose();
@@ -1008,8 +1004,7 @@ namespace TelmeDor.ImageProcessor
 			cmap.OldColor = transparencyColor;
 			cmap.NewColor = Color.Transparent;
 
-			ColorMap[] colorMap = new ColorMap[1];
-			colorMap[0] = cmap;
+			ColorMap[] colorMap = { cmap };
 					
 			ImageAttributes attributes = new ImageAttributes();
 			attributes.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
@@ -1059,34 +1054,29 @@ namespace TelmeDor.ImageProcessor
 
 			if (maxWidth < Width || maxHeight < Height) {
 				if (maxWidth >= maxHeight) {
-					newWidth = (int)(maxHeight * ((double)Width / (double)Height));
+					newWidth = (int)(maxHeight * ((double)Width / Height));
 					newHeight = maxHeight;
 				} else {
 					newWidth = maxWidth;
-					newHeight = (int)(maxWidth * ((double)Height / (double)Width));
+					newHeight = (int)(maxWidth * ((double)Height / Width));
 				}
 
 				if (newWidth > maxWidth) {
 					newWidth = maxWidth;
-					newHeight = (int)(maxWidth * ((double)Height / (double)Width));
+					newHeight = (int)(maxWidth * ((double)Height / Width));
 				}
 				
 				if (newHeight > maxHeight) {
-					newWidth = (int)(maxHeight * ((double)Width / (double)Height));
+					newWidth = (int)(maxHeight * ((double)Width / Height));
 					newHeight = maxHeight;
 				}
 			}
 
-			int[] result = new int[2];
-			result[0] = newWidth;
-			result[1] = newHeight;
-
-			return result;
+			return new int[] { newWidth, newHeight };
 		}
 
 		private ImageCodecInfo GetEncoderInfo(string mimeType) {
-			ImageCodecInfo[] encoders;
-			encoders = ImageCodecInfo.GetImageEncoders();
+			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
 			for(int j = 0; j < encoders.Length; ++j) {
 				if(encoders[j].MimeType == mimeType)
 					return encoders[j];

@@ -393,7 +393,7 @@ namespace TelmeDor.ImageProcessor
                     int val = (int)pixelCount[color];
                     if (val < min)
                     {
-                        min      = (int)pixelCount[color];
+                        min      = val;
                         minColor = color;
                     }
                 }
@@ -453,15 +453,13 @@ namespace TelmeDor.ImageProcessor
                     for(int i = 0; i < palette.Count; i++)
                     {
                         System.Drawing.Color color = (System.Drawing.Color)palette[i];
-                        int curDist = 0;
-
                         int r = color.R - pixel.R;
                         int g = color.G - pixel.G;
                         int b = color.B - pixel.B;
 
                         // Squared distance avoids the square root and orders candidates the same
                         // way.
-                        curDist = (r * r) + (g * g) + (b * b);
+                        int curDist = (r * r) + (g * g) + (b * b);
 
                         // Transparent entries are never chosen for opaque pixels, and ties keep
                         // the earlier index because the test is strictly less.
