@@ -208,7 +208,7 @@ namespace TelmeDor.ServerConnect
                 case ",": return TokenType.Comma;
                 case ":": return TokenType.Colon;
                 case "?": return TokenType.Question;
-                case "+": case "-": return TokenType.Addictive;
+                case "+": case "-": return TokenType.Additive;
                 case "*": case "/": case "%": return TokenType.Multiplicative;
                 case "==": case "!=": case "===": case "!==": return TokenType.Equality;
                 case "<": case ">": case "<=": case ">=": return TokenType.Relational;
@@ -265,7 +265,7 @@ namespace TelmeDor.ServerConnect
 
         // Binary operators from the loosest to the tightest binding.
         static readonly TokenType[] Levels = { TokenType.LogicalOr, TokenType.LogicalAnd, TokenType.BitwiseOr, TokenType.BitwiseXor,
-            TokenType.BitwiseAnd, TokenType.Equality, TokenType.Relational, TokenType.BitwiseShift, TokenType.Addictive, TokenType.Multiplicative };
+            TokenType.BitwiseAnd, TokenType.Equality, TokenType.Relational, TokenType.BitwiseShift, TokenType.Additive, TokenType.Multiplicative };
 
         object Binary(int level)
         {
@@ -323,7 +323,7 @@ namespace TelmeDor.ServerConnect
                 pos++;
                 return Operations.BitwiseNot(Unary());
             }
-            Token sign = Peek(TokenType.Addictive);
+            Token sign = Peek(TokenType.Additive);
             if (sign != null)
             {
                 pos++;

@@ -189,17 +189,17 @@ namespace TelmeDor.ServerConnect
                 // has a null key, and JsonForm skips it.
                 if (HttpContext.Current.Items["__$get__"] == null)
                 {
-                    JArray params1 = new JArray();
+                    JArray fields = new JArray();
 
                     foreach (string key in Request.QueryString.AllKeys)
                     {
                         foreach (String value in Request.QueryString.GetValues(key))
                         {
-                            params1.Add(new JObject() { {"name", key }, { "value", value } });
+                            fields.Add(new JObject() { {"name", key }, { "value", value } });
                         }
                     }
 
-                    HttpContext.Current.Items["__$get__"] = JsonForm.Parse(params1);
+                    HttpContext.Current.Items["__$get__"] = JsonForm.Parse(fields);
 
                 }
 
@@ -215,13 +215,13 @@ namespace TelmeDor.ServerConnect
                 {
                     // Form fields are added first and files after them, so a file field that
                     // shares a field name merges into it.
-                    JArray params1 = new JArray();
+                    JArray fields = new JArray();
 
                     foreach (string key in Request.Form.AllKeys)
                     {
                         foreach (String value in Request.Form.GetValues(key))
                         {
-                            params1.Add(new JObject() { { "name", key }, { "value", value } });
+                            fields.Add(new JObject() { { "name", key }, { "value", value } });
                         }
                     }
 
@@ -230,12 +230,12 @@ namespace TelmeDor.ServerConnect
                     {
                         // Each file becomes a descriptor rather than content; index is its
                         // position in Request.Files, used to find the posted file again.
-                        params1.Add(new JObject() { { "name", fileKeys[i] }, {
+                        fields.Add(new JObject() { { "name", fileKeys[i] }, {
                             "value", new JObject() { { "isFile", true }, { "error", 0 }, { "index", i }, { "field", fileKeys[i] }, { "name", Request.Files[i].FileName },
                                 { "type", Request.Files[i].ContentType }, { "size", Request.Files[i].ContentLength } } } });
                     }
 
-                    HttpContext.Current.Items["__$post__"] = JsonForm.Parse(params1);
+                    HttpContext.Current.Items["__$post__"] = JsonForm.Parse(fields);
 
                 }
 
@@ -395,11 +395,11 @@ namespace TelmeDor.ServerConnect
         {
             if (!modules.ContainsKey((((string)action["module"]) + "Module").ToLower()))
             {
-                Error("Module {0} could not be loaded, Loaded modules are {1}", action["module"], String.Join(", ", modules.Keys.ToArray<String>()));
+                Error("Module {0} could not be loaded, Loaded modules are {1}", action["module"], String.Join(", ", modules.Keys.ToArray()));
             }
 
-            Type clazz = modules[(((string)action["module"]) + "Module").ToLower()];
-            if (clazz == null)
+            Type moduleType = modules[(((string)action["module"]) + "Module").ToLower()];
+            if (moduleType == null)
             {
                 Error("Module {0} could not be loaded", action["module"]);
             }
@@ -407,7 +407,7 @@ namespace TelmeDor.ServerConnect
 
 
             // Matches only public static methods, ignoring case.
-            MethodInfo act = clazz.GetMethod((string)action["action"],
+            MethodInfo act = moduleType.GetMethod((string)action["action"],
                 BindingFlags.IgnoreCase | BindingFlags.Static | BindingFlags.Public);
 
             if (act == null)

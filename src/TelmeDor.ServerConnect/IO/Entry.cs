@@ -1,4 +1,3 @@
-using TelmeDor.ServerConnect.IO;
 using System;
 using System.IO;
 using System.Web;
@@ -85,23 +84,21 @@ namespace TelmeDor.ServerConnect.IO
         return 0L;
       }
 
-      long num = 0L;
+      long size = 0L;
       if (folderSize == "recursive")
       {
-        DirectoryInfo[] directories = dir.GetDirectories();
-        foreach (DirectoryInfo dir2 in directories)
+        foreach (DirectoryInfo subdir in dir.GetDirectories())
         {
-          num += GetSize(dir2, folderSize);
+          size += GetSize(subdir, folderSize);
         }
       }
 
-      FileInfo[] files = dir.GetFiles();
-      foreach (FileInfo fileInfo in files)
+      foreach (FileInfo file in dir.GetFiles())
       {
-        num += fileInfo.Length;
+        size += file.Length;
       }
 
-      return num;
+      return size;
     }
   }
 }

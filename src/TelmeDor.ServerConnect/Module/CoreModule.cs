@@ -1,5 +1,4 @@
 using TelmeDor.ServerConnect.IO;
-using TelmeDor.ServerConnect.Module;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -23,7 +22,7 @@ namespace TelmeDor.ServerConnect.Module
       }
       if (repeat.Type == JTokenType.Integer || repeat.Type == JTokenType.Float)
       {
-        repeat = new JArray((from x in Enumerable.Range(0, (int)repeat) select x).ToArray());
+        repeat = new JArray(Enumerable.Range(0, (int)repeat).ToArray());
       }
 
       JArray outputFields = new JArray();
@@ -40,7 +39,7 @@ namespace TelmeDor.ServerConnect.Module
       {
         if (repeat.Type == JTokenType.Object)
         {
-          int num = 0;
+          int index = 0;
 
           foreach (JProperty property in repeat)
           {
@@ -56,57 +55,55 @@ namespace TelmeDor.ServerConnect.Module
               scope.Set("$key", property.Name);
               scope.Set("$name", property.Name);
               scope.Set("$value", property.Value);
-              scope.Set("$index", num);
-              scope.Set("$number", num + 1);
-              scope.Set("$oddeven", num % 2);
+              scope.Set("$index", index);
+              scope.Set("$number", index + 1);
+              scope.Set("$oddeven", index % 2);
               current.Execute(options["exec"], true);
               current.Scope = scope.Parent;
             }
 
             array.Add(current.Data);
-            num++;
+            index++;
           }
         }
         else if (repeat.Type == JTokenType.Array)
         {
-          JToken[] array2 = ((JArray)repeat).Children().ToArray();
-          for (int i = 0; i < array2.Length; i++)
+          JToken[] items = ((JArray)repeat).Children().ToArray();
+          for (int i = 0; i < items.Length; i++)
           {
             current.Data = new JObject();
-            JToken jToken = array2[i];
-            using (Scope scope2 = current.Scope.Create())
+            JToken value = items[i];
+            using (Scope scope = current.Scope.Create())
             {
-              current.Scope = scope2;
-              if (jToken.Type == JTokenType.Object)
+              current.Scope = scope;
+              if (value.Type == JTokenType.Object)
               {
-                JObject jObject = (JObject)jToken;
-                scope2.Set(jObject);
-                foreach (var item in jObject)
+                JObject record = (JObject)value;
+                scope.Set(record);
+                foreach (var item in record)
                 {
                   if ((string)options["outputFilter"] == "exclude")
                   {
-                    bool flag = false;
-                    foreach (JToken item2 in outputFields)
+                    bool excluded = false;
+                    foreach (JToken outputField in outputFields)
                     {
-                      string text = (string)item2;
-                      if (item.Key == text)
+                      if (item.Key == (string)outputField)
                       {
-                        flag = true;
+                        excluded = true;
                         break;
                       }
                     }
 
-                    if (!flag)
+                    if (!excluded)
                     {
                       current.Data.Add(item.Key, item.Value);
                     }
                   }
                   else
                   {
-                    foreach (JToken item3 in outputFields)
+                    foreach (JToken outputField in outputFields)
                     {
-                      string text2 = (string)item3;
-                      if (item.Key == text2)
+                      if (item.Key == (string)outputField)
                       {
                         current.Data.Add(item.Key, item.Value);
                         break;
@@ -116,14 +113,14 @@ namespace TelmeDor.ServerConnect.Module
                 }
               }
 
-              scope2.Set("$key", i);
-              scope2.Set("$name", i);
-              scope2.Set("$value", jToken);
-              scope2.Set("$index", i);
-              scope2.Set("$number", i + 1);
-              scope2.Set("$oddeven", i % 2);
+              scope.Set("$key", i);
+              scope.Set("$name", i);
+              scope.Set("$value", value);
+              scope.Set("$index", i);
+              scope.Set("$number", i + 1);
+              scope.Set("$oddeven", i % 2);
               current.Execute(options["exec"], true);
-              current.Scope = scope2.Parent;
+              current.Scope = scope.Parent;
             }
 
             array.Add(current.Data);
@@ -223,46 +220,46 @@ namespace TelmeDor.ServerConnect.Module
     public static void SetCookie(JObject options, string name)
     {
       options = Parser.Parse(options);
-      HttpCookie httpCookie = new HttpCookie(name);
-      httpCookie.Value = (string)options["value"];
+      HttpCookie cookie = new HttpCookie(name);
+      cookie.Value = (string)options["value"];
       if (options["domain"] != null)
       {
-        httpCookie.Domain = (string)options["domain"];
+        cookie.Domain = (string)options["domain"];
       }
 
       if (options["path"] != null)
       {
-        httpCookie.Path = (string)options["path"];
+        cookie.Path = (string)options["path"];
       }
 
       if (options["expires"] != null)
       {
-        httpCookie.Expires = DateTime.Now.AddDays((int)options["expires"]);
+        cookie.Expires = DateTime.Now.AddDays((int)options["expires"]);
       }
 
-      httpCookie.Secure = ((options["secure"] != null) ? ((bool)options["secure"]) : false);
-      httpCookie.HttpOnly = ((options["httpOnly"] != null) ? ((bool)options["httpOnly"]) : false);
-      App.Response.SetCookie(httpCookie);
+      cookie.Secure = options["secure"] != null && (bool)options["secure"];
+      cookie.HttpOnly = options["httpOnly"] != null && (bool)options["httpOnly"];
+      App.Response.SetCookie(cookie);
     }
 
     public static void RemoveCookie(JObject options, string name)
     {
       options = Parser.Parse(options);
-      HttpCookie httpCookie = new HttpCookie(name);
+      HttpCookie cookie = new HttpCookie(name);
       if (options["domain"] != null)
       {
-        httpCookie.Domain = (string)options["domain"];
+        cookie.Domain = (string)options["domain"];
       }
 
       if (options["path"] != null)
       {
-        httpCookie.Path = (string)options["path"];
+        cookie.Path = (string)options["path"];
       }
 
-      httpCookie.Expires = DateTime.Now.AddDays(-1.0);
-      httpCookie.Secure = ((options["secure"] != null) ? ((bool)options["secure"]) : false);
-      httpCookie.HttpOnly = ((options["httpOnly"] != null) ? ((bool)options["httpOnly"]) : false);
-      App.Response.SetCookie(httpCookie);
+      cookie.Expires = DateTime.Now.AddDays(-1.0);
+      cookie.Secure = options["secure"] != null && (bool)options["secure"];
+      cookie.HttpOnly = options["httpOnly"] != null && (bool)options["httpOnly"];
+      App.Response.SetCookie(cookie);
     }
 
     [Option("data", required = true)]
@@ -322,10 +319,10 @@ namespace TelmeDor.ServerConnect.Module
     [Option("exec", required = true)]
     public static JToken Exec(JObject options)
     {
-      JObject jObject = new JObject();
+      JObject result = new JObject();
       ServerConnect current = App.Current;
-      string text = "lib/" + (string)options["exec"];
-      if (current.ExistsAction(text))
+      string action = "lib/" + (string)options["exec"];
+      if (current.ExistsAction(action))
       {
         JObject data = current.Data;
         using (Scope scope = current.Scope.Create())
@@ -335,8 +332,8 @@ namespace TelmeDor.ServerConnect.Module
           scope.Set("$_PARAM", Parser.Parse(options["params"]));
           try
           {
-            current.Execute(current.LoadAction(text), true);
-            jObject = current.Data;
+            current.Execute(current.LoadAction(action), true);
+            result = current.Data;
           }
           finally
           {
@@ -346,26 +343,26 @@ namespace TelmeDor.ServerConnect.Module
         }
       }
 
-      return jObject;
+      return result;
     }
 
     [Option("exec", required = true)]
     public static JToken Group(JObject options, string name)
     {
-      JObject jObject = new JObject();
+      JObject result = new JObject();
       ServerConnect current = App.Current;
       if (!string.IsNullOrEmpty(name))
       {
-        JObject value = current.Data;
+        JObject data = current.Data;
         current.Data = new JObject();
         try
         {
           options["exec"].Exec();
-          jObject = current.Data;
+          result = current.Data;
         }
         finally
         {
-          current.Data = value;
+          current.Data = data;
         }
       }
       else
@@ -373,7 +370,7 @@ namespace TelmeDor.ServerConnect.Module
         options["exec"].Exec();
       }
 
-      return jObject;
+      return result;
     }
 
     public static JToken RandomUUID(JObject options)

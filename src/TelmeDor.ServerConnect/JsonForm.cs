@@ -246,7 +246,7 @@ namespace TelmeDor.ServerConnect
                             { "last", true }
                         }, current[""], value, isFile);
                     }
-                    // Forkd! - Make it an array
+                    // Forked: make it an array
                     context[GetKey(step)] = new JArray() { current, value };
                 }
 

@@ -17,7 +17,7 @@ namespace TelmeDor.ServerConnect
     Comma,
     Colon,
     Question,
-    Addictive,
+    Additive,
     Multiplicative,
     Equality,
     Relational,
