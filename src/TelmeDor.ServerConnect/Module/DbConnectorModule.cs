@@ -159,7 +159,7 @@ namespace TelmeDor.ServerConnect.Module
                     }
                 },
                 {
-                    "data", Select((JObject) ((JToken) options).DeepClone())
+                    "data", Select((JObject) options.DeepClone())
                 }
             };
         }

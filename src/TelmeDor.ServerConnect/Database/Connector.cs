@@ -251,17 +251,17 @@ namespace TelmeDor.ServerConnect.Database {
           switch (catalog)
           {
             case "tables":
-              schemas["allTables"] = ((DataTable)connection.GetSchema("Tables")).ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
+              schemas["allTables"] = connection.GetSchema("Tables").ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
               break;
             case "views":
-              schemas["allViews"] = ((DataTable)connection.GetSchema("Views")).ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
+              schemas["allViews"] = connection.GetSchema("Views").ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
               break;
             case "procs":
-              schemas["allProcs"] = ((DataTable)connection.GetSchema("Procedures")).ToJArray().Map(delegate(JToken o) { return o["ROUTINE_NAME"] ?? o["PROCEDURE_NAME"]; });
+              schemas["allProcs"] = connection.GetSchema("Procedures").ToJArray().Map(delegate(JToken o) { return o["ROUTINE_NAME"] ?? o["PROCEDURE_NAME"]; });
               break;
             case "columns":
               schemas["allColumns"] = new JObject();
-              foreach (JToken column in ((DataTable)connection.GetSchema("Columns")).ToJArray())
+              foreach (JToken column in connection.GetSchema("Columns").ToJArray())
               {
                 string tableName = (string)column["TABLE_NAME"];
                 string columnName = (string)column["COLUMN_NAME"];
@@ -275,9 +275,9 @@ namespace TelmeDor.ServerConnect.Database {
 
             case "db":
               schemas["db"] = new JObject();
-              schemas["db"]["tables"] = ((DataTable)connection.GetSchema("Tables")).ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
-              schemas["db"]["views"] = ((DataTable)connection.GetSchema("Views")).ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
-              schemas["db"]["procs"] = ((DataTable)connection.GetSchema("Procedures")).ToJArray().Map(delegate(JToken o) { return o["ROUTINE_NAME"] ?? o["PROCEDURE_NAME"]; });
+              schemas["db"]["tables"] = connection.GetSchema("Tables").ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
+              schemas["db"]["views"] = connection.GetSchema("Views").ToJArray().Map(delegate(JToken o) { return o["TABLE_NAME"]; });
+              schemas["db"]["procs"] = connection.GetSchema("Procedures").ToJArray().Map(delegate(JToken o) { return o["ROUTINE_NAME"] ?? o["PROCEDURE_NAME"]; });
               break;
             case "table":
               schemas["tables"] = new JObject();
@@ -289,7 +289,7 @@ namespace TelmeDor.ServerConnect.Database {
                 schemas["tables"][table]["columns"] = new JObject();
                 schemas["tables"][table]["keys"] = new JObject();
 
-                foreach (JToken column in ((DataTable)connection.GetSchema("Columns", new string[] { null, null, table })).ToJArray())
+                foreach (JToken column in connection.GetSchema("Columns", new string[] { null, null, table }).ToJArray())
                 {
                   JObject c = new JObject();
                   c["type"] = column["DATA_TYPE"];
@@ -330,7 +330,7 @@ namespace TelmeDor.ServerConnect.Database {
                   schemas["tables"][table]["columns"][(string)column["COLUMN_NAME"]] = c;
                 }
                 if (provider == "sql") {
-                  foreach (JToken column in ((DataTable)connection.GetSchema("IndexColumns", new string[] { null, null, table })).ToJArray())
+                  foreach (JToken column in connection.GetSchema("IndexColumns", new string[] { null, null, table }).ToJArray())
                   {
                     if (((string)column["INDEX_NAME"]).StartsWith("PK_")) {
                       schemas["tables"][table]["keys"][(string)column["INDEX_NAME"]] = (string)column["COLUMN_NAME"];
@@ -339,7 +339,7 @@ namespace TelmeDor.ServerConnect.Database {
                 }
                 if (provider == "ole")
                 {
-                  foreach (JToken column in ((DataTable)connection.GetSchema("Indexes", new string[] { null, null, table })).ToJArray())
+                  foreach (JToken column in connection.GetSchema("Indexes", new string[] { null, null, table }).ToJArray())
                   {
                     if ((bool)column["PRIMARY_KEY"])
                     {
@@ -358,7 +358,7 @@ namespace TelmeDor.ServerConnect.Database {
                 schemas["procs"][procedure] = new JObject();
                 if (provider != "ole")
                 {
-                  schemas["procs"][procedure]["parameters"] = ((DataTable)connection.GetSchema("ProcedureParameters", new string[] { null, null, procedure })).ToJArray().Map(delegate(JToken column) {
+                  schemas["procs"][procedure]["parameters"] = connection.GetSchema("ProcedureParameters", new string[] { null, null, procedure }).ToJArray().Map(delegate(JToken column) {
                     JObject result = new JObject();
                     result["type"] = column["DATA_TYPE"];
                     if (column["CHARACTER_MAXIMUM_LENGTH"] != null && column["CHARACTER_MAXIMUM_LENGTH"].Type != JTokenType.Null)
