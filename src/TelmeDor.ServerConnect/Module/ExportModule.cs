@@ -54,20 +54,11 @@ namespace TelmeDor.ServerConnect.Module
                 if (Regex.IsMatch(data[i], "["+Regex.Escape(quote.ToString())+"\\n\\r\\t\\s]") || data[i].Contains(delimiter))
                 {
                     var text = quote.ToString();
-                    var escaped = false;
                     foreach (var ch in data[i])
                     {
-                        if (ch == '\\')
-                        {
-                            escaped = true;
-                        }
-                        else if (ch == quote)
+                        if (ch == quote)
                         {
                             text += quote.ToString();
-                        }
-                        else
-                        {
-                            escaped = false;
                         }
                         text += ch;
                     }
@@ -101,7 +92,7 @@ namespace TelmeDor.ServerConnect.Module
             {
                 if ((bool)options["format"])
                 { 
-                    writer.WriteLine($"<?xml version=\"1.0\" encoding=\"UTF-8\" ?>");
+                    writer.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>");
                     writer.WriteLine($"<{options["root"]}>");
                     foreach (JObject record in options["data"] as JArray)
                     {
@@ -124,7 +115,7 @@ namespace TelmeDor.ServerConnect.Module
                 }
                 else
                 {
-                    writer.Write($"<?xml version=\"1.0\" encoding=\"UTF-8\" ?>");
+                    writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>");
                     writer.Write($"<{options["root"]}>");
                     foreach (JObject record in options["data"] as JArray)
                     {
