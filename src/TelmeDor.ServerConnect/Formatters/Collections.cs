@@ -336,10 +336,9 @@ namespace TelmeDor.ServerConnect.Formatters
             JArray array = new JArray();
             if (value.Type == JTokenType.Object)
             {
-                foreach (JToken prop in (IEnumerable<JToken>)value)
+                foreach (JProperty property in ((JObject)value).Properties())
                 {
-                    JProperty p = (JProperty)prop;
-                    array.Add(p.Name);
+                    array.Add(property.Name);
                 }
             }
 
@@ -351,10 +350,9 @@ namespace TelmeDor.ServerConnect.Formatters
             JArray array = new JArray();
             if (value.Type == JTokenType.Object)
             {
-                foreach (JToken prop in (IEnumerable<JToken>)value)
+                foreach (JProperty property in ((JObject)value).Properties())
                 {
-                    JProperty p = (JProperty)prop;
-                    array.Add(p.Value);
+                    array.Add(property.Value);
                 }
             }
 

@@ -64,8 +64,7 @@ namespace TelmeDor.ServerConnect.Formatters
 
             DateTime d1 = ParseDate(value);
             DateTime d2 = ParseDate(date);
-            TimeSpan delta = d2 - d1;
-            delta = delta.Duration();
+            TimeSpan delta = (d2 - d1).Duration();
 
             switch ((String)interval)
             {
@@ -116,7 +115,7 @@ namespace TelmeDor.ServerConnect.Formatters
             return new JValue(ParseDate(value).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")));
         }
 
-        public static JToken toUTCTime(JToken value)
+        public static JToken ToUTCTime(JToken value)
         {
             if (value == null)
             {
