@@ -219,8 +219,8 @@ namespace TelmeDor.ServerConnect.Module
         public static JToken Flip(JObject options)
         {
             var instance = ImageProcessor.Get((string)options["instance"]);
-            var horizontal = ((bool)options["horizontal"]);
-            var vertical = ((bool)options["vertical"]);
+            var horizontal = (bool)options["horizontal"];
+            var vertical = (bool)options["vertical"];
             if (horizontal && vertical)
             {
                 instance.Processor.FlipBoth();

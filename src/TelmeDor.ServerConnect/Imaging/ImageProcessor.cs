@@ -39,7 +39,7 @@ namespace TelmeDor.ServerConnect.Imaging
       try
       {
         EventHandler release = null;
-        release = (o, i) => { ip.Dispose(); ((HttpApplication)o).EndRequest -= release; };
+        release = (o, e) => { ip.Dispose(); ((HttpApplication)o).EndRequest -= release; };
         HttpContext.Current.ApplicationInstance.EndRequest += release;
       }
       catch (Exception) { }
