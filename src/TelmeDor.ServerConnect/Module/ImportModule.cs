@@ -9,7 +9,7 @@ namespace TelmeDor.ServerConnect.Module
 {
     public static class ImportModule
     {
-        [Option("path", @required = true, parse = true)]
+        [Option("path", required = true, parse = true)]
         [Option("fields", parse = true)]
         [Option("header", parse = true, defaultValue = false)]
         [Option("delimiter", parse = true, defaultValue = ',')]
@@ -28,7 +28,7 @@ namespace TelmeDor.ServerConnect.Module
 
             List<string> header = null;
             
-            JArray j = new JArray();
+            JArray records = new JArray();
 
             if (!(bool)options["header"] && fields.Count == 0)
                 throw new Exception("Csv import must contain fields in options when it has no header.");
@@ -49,35 +49,35 @@ namespace TelmeDor.ServerConnect.Module
                 while (!sr.EndOfStream)
                 {
                     List<string> line = GetCsv(sr, delimiter, quote);
-                    JObject jline = new JObject();
+                    JObject record = new JObject();
                     int i = 0;
                     if (fields.Count > 0)
                     {
                         foreach (string field in fields)
                         {
-                            jline[field] = line[header == null ? i++ : header.IndexOf(field)];
+                            record[field] = line[header == null ? i++ : header.IndexOf(field)];
                         }
                     }
                     else
                     {
                         foreach (string field in header ?? fields)
                         {
-                            jline[field] = line[i++];
+                            record[field] = line[i++];
                         }
                     }
-                    j.Add(jline);
+                    records.Add(record);
                 }
             }
 
-            return j as JToken;
+            return records;
         }
 
-        [Option("path", @required = true, parse = true)]
+        [Option("path", required = true, parse = true)]
         [Option("fields", parse = true)]
         public static JToken Xml(JObject options)
         {
             string path = PathHelper.ToFullPath((string)options["path"]);
-            JArray j = new JArray();
+            JArray records = new JArray();
 
             List<string> fields;
             if (options["fields"] == null)
@@ -91,7 +91,7 @@ namespace TelmeDor.ServerConnect.Module
 
             foreach (XmlNode row in doc.DocumentElement.ChildNodes)
             {
-                JObject jline = new JObject();
+                JObject record = new JObject();
                 if (fields.Count > 0)
                 {
                     foreach (string field in fields)
@@ -101,7 +101,7 @@ namespace TelmeDor.ServerConnect.Module
                         {
                             if (col.Name.Equals(field))
                             {
-                                jline[col.Name] = col.InnerText;
+                                record[col.Name] = col.InnerText;
                                 found = true;
                                 break;
                             }
@@ -114,13 +114,13 @@ namespace TelmeDor.ServerConnect.Module
                 {
                     foreach (XmlNode col in row.ChildNodes)
                     {
-                        jline[col.Name] = col.InnerText;
+                        record[col.Name] = col.InnerText;
                     }
                 }
-                j.Add(jline);
+                records.Add(record);
             }
 
-            return j as JToken;
+            return records;
         }
 
         private static List<string> GetCsv(StreamReader sr, char delimiter, char quote)
@@ -183,7 +183,7 @@ namespace TelmeDor.ServerConnect.Module
                     }
                     fields[fields.Count - 1] = fields[fields.Count - 1] + c;
                 }
-            };
+            }
 
             return fields;
         }
