@@ -28,8 +28,7 @@ namespace TelmeDor.ServerConnect.Module
 
             var token = encoder.Encode( payload, (string)options["key"] );
 
-            var dict = HttpContext.Current.Items;
-            dict["__jwt__" + name] = token;
+            HttpContext.Current.Items["__jwt__" + name] = token;
 
             return new JValue( token );
         }
@@ -66,9 +65,7 @@ namespace TelmeDor.ServerConnect.Module
 
         private static string GetToken( string name )
         {
-            var dict = HttpContext.Current.Items;
-
-            return (string)dict["__jwt__" + name];
+            return (string)HttpContext.Current.Items["__jwt__" + name];
         }
     }
 }
