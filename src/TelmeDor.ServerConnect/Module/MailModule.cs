@@ -9,7 +9,6 @@ using System.Net.Mail;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using TelmeDor.ServerConnect;
-using TelmeDor.ServerConnect.Module;
 
 namespace TelmeDor.ServerConnect.Module
 {
