@@ -102,7 +102,7 @@ namespace TelmeDor.ServerConnect.Module
                     break;
             }
 
-            var provider = TelmeDor.ServerConnect.Oauth.Oauth2Provider.Create(name, options);
+            var provider = Oauth2Provider.Create(name, options);
 
             var result = new JObject();
             result.Add("access_token", provider.AccessToken);
@@ -116,7 +116,7 @@ namespace TelmeDor.ServerConnect.Module
         [Option("params", parse = true)]
         public static JToken Authorize(JObject options)
         {
-            var provider = TelmeDor.ServerConnect.Oauth.Oauth2Provider.Get((string)options["provider"]);
+            var provider = Oauth2Provider.Get((string)options["provider"]);
             return provider.Authorize((JArray)options["scopes"], (JObject)options["params"]);
         }
 
@@ -125,7 +125,7 @@ namespace TelmeDor.ServerConnect.Module
         [Option("refresh_token", required = true, parse = true)]
         public static JToken RefreshToken(JObject options)
         {
-            var provider = TelmeDor.ServerConnect.Oauth.Oauth2Provider.Get((string)options["provider"]);
+            var provider = Oauth2Provider.Get((string)options["provider"]);
             return provider.Refresh((string)options["refresh_token"]);
         }
     }

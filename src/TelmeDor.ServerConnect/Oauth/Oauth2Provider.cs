@@ -34,14 +34,14 @@ namespace TelmeDor.ServerConnect.Oauth
         
         public static Oauth2Provider Get(string name)
         {
-            var provider = (Oauth2Provider)(HttpContext.Current.Items["__oauth__" + name]);
+            var provider = (Oauth2Provider)HttpContext.Current.Items["__oauth__" + name];
             if (provider == null)
             {
                 // check existence
                 var path = "oauth/" + name;
                 if(App.Current.ExistsAction(path) ) {
                     App.Execute(App.Current.LoadAction(path));
-                    provider = (Oauth2Provider)(HttpContext.Current.Items["__oauth__" + name]);
+                    provider = (Oauth2Provider)HttpContext.Current.Items["__oauth__" + name];
 
                 } else {
                     throw new Exception("Connection " + name + " is not found in the current context");
@@ -104,12 +104,11 @@ namespace TelmeDor.ServerConnect.Oauth
 
                 if (App.Request.QueryString["code"] != null)
                 {
-                    var type = "authorization_code";
                     var payload = new JObject {
-						{"redirect_uri", this.getRedirectUrl() },
+						{"redirect_uri", this.GetRedirectUrl() },
 						{"code", App.Request.QueryString["code"] }
 					};
-                    return this.Grant(type, payload);
+                    return this.Grant("authorization_code", payload);
                 }
 
             }
@@ -125,7 +124,7 @@ namespace TelmeDor.ServerConnect.Oauth
                 {"response_type", "code" },
                 {"client_id", client_id },
                 { "scope", String.Join((string)this.options["scope_separator"], (scopes ?? new JArray()).ToObject<String[]>()) },
-                { "redirect_uri", this.getRedirectUrl() },
+                { "redirect_uri", this.GetRedirectUrl() },
                 { "state", state }
             });
 
@@ -140,9 +139,8 @@ namespace TelmeDor.ServerConnect.Oauth
 
         public JToken Refresh(string refresh_token)
         {
-            var type = "refresh_token";
             var payload = new JObject() { { "refresh_token", refresh_token } };
-            return this.Grant(type, payload);
+            return this.Grant("refresh_token", payload);
         }
 
         private JToken Grant(string type)
@@ -237,7 +235,7 @@ namespace TelmeDor.ServerConnect.Oauth
             return url;
         }
 
-        private string getRedirectUrl()
+        private string GetRedirectUrl()
         {
             var url = App.Request.Url;
             return url.Scheme + "://" + url.Host + (url.IsDefaultPort ? "" : ":" + url.Port) + url.AbsolutePath;
