@@ -4,7 +4,6 @@ using System.Web;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Collections.Specialized;
-using sc = TelmeDor.ServerConnect;
 using TelmeDor.ServerConnect;
 
 namespace TelmeDor.ServerConnect.Module
@@ -28,24 +27,24 @@ namespace TelmeDor.ServerConnect.Module
                     var url = (string)App.Config["RECAPTCHA_VERIFY_URL"] ?? "https://www.google.com/recaptcha/api/siteverify";
                     var result = client.UploadValues(url, "POST", data);
 
-                    if (!(bool)(JObject.Parse(Encoding.UTF8.GetString(result))).SelectToken("success"))
+                    if (!(bool)JObject.Parse(Encoding.UTF8.GetString(result)).SelectToken("success"))
                     {
-                        JObject jo = new JObject();
-                        jo["form"] = new JObject();
-                        jo["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
+                        JObject reply = new JObject();
+                        reply["form"] = new JObject();
+                        reply["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
                         App.Response.StatusCode = 400;
-                        App.Response.Write(jo);
+                        App.Response.Write(reply);
                         App.Response.End();
                     }
                 }
             }
             catch (WebException)
             {
-                JObject jo = new JObject();
-                jo["form"] = new JObject();
-                jo["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
+                JObject reply = new JObject();
+                reply["form"] = new JObject();
+                reply["form"]["g-recaptcha-response"] = options["msg"] != null ? (String)options["msg"] : "Recaptcha check failed.";
                 App.Response.StatusCode = 400;
-                App.Response.Write(jo);
+                App.Response.Write(reply);
                 App.Response.End();
             }
             return new JValue(true);
