@@ -110,7 +110,7 @@ namespace TelmeDor.ServerConnect.Security
                     cookie.Path = (string)options["path"];
                 }
                 cookie.Expires = DateTime.Now.AddDays(-1);
-                cookie.Secure = options["secure"] != null ? (bool)options["secure"] : false;
+                cookie.Secure = options["secure"] != null && (bool)options["secure"];
                 cookie.HttpOnly = true;
                 App.Response.SetCookie(cookie);
             }
@@ -147,7 +147,7 @@ namespace TelmeDor.ServerConnect.Security
                 cookie.Path = (string)options["path"];
             }
             cookie.Expires = DateTime.Now.AddDays(options["expires"] != null ? (int)options["expires"] : 30);
-            cookie.Secure = options["secure"] != null ? (bool)options["secure"] : false;
+            cookie.Secure = options["secure"] != null && (bool)options["secure"];
             cookie.HttpOnly = true;
             App.Response.SetCookie(cookie);
         }
