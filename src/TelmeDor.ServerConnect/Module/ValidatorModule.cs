@@ -12,7 +12,7 @@ namespace TelmeDor.ServerConnect.Module {
 
 		[Option("message", required = true)]
 		public static void Error(JObject options, string name) {
-			options = (JObject)Parser.Parse(options);
+			options = Parser.Parse(options);
 
 			JObject container = null;
 			if (options["fieldName"] != null) {

@@ -16,24 +16,24 @@ namespace TelmeDor.ServerConnect.Validation {
 
 			if (value.Type == JTokenType.Object) {
 				// single file
-				bool acceptFlag = false;
+				bool accepted = false;
 				foreach (string type in Regex.Replace((string)param, @"\s", "").Split(',')) {
 					if (type[0] == '.') {
 						if (type.Equals(Path.GetExtension((string) value["name"]), StringComparison.OrdinalIgnoreCase)) {
-							acceptFlag = true;
+							accepted = true;
 							break;
 						}
 					} else if (Regex.IsMatch(type, @"(audio|video|image)\/\*", RegexOptions.IgnoreCase)) {
 						if (Regex.IsMatch((string) value["type"], type.Replace("*", ".*"), RegexOptions.IgnoreCase)) {
-							acceptFlag = true;
+							accepted = true;
 							break;
 						}
 					} else if (((string) value["type"]).Equals(type, StringComparison.OrdinalIgnoreCase)) {
-						acceptFlag = true;
+						accepted = true;
 						break;
 					}
 				}
-				if (!acceptFlag) {
+				if (!accepted) {
 					return false;
 				}
 			} else if (value.Type == JTokenType.Array) {
@@ -51,7 +51,7 @@ namespace TelmeDor.ServerConnect.Validation {
 
 		public static bool MinSize(JToken value, JToken param) {
 			foreach (var file in GetFiles(value)) {
-				if ((long)((JObject)file)["size"] < (long)param) {
+				if ((long)file["size"] < (long)param) {
 					return false;
 				}
 			}
@@ -60,7 +60,7 @@ namespace TelmeDor.ServerConnect.Validation {
 
 		public static bool MaxSize(JToken value, JToken param) {
 			foreach (var file in GetFiles(value)) {
-				if ((long)((JObject)file)["size"] > (long)param) {
+				if ((long)file["size"] > (long)param) {
 					return false;
 				}
 			}
@@ -91,14 +91,14 @@ namespace TelmeDor.ServerConnect.Validation {
 
 		public static bool MinFiles(JToken value, JToken param) {
 
-			JArray files = GetFiles(value);;
+			JArray files = GetFiles(value);
 
 			return files.Count >= (int) param;
 		}
 
 		public static bool MaxFiles(JToken value, JToken param) {
 
-			JArray files = GetFiles(value);;
+			JArray files = GetFiles(value);
 
 			return files.Count <= (int) param;
 		}
