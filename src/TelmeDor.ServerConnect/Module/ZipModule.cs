@@ -90,7 +90,7 @@ namespace TelmeDor.ServerConnect.Module {
             string zipfile = PathHelper.ToFullPath((string) options["zipfile"]);
             string destination = PathHelper.ToFullPath((string) options["destination"]);
             using (ZipFile zip = ZipFile.Read(zipfile)) {
-                ExtractExistingFileAction act = (bool) options["overwrite"] ? ExtractExistingFileAction.OverwriteSilently : ExtractExistingFileAction.DoNotOverwrite;
+                ExtractExistingFileAction existingFileAction = (bool) options["overwrite"] ? ExtractExistingFileAction.OverwriteSilently : ExtractExistingFileAction.DoNotOverwrite;
                 string basePath = Path.GetFullPath(destination);
                 if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString())) {
                     basePath += Path.DirectorySeparatorChar;
@@ -100,7 +100,7 @@ namespace TelmeDor.ServerConnect.Module {
                         throw new InvalidOperationException(String.Format("Zip entry '{0}' would be extracted outside of the destination folder.", e.FileName));
                     }
                 }
-                zip.ExtractAll(destination, act);
+                zip.ExtractAll(destination, existingFileAction);
             }
             return null;
         }
@@ -170,26 +170,26 @@ namespace TelmeDor.ServerConnect.Module {
          * 2. By an array of objects containting "path" keys, that contains the file names, which can be single file names and wildcards
          */
         private static string[] GetFiles(JToken obj) {
-            List<String> arr = new List<String>();
+            List<String> files = new List<String>();
             if (obj == null) {
-                return arr.ToArray();
+                return files.ToArray();
             }
             if (obj.Type == JTokenType.String) {
-                arr.AddRange(ExpandMask((string) obj));
+                files.AddRange(ExpandMask((string) obj));
             } else if (obj.Type == JTokenType.Object) {
                 if (obj["path"] != null && obj["path"].Type == JTokenType.String) {
-                    arr.AddRange(ExpandMask((string) obj["path"]));
+                    files.AddRange(ExpandMask((string) obj["path"]));
                 } else {
                     App.Warn("Unknown object in zip files collection. ({0})", obj);
                 }
             } else if (obj.Type == JTokenType.Array) {
                 foreach (JToken o in (JArray) obj) {
-                    arr.AddRange(GetFiles(o));
+                    files.AddRange(GetFiles(o));
                 }
             } else {
                 App.Warn("Unknown object in zip files collection. ({0})", obj);
             }
-            return arr.ToArray();
+            return files.ToArray();
         }
 
         /**
