@@ -23,7 +23,7 @@ namespace TelmeDor.ServerConnect.Module
                 if (options["filename"] != null) 
                 {
                     fileName = (string)options["filename"];
-                };
+                }
                 App.Response.Clear();
                 App.Response.ContentType = "application/octet-stream";
                 App.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + fileName + "\"");
@@ -40,14 +40,12 @@ namespace TelmeDor.ServerConnect.Module
             string path = PathHelper.ToFullPath((string)options["path"]);
             if (File.Exists(path))
             {
-                JToken then = options["then"];
-                then.Exec();
+                options["then"].Exec();
                 return true;
             }
             else
             {
-                JToken catch_ = options["else"];
-                catch_.Exec();
+                options["else"].Exec();
                 return false;
             }
         }
@@ -58,14 +56,12 @@ namespace TelmeDor.ServerConnect.Module
             string path = PathHelper.ToFullPath((string)options["path"]);
             if (Directory.Exists(path))
             {
-                JToken then = options["then"];
-                then.Exec();
+                options["then"].Exec();
                 return true;
             }
             else
             {
-                JToken catch_ = options["else"];
-                catch_.Exec();
+                options["else"].Exec();
                 return false;
             }
         }
@@ -139,25 +135,25 @@ namespace TelmeDor.ServerConnect.Module
                     throw new Exception("Folder doesn't exist. " + dir);
                 }
             }
-            string path2 = Path.Combine(dir, Path.GetFileName(path));
-            if (File.Exists(path2))
+            string target = Path.Combine(dir, Path.GetFileName(path));
+            if (File.Exists(target))
             {
                 if ((bool)options["overwrite"])
                 {
                     // A file over itself stays as it is.
-                    if (String.Equals(Path.GetFullPath(path2), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
+                    if (String.Equals(Path.GetFullPath(target), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
                     {
-                        return PathHelper.ToAppPath(path2);
+                        return PathHelper.ToAppPath(target);
                     }
-                    File.Delete(path2);
+                    File.Delete(target);
                 }
                 else
                 {
-                    path2 = path2.UniqFileName();
+                    target = target.UniqFileName();
                 }
             }
-            File.Move(path, path2);
-            return PathHelper.ToAppPath(path2);
+            File.Move(path, target);
+            return PathHelper.ToAppPath(target);
         }
 
         [Option("path", required = true, parse = true)]
@@ -172,25 +168,25 @@ namespace TelmeDor.ServerConnect.Module
             {
                 throw new Exception("File doesn't exist. " + path);
             }
-            string path2 = options["template"].TemplatePath(path);
-            if (path == path2)
+            string target = options["template"].TemplatePath(path);
+            if (path == target)
             {
                 return options["path"];
             }
             // A new name that differs only in case finds the file itself where case is ignored.
-            if (File.Exists(path2) && !String.Equals(path, path2, StringComparison.OrdinalIgnoreCase))
+            if (File.Exists(target) && !String.Equals(path, target, StringComparison.OrdinalIgnoreCase))
             {
                 if ((bool)options["overwrite"])
                 {
-                    File.Delete(path2);
+                    File.Delete(target);
                 }
                 else
                 {
-                    throw new Exception("File already exists. " + path2);
+                    throw new Exception("File already exists. " + target);
                 }
             }
-            File.Move(path, path2);
-            return PathHelper.ToAppPath(path2);
+            File.Move(path, target);
+            return PathHelper.ToAppPath(target);
         }
 
         [Option("from", required = true, parse = true)]
@@ -218,25 +214,25 @@ namespace TelmeDor.ServerConnect.Module
                     throw new Exception("Folder doesn't exist. " + dir);
                 }
             }
-            string path2 = Path.Combine(dir, Path.GetFileName(path));
-            if (File.Exists(path2))
+            string target = Path.Combine(dir, Path.GetFileName(path));
+            if (File.Exists(target))
             {
                 if ((bool)options["overwrite"])
                 {
                     // A file over itself stays as it is.
-                    if (String.Equals(Path.GetFullPath(path2), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
+                    if (String.Equals(Path.GetFullPath(target), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
                     {
-                        return PathHelper.ToAppPath(path2);
+                        return PathHelper.ToAppPath(target);
                     }
-                    File.Delete(path2);
+                    File.Delete(target);
                 }
                 else
                 {
-                    path2 = path2.UniqFileName();
+                    target = target.UniqFileName();
                 }
             }
-            File.Copy(path, path2);
-            return PathHelper.ToAppPath(path2);
+            File.Copy(path, target);
+            return PathHelper.ToAppPath(target);
         }
 
         [Option("path", required = true, parse = true)]
