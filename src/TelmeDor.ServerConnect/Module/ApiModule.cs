@@ -68,7 +68,7 @@ namespace TelmeDor.ServerConnect.Module {
 
             // Headers go before the body: the request stream, once opened, takes no more.
             if (!string.IsNullOrEmpty(user)) {
-                string hash = System.Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(user + ":" + pass));
+                string hash = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(user + ":" + pass));
                 request.Headers.Add("Authorization", "Basic " + hash);
             }
 
@@ -177,12 +177,12 @@ namespace TelmeDor.ServerConnect.Module {
 
             // The result always has status, headers and data; data is null only when the body
             // could not be produced.
-            JObject response2 = new JObject();
-            response2.Add("status", code);
-            response2.Add("headers", headers);
-            response2.Add("data", responseData);
+            JObject result = new JObject();
+            result.Add("status", code);
+            result.Add("headers", headers);
+            result.Add("data", responseData);
 
-            return response2;
+            return result;
         }
 
     }
